@@ -1,0 +1,230 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace SyncTool
+{
+    /// <summary>
+    /// One block or drawing entry used to compare drawing contents with database contents.
+    /// </summary>
+    class DrawingRecord
+    {
+        public ObjectId blockId;
+        public string fileName;
+        public string blockName;
+        public string parentName;
+        public string databaseName;
+        public string kind;
+        public string displayName;
+        public string DrawingSession;
+        public string AppInfoHelper;
+        public string ErrorLogger;
+        public string revision;
+        public List<KeyValuePair<string, string>> attributes = new List<KeyValuePair<string, string>>();
+
+        public DrawingRecord() { }
+        public DrawingRecord(string database, string recordKind, string display, string session, string appInfo)
+        {
+            this.databaseName = database;
+            this.kind = recordKind;
+            this.displayName = display;
+            this.DrawingSession = session;
+            this.AppInfoHelper = appInfo;
+        }
+
+        /// <summary>
+        /// A record with no parent name counts as empty. Empty records are compared by display name
+        /// instead.
+        /// </summary>
+        public bool IsEmpty()
+        {
+            if (this.parentName == null)
+                return true;
+            else
+                return false;
+        }
+
+        /// <summary>
+        /// Comparisons ignore case. When both records are non-empty, equal means the same kind,
+        /// database, block and file. When either is empty, equal means the same kind, database and
+        /// display name. Two NoKind records are never equal. A null field makes the comparison
+        /// throw, which is caught and gives false.
+        /// </summary>
+        public static bool operator ==(DrawingRecord x, DrawingRecord y)
+        {
+            if ((object)x == null && (object)y == null) return true;
+            if ((object)x == null) return false;
+            if ((object)y == null) return false;
+
+            try
+            {
+                if (x.IsEmpty() == false && y.IsEmpty() == false)
+                {
+                    if (x.kind == Localization.Messages.NoKind() && y.kind == Localization.Messages.NoKind())
+                        return false;
+
+                    // Equals is not overridden, so List.Contains and Remove still use reference
+                    // equality, not this operator.
+                    return (x.kind == y.kind && x.databaseName.ToUpper() == y.databaseName.ToUpper() && x.blockName.ToUpper() == y.blockName.ToUpper() && x.fileName.ToUpper() == y.fileName.ToUpper());
+                }
+                else
+                {
+                    return (x.kind == y.kind && x.databaseName.ToUpper() == y.databaseName.ToUpper() && x.displayName.ToUpper() == y.displayName.ToUpper());
+                }
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public static bool operator !=(DrawingRecord x, DrawingRecord y)
+        {
+            return !(x == y);
+        }
+
+        /// <summary>
+        /// Duplicates are split off each list before matching. One E record can match several A
+        /// records, and each match adds its own pair. The loops run in O(n*m).
+        /// </summary>
+        public static void DiffLists(List<DrawingRecord> EattOrg, List<DrawingRecord> AattOrg, out List<DrawingRecord> E_Doubles, out List<DrawingRecord> A_Doubles, out List<DrawingRecord> E_Unmatch, out List<DrawingRecord> A_Unmatch, out List<KeyValuePair<DrawingRecord, DrawingRecord>> Matches)
+        {
+            List<DrawingRecord> _E_Unique = new List<DrawingRecord>();
+            SplitDuplicates(EattOrg, out E_Doubles, out _E_Unique);
+            List<DrawingRecord> _A_Unique = new List<DrawingRecord>();
+            SplitDuplicates(AattOrg, out A_Doubles, out _A_Unique);
+            Matches = new List<KeyValuePair<DrawingRecord, DrawingRecord>>();
+            E_Unmatch = new List<DrawingRecord>();
+            A_Unmatch = new List<DrawingRecord>();
+            List<DrawingRecord> matchedInAatt = new List<DrawingRecord>();
+
+            foreach (DrawingRecord E1 in _E_Unique)
+            {
+                DrawingRecord matchingTarget = null;
+
+                foreach (DrawingRecord A in _A_Unique)
+                {
+                    if (E1 == A)
+                    {
+                        Matches.Add(new KeyValuePair<DrawingRecord, DrawingRecord>(E1, A));
+                        matchingTarget = A;
+
+                        if (!matchedInAatt.Contains(A))
+                            matchedInAatt.Add(A);
+                    }
+                }
+
+                if (matchingTarget == null)
+                {
+                    E_Unmatch.Add(E1);
+                }
+            }
+
+            foreach (DrawingRecord A in _A_Unique)
+            {
+                if (!matchedInAatt.Contains(A))
+                    A_Unmatch.Add(A);
+            }
+        }
+
+        /// <summary>
+        /// The first occurrence goes to U and every later equal record goes to D. For example, [a,
+        /// b, a', a''] gives U [a, b] and D [a', a''].
+        /// </summary>
+        public static void SplitDuplicates(List<DrawingRecord> Eobj, out List<DrawingRecord> D, out List<DrawingRecord> U)
+        {
+            List<DrawingRecord> Eatt = new List<DrawingRecord>();
+
+            //Doubled Attributes
+            D = new List<DrawingRecord>();
+
+            //Unique Attributes
+            U = new List<DrawingRecord>();
+
+            Eatt = Eobj.ToList<DrawingRecord>();
+
+            while (Eatt.Count > 0)
+            {
+                DrawingRecord _E = Eatt[0];
+                Eatt.RemoveAt(0);
+
+                U.Add(_E);
+
+                List<int> ri_List = new List<int>();
+
+                int riOffset = 0;
+                foreach (DrawingRecord E in Eatt)
+                {
+                    if (_E == E)
+                    {
+                        D.Add(E);
+                        ri_List.Add(riOffset);
+                    }
+                    riOffset++;
+                }
+                // Removing from the highest index down stops the earlier removals from shifting
+                // the indices that remain.
+                ri_List.Reverse();
+                foreach (int ri in ri_List)
+                {
+                    Eatt.RemoveAt(ri);
+                }
+            }
+        }
+
+        //----------------------------------
+        public static System.Data.DataTable ToDataTable(List<DrawingRecord> a)
+        {
+            System.Data.DataTable dt = new System.Data.DataTable();
+            dt.Columns.Add(Localization.Messages.IndexColumn(), typeof(Int32));
+            dt.Columns.Add(Localization.Messages.NameColumn(), typeof(String));
+            dt.Columns.Add(Localization.Messages.ValueColumn(), typeof(String));
+
+            int nIndex = 0;
+            foreach (DrawingRecord att in a)
+            {
+                nIndex++;
+                System.Data.DataRow dr = dt.NewRow();
+                dr[Localization.Messages.IndexColumn()] = nIndex;
+                dr[Localization.Messages.NameColumn()] = att.displayName;
+                dr[Localization.Messages.ValueColumn()] = att.revision;
+                foreach (KeyValuePair<string, string> kv in att.attributes)
+                {
+                    string q = kv.Key.Substring(1).ToUpper();
+                    int m = q.IndexOf('!');
+                    q = q.Substring(0, m).ToUpper();
+                    string r = kv.Value;
+
+                    if (!dt.Columns.Contains(q))
+                    {
+                        dt.Columns.Add(q, typeof(string));
+                    }
+                    dr[q] = r;
+                }
+                dt.Rows.Add(dr);
+            }
+            return dt;
+        }
+
+        /// <summary>
+        /// The indices are 1-based. For example, [3, 1] on [a, b, c] gives [c, a]. Entries that are
+        /// not listed are dropped, and repeated indices duplicate entries.
+        /// </summary>
+        public static void ReorderByIndices(List<int> lst, ref List<DrawingRecord> attls)
+        {
+            List<DrawingRecord> lc = new List<DrawingRecord>();
+
+            foreach (int i in lst)
+            {
+                lc.Add(attls[i - 1]);
+            }
+            attls.Clear();
+
+            foreach (DrawingRecord a in lc)
+            {
+                attls.Add(a);
+            }
+        }
+    }
+}

@@ -1,0 +1,151 @@
+using System;
+using System.Linq;
+using System.Text;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Windows;
+using PELREDEX_AutoCAD;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using System.Data.OleDb;
+using System.IO;
+
+namespace SyncTool
+{
+    class ErrorLogger
+    {
+
+        private int errSw = -1;
+        private StringBuilder errMsg = new StringBuilder();
+        public int ErrorCount;
+
+        /// <summary>
+        /// The registry switch is read once and cached; a missing key or unreadable value leaves
+        /// -1, so the read is retried and messages still show.
+        /// </summary>
+        private void WriteDebug(string msg)
+        {
+            //Read our registry switch
+            if (this.errSw < 0)
+            {
+                RegistryKey rk = Registry.CurrentUser.OpenSubKey(ThisClass.fullSubkey);
+                if (rk != null)
+                {
+                    try
+                    {
+                        this.errSw = (int)rk.GetValue(ThisClass.swiDeb, 0);
+                    }
+                    catch
+                    {
+
+                    }
+
+                }
+            }
+
+            //Only display messages if enabled
+            if (this.errSw != 0)
+            {
+                Commons1.ThisEditor().WriteMessage(msg);
+            }
+        }
+
+        public void LogException(System.Exception err1, string srcF, string tx1)
+        {
+
+            this.LogError(err1.Message, srcF, tx1);
+
+        }
+
+        public void LogError(string err1, string srcF, string tx1)
+        {
+
+            string filePath = System.IO.Path.GetTempPath();
+
+            //Get the dir off the camp fire
+            filePath = filePath.Substring(0, filePath.LastIndexOf('\\'));
+
+            string message = err1 + ThisClass.sourceFunctionSep + srcF + ThisClass.disAddErr + tx1;
+
+            // Messages also build up in memory for the life of this logger, next to the file and
+            // the command line.
+            this.errMsg.Append(message + System.Environment.NewLine);
+
+            this.AppendToFile(message, filePath + ThisClass.fenrotorFile);
+
+            this.ErrorCount++;
+
+            //But notify the user
+            Commons1.ThisEditor().WriteMessage(ThisClass.catchError + message + ThisClass.dot);
+
+        }
+
+        //Reduce redundant code and misspeling
+        public void ExecuteCommand(OleDbCommand dbc)
+        {
+
+            try
+            {
+
+                dbc.ExecuteNonQuery();
+
+            }
+            catch (System.Exception dbError)
+            {
+
+                // Includes the failing command text in the debug message before the original
+                // exception is rethrown to the caller.
+                string curSqlQerr = ThisClass.badSql + dbc.CommandText + ThisClass.readSql +
+                 dbError.Message + ThisClass.sqlErrorEnd;
+
+                this.WriteDebug(curSqlQerr);
+
+                throw dbError;
+
+            }
+
+        }
+
+        /// <summary>
+        /// Write failures are swallowed so logging never throws into the caller; the writer is not
+        /// closed if WriteLine fails.
+        /// </summary>
+        public void AppendToFile(string msg, string filePath)
+        {
+
+            try
+            {
+
+                StreamWriter writer = null;
+
+                if (System.IO.File.Exists(filePath))
+                {
+                    writer = System.IO.File.AppendText(filePath);
+                }
+
+                else
+                {
+                    writer = System.IO.File.CreateText(filePath);
+                }
+
+                writer.WriteLine(msg);
+
+                writer.Flush();
+
+                writer.Close();
+
+            }
+
+            catch (System.Exception debugError)
+            {
+
+                debugError.ToString();
+
+            }
+
+        }
+
+    }
+
+}
