@@ -70,7 +70,7 @@ public class StartUp_Class_1
         ShowBanner();
 
         // AcDbMgd Initialization
-        FENROTOR.AcDbMgd.AcDb.Initialize();
+        FENROTOR.AcDbMgd.AcDbCommands.Initialize();
     }
     
     /// <summary>
@@ -108,7 +108,7 @@ public class StartUp_Class_1
     public static void Termi()
     {
         // AcDbMgd Terminalization
-        FENROTOR.AcDbMgd.AcDb.Terminate();
+        FENROTOR.AcDbMgd.AcDbCommands.Terminate();
     }
 
     /// <summary>

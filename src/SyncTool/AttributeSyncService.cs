@@ -1015,7 +1015,7 @@ namespace SyncTool
             return bv;
         } // end of private function get_BV()
 
-        public void SetDocument(Autodesk.AutoCAD.ApplicationServices.Document doc)
+        public void BeginDrawing(Autodesk.AutoCAD.ApplicationServices.Document doc)
         {
             oDoc = doc;
         }

@@ -25,6 +25,7 @@ namespace SyncTool
         public bool LoadFailed;
         public bool LoadError;
         public bool RecordExists;
+        public bool isDwg;
         public ConnectionScope Connection;
         public string TargetName = ThisClass.defaultText;
         public readonly int MaximumLevel = 1;
@@ -138,6 +139,7 @@ namespace SyncTool
             this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText2b + this.TargetName + ThisClass.dot);
 
             // On either failure the method returns before querying, leaving RecordExists false.
+            this.isDwg = !this.LoadFailed && !this.LoadError;
             if (this.LoadFailed)
             {
                 this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText4);

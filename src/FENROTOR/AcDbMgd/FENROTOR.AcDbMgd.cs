@@ -16,11 +16,11 @@ namespace FENROTOR.AcDbMgd
     /// Holds the AutoCAD commands and the document and save event handlers. All of its state is
     /// static and shared across every open document.
     /// </summary>
-    public class AcDb : IDisposable
+    public class AcDbCommands : IDisposable
     {
         internal static SyncTool.DrawingRecorder currentSession;
 
-        public AcDb() { }
+        public AcDbCommands() { }
         public void Dispose() { }
 
         /// <summary>
