@@ -74,6 +74,13 @@ namespace FENROTOR.AcDbMgd.Tests
         /// </summary>
         public static string RunWithDialogs(Action<Form> drive, List<string> shown, params string[] lines)
         {
+            string output = null;
+            WithDialogs(drive, shown, () => output = Run(lines));
+            return output;
+        }
+
+        public static void WithDialogs(Action<Form> drive, List<string> shown, Action action)
+        {
             HashSet<Form> seen = new HashSet<Form>();
             using (Timer timer = new Timer { Interval = 100 })
             {
@@ -90,13 +97,14 @@ namespace FENROTOR.AcDbMgd.Tests
                             }
                             else
                             {
-                                drive(form);
+                                // Posted, so that a dialog the form opens gets its own turn of the timer.
+                                form.BeginInvoke(drive, form);
                             }
                         }
                     }
                 };
                 timer.Start();
-                return Run(lines);
+                action();
             }
         }
 
