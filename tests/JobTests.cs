@@ -82,6 +82,7 @@ namespace FENROTOR.AcDbMgd.Tests
             {
                 plant.Open();
                 List<string> shown = new List<string>();
+                bool unknownRed = false;
                 Session.RunWithDialogs(form =>
                 {
                     if (form is acDbSettings)
@@ -93,13 +94,18 @@ namespace FENROTOR.AcDbMgd.Tests
                     else if (form.Name == "smartBlockEditor")
                     {
                         System.Windows.Forms.DataGridView grid = Session.Find<System.Windows.Forms.DataGridView>(form, "gridSpreadSheet");
-                        grid.Rows.Add(null, "PUMP", "TAG", "dialog_parts", "Valves", "TAG", "DWG to DB");
+                        int row = grid.Rows.Add(null, "NOPE", "TAG", "dialog_parts", "Valves", "MAKER", "DWG to DB");
+                        unknownRed = grid.Rows[row].Cells[1].Style.ForeColor == System.Drawing.Color.Red;
+                        grid.Rows[row].Cells[1].Value = "PUMP";
+                        Session.Find<System.Windows.Forms.CheckBox>(form, "checkBoxClear").Checked = true;
                         Session.Find<System.Windows.Forms.Button>(form, "btnOK").PerformClick();
                     }
                 }, shown, "AcDbSettings", "SAVE", "CLOSE");
                 Assert.Equal(new[] { "acDbSettings: AcDb Settings", "SyncForm: Smart Block Editor MAIN" }, shown);
-                Assert.Equal(new[] { "VALVE|TAG|dialog_parts!VALVES!TAG|Sync", "VALVE|SIZE|dialog_parts!VALVES!SIZE|Sync", "PUMP|TAG|dialog_parts!Valves!TAG|DWG to DB" },
+                Assert.Equal(new[] { "VALVE|TAG|dialog_parts!VALVES!TAG|Sync", "VALVE|SIZE|dialog_parts!VALVES!SIZE|Sync", "PUMP|TAG|dialog_parts!Valves!MAKER|DWG to DB" },
                     Plant.Query(plant.DataSource, "SELECT BlockName, AttributeTag, DBConnection, Direction FROM DBLinks ORDER BY ID"));
+                Assert.True(unknownRed);
+                Assert.Contains("MAKER", Plant.Query(plant.Parts, "SELECT name FROM pragma_table_info('Valves')"));
                 Assert.Contains("Sync on open is off.", plant.Open());
             }
         }

@@ -117,5 +117,20 @@ namespace FENROTOR.AcDbMgd.Tests
                 Assert.Equal("PUMP|TAG|update_parts|Valves|" + AttributeSyncForm.AttributeTagMarker + "|DWG to DB", Properties.Settings.Default.SaveAttSyncRow);
             }
         }
+
+        [Fact]
+        public void ATableWithoutIdColumnIsLeftOutAndTheErrorIsLogged()
+        {
+            using (Plant plant = new Plant("noid", direction: "DB to DWG"))
+            {
+                Plant.Exec(plant.Parts, "CREATE TABLE [Gates] ([BlockName] TEXT, [Handle] TEXT, [Drawing] TEXT, [TAG] TEXT)");
+                Plant.Exec(plant.DataSource, "UPDATE DBLinks SET DBConnection = 'noid_parts!Gates!TAG'");
+                plant.Open();
+                string output = Session.RunWithDialogs(form => { }, null, "AcDbIn");
+                string log = System.IO.File.ReadAllText(System.IO.Path.GetTempPath().Substring(0, System.IO.Path.GetTempPath().LastIndexOf('\\')) + "\\AcDbMgd.log");
+                Assert.Contains("Error: The table GATES has no ID column and is left out.", output);
+                Assert.Contains("The table GATES has no ID column and is left out.", log);
+            }
+        }
     }
 }
