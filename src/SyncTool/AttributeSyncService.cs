@@ -167,7 +167,7 @@ namespace SyncTool
             }
 
             if (dbBVsOldSyncInfoLost.Count > 0)
-                oDoc.Editor.WriteMessage(Localization.Messages.cA() + exist_blks_with_db_update.Count.ToString() + Localization.Messages.ca());
+                oDoc.Editor.WriteMessage(Localization.Messages.cA() + dbBVsOldSyncInfoLost.Count.ToString() + Localization.Messages.ca());
 
             this.FixSyncRecord(orphan_brefs);
         }

@@ -14,25 +14,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public static class Application
     {
-        private static readonly object acadApplication = new AcadApplicationStandIn();
-
         /// <summary>
         /// The COM application object; here a plain placeholder object.
         /// </summary>
-        public static object AcadApplication => acadApplication;
+        public static object AcadApplication { get; } = new object();
 
-        /// <summary>
-        /// Not in AutoCAD: when the host sets this, ShowModalDialog hands the form to it instead
-        /// of calling Form.ShowDialog (for running without a display).
-        /// </summary>
-        public static Func<Form, DialogResult> ModalDialogHandler { get; set; }
-
-        public static DialogResult ShowModalDialog(Form formToShow) => ModalDialogHandler != null ? ModalDialogHandler(formToShow) : formToShow.ShowDialog();
-
-        private sealed class AcadApplicationStandIn
-        {
-            public override string ToString() => "AutoCAD.Application (stand-in)";
-        }
+        public static DialogResult ShowModalDialog(Form formToShow) => formToShow.ShowDialog();
     }
 
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
@@ -53,17 +40,16 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public sealed class DocumentCollection : IEnumerable
     {
         private readonly List<Document> documents = new List<Document>();
-        private int untitledCount;
 
         internal DocumentCollection()
         {
-            this.Add(null);
+            this.MdiActiveDocument = new Document(new Database(true, false), false);
+            this.documents.Add(this.MdiActiveDocument);
         }
 
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-        public Document MdiActiveDocument { get; set; }
-        public int Count => this.documents.Count;
+        public Document MdiActiveDocument { get; private set; }
 
         public IEnumerator GetEnumerator() => this.documents.ToList().GetEnumerator();
 
@@ -74,7 +60,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document Open(string fileName, bool forReadOnly)
         {
             string path = Path.GetFullPath(fileName);
-            Document open = this.documents.FirstOrDefault(d => d.IsNamedDrawing && string.Equals(d.Name, path, StringComparison.OrdinalIgnoreCase));
+            Document open = this.documents.FirstOrDefault(d => string.Equals(d.Name, path, StringComparison.OrdinalIgnoreCase));
             if (open != null)
             {
                 this.MdiActiveDocument = open;
@@ -82,84 +68,42 @@ namespace Autodesk.AutoCAD.ApplicationServices
             }
             Database db = new Database(false, false);
             db.ReadDwgFile(path, FileShare.Read, true, "");
-            bool readOnly = forReadOnly || (File.GetAttributes(path) & FileAttributes.ReadOnly) != 0;
-            return this.AddDocument(new Document(db, null, readOnly));
-        }
-
-        /// <summary>
-        /// A new untitled document, from a template drawing when that file exists.
-        /// </summary>
-        public Document Add(string templateFileName)
-        {
-            Database db = new Database(true, false);
-            if (!string.IsNullOrEmpty(templateFileName) && File.Exists(templateFileName))
-            {
-                db.ReadDwgFile(templateFileName, FileShare.Read, true, "");
-                db.IsNamed = false;
-            }
-            this.untitledCount++;
-            return this.AddDocument(new Document(db, "Drawing" + this.untitledCount + ".dwg", false));
-        }
-
-        private Document AddDocument(Document doc)
-        {
+            Document doc = new Document(db, forReadOnly || (File.GetAttributes(path) & FileAttributes.ReadOnly) != 0);
             this.documents.Add(doc);
             this.MdiActiveDocument = doc;
             this.DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
             return doc;
         }
 
+        // Closes the active document; the last one opened becomes the active one.
         internal void Close(Document doc)
         {
-            if (!this.documents.Contains(doc))
-            {
-                return;
-            }
             this.DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
             this.documents.Remove(doc);
-            if (this.MdiActiveDocument == doc)
-            {
-                this.MdiActiveDocument = this.documents.LastOrDefault();
-            }
-            doc.Database.Dispose();
+            this.MdiActiveDocument = this.documents.LastOrDefault();
         }
     }
 
     public sealed class Document
     {
-        private readonly string untitledName;
-
-        internal Document(Database database, string untitledName, bool readOnly)
+        internal Document(Database database, bool readOnly)
         {
             this.Database = database;
-            this.untitledName = untitledName;
             this.IsReadOnly = readOnly;
-            this.Editor = new Editor(this);
         }
 
         public Database Database { get; }
-        public Editor Editor { get; }
+        public Editor Editor { get; } = new Editor();
         public TransactionManager TransactionManager => this.Database.TransactionManager;
 
         /// <summary>
-        /// The full path of a named drawing, else "DrawingN.dwg".
+        /// The full path of a named drawing, else "Drawing1.dwg".
         /// </summary>
-        public string Name => this.Database.IsNamed ? this.Database.Filename : this.untitledName;
-        public bool IsNamedDrawing => this.Database.IsNamed;
+        public string Name => this.IsNamedDrawing ? this.Database.Filename : "Drawing1.dwg";
+        public bool IsNamedDrawing => this.Database.Filename.Length > 0;
         public bool IsReadOnly { get; }
 
         public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
-
-        /// <summary>
-        /// Saves (raising the database's BeginSave) and closes.
-        /// </summary>
-        public void CloseAndSave(string fileName)
-        {
-            this.Database.SaveAs(fileName, DwgVersion.Current);
-            this.CloseAndDiscard();
-        }
-
-        public override string ToString() => this.Name;
     }
 
     public interface IConfigurationSection
@@ -168,13 +112,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         object ReadProperty(string name, object defaultValue);
 
-        void WriteProperty(string name, object value);
-
         void Close();
     }
 
     /// <summary>
-    /// The user profile, kept in memory; sections are made when first opened.
+    /// The user profile. Nothing writes to it here, so every property has its default value.
     /// </summary>
     public sealed class UserConfigurationManager
     {
@@ -188,22 +130,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         private sealed class ConfigurationSection : IConfigurationSection
         {
-            private readonly Dictionary<string, ConfigurationSection> sections = new Dictionary<string, ConfigurationSection>(StringComparer.OrdinalIgnoreCase);
-            private readonly Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            public IConfigurationSection OpenSubsection(string name) => this;
 
-            public IConfigurationSection OpenSubsection(string name)
-            {
-                if (!this.sections.TryGetValue(name, out ConfigurationSection section))
-                {
-                    section = new ConfigurationSection();
-                    this.sections.Add(name, section);
-                }
-                return section;
-            }
-
-            public object ReadProperty(string name, object defaultValue) => this.properties.TryGetValue(name, out object value) ? value : defaultValue;
-
-            public void WriteProperty(string name, object value) => this.properties[name] = value;
+            public object ReadProperty(string name, object defaultValue) => defaultValue;
 
             public void Close()
             {
@@ -216,22 +145,12 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
     public static class Application
     {
-        private static readonly Dictionary<string, object> systemVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "ACADVER", "24.1s (LMS Tech)" },
-        };
+        private static readonly Dictionary<string, object> systemVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-        private static DocumentCollection documentManager;
-        public static DocumentCollection DocumentManager => documentManager ?? (documentManager = new DocumentCollection());
+        public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
         public static UserConfigurationManager UserConfigurationManager { get; } = new UserConfigurationManager();
 
-        /// <summary>
-        /// An unknown name throws eInvalidInput, as in AutoCAD.
-        /// </summary>
-        public static object GetSystemVariable(string name)
-        {
-            return systemVariables.TryGetValue(name, out object value) ? value : throw new Autodesk.AutoCAD.Runtime.Exception(Autodesk.AutoCAD.Runtime.ErrorStatus.InvalidInput, name);
-        }
+        public static object GetSystemVariable(string name) => systemVariables[name];
 
         /// <summary>
         /// Sets any variable, read-only ones (such as ACADVER) included, so the host can set them.

@@ -6,21 +6,19 @@
 // blank lines and lines starting with '#' are skipped. Names with blanks go in double quotes.
 //
 //   layer NAME                      a layer (layer 0 always exists)
-//   block NAME [options]            starts a block definition, up to the line "end"; options:
-//                                   handle=HEX, xref, overlay, dynamic=NAME (this block is an
-//                                   anonymous variant of dynamic block NAME)
+//   block NAME [handle=HEX]         starts a block definition, up to the line "end"
 //   attdef TAG=default value        an attribute definition (the value is the rest of the line)
 //   attconst TAG=value              a constant attribute definition
-//   insert NAME x,y[,z] [options]   a block reference; options: layer=NAME (made when missing),
-//                                   handle=HEX, scale=S, rotation=DEGREES, invisible
+//   insert NAME x,y[,z] [options]   a block reference of a block defined above; options:
+//                                   layer=NAME (made when missing), handle=HEX
 //   att TAG=value                   an attribute value of the last insert. An insert gets one
 //                                   attribute per non-constant attdef of its block, with the value
-//                                   given here or else the default; other tags are added as given
+//                                   given here or else the default
 //   end                             ends the block definition
 //   layout NAME                     later top-level lines go to this layout's space (made when
 //                                   missing); "layout Model" goes back to model space
 //   xrecord KEY                     an Xrecord in the block table's extension dictionary, with its
-//   text VALUE | int32 N | int16 N | real R     values on the following lines (DXF codes 1, 90, 70, 40)
+//   text VALUE | int32 N            values on the following lines (DXF codes 1 and 90)
 //
 // Outside a block, attdef and insert lines go to model space (or the current layout). Handles are
 // hex and unique in the drawing; what has none written (attributes, layers, dictionaries) gets a new
@@ -51,6 +49,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.Geometry;
 using AcRx = Autodesk.AutoCAD.Runtime;
 
@@ -58,276 +57,128 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     internal static class DrawingFile
     {
-        private const double Degrees = 180 / Math.PI;
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-
-        private sealed class InsertSpec
-        {
-            public int Line;
-            public string Name, Layer = "0";
-            public Point3d Position;
-            public long Handle;
-            public double Scale = 1, Rotation;
-            public bool Invisible;
-            public List<KeyValuePair<string, string>> Atts = new List<KeyValuePair<string, string>>();
-        }
-
-        // A block definition, or the contents of a layout's space.
-        private sealed class SpaceSpec
-        {
-            public int Line;
-            public string Name, Dynamic;
-            public long Handle;
-            public bool Xref, Overlay;
-            public BlockTableRecord Block;
-            public List<AttributeDefinition> AttDefs = new List<AttributeDefinition>();
-            public List<InsertSpec> Inserts = new List<InsertSpec>();
-        }
 
         public static void Read(Database db, string[] lines, string path)
         {
-            List<string> layers = new List<string>();
-            List<SpaceSpec> blocks = new List<SpaceSpec>(), spaces = new List<SpaceSpec> { new SpaceSpec { Name = "Model" } };
-            List<KeyValuePair<string, ResultBuffer>> xrecords = new List<KeyValuePair<string, ResultBuffer>>();
-            SpaceSpec space = spaces[0], block = null;
-            InsertSpec insert = null;
-            ResultBuffer xrecord = null;
+            BlockTableRecord space = db.Blocks.Find(BlockTableRecord.ModelSpace) as BlockTableRecord, block = null;
+            BlockReference insert = null;
+            Xrecord xrecord = null;
             int n = 0;
             try
             {
+                // The written handles are kept free first, so that what gets a new one takes none of them.
+                MatchCollection handles = Regex.Matches(string.Join("\n", lines), @"^\s*(block|insert)\s.*\bhandle=(\w+)", RegexOptions.Multiline);
+                db.ReserveHandles(handles.Cast<Match>().Select(m => ParseHandle(m.Groups[2].Value)).DefaultIfEmpty().Max());
                 for (n = 1; n <= lines.Length; n++)
                 {
                     string line = lines[n - 1].TrimStart();
-                    int cut = line.IndexOfAny(new[] { ' ', '\t' });
-                    string keyword = cut < 0 ? line : line.Substring(0, cut), rest = cut < 0 ? "" : line.Substring(cut + 1).TrimStart();
+                    string[] parts = line.Split(new[] { ' ', '\t' }, 2);
+                    string keyword = parts[0], rest = parts.Length > 1 ? parts[1].TrimStart() : "";
                     if (line.Length == 0 || line[0] == '#')
                     {
                         continue;
                     }
-                    if (block != null && (keyword == "block" || keyword == "layout" || keyword == "xrecord"))
-                    {
-                        throw new FormatException("block " + block.Name + " has no end");
-                    }
-                    SpaceSpec target = block ?? space;
+                    BlockTableRecord target = block ?? space;
                     switch (keyword)
                     {
                         case "layer":
-                            layers.Add(Required(rest.Trim(), "a layer name"));
+                            db.EnsureLayer(rest.Trim());
                             break;
                         case "block":
-                            blocks.Add(block = ParseBlock(Tokenize(rest), n));
-                            insert = null;
+                            List<string> tokens = Tokenize(rest);
+                            db.Blocks.Add(block = new BlockTableRecord { Name = tokens[0] }, Handle(Options(tokens, 1, "handle")));
                             break;
                         case "end":
-                            Required(block, "a block to end");
                             block = null;
-                            insert = null;
                             break;
                         case "attdef":
                         case "attconst":
                             KeyValuePair<string, string> def = ParseTagValue(rest);
-                            target.AttDefs.Add(new AttributeDefinition { Tag = def.Key, TextString = def.Value, Constant = keyword == "attconst", Position = new Point3d(0, -3.75 * target.AttDefs.Count, 0) });
+                            Point3d position = new Point3d(0, -3.75 * target.entities.OfType<AttributeDefinition>().Count(), 0);
+                            target.AppendEntity(new AttributeDefinition { Tag = def.Key, TextString = def.Value, Constant = keyword == "attconst", Position = position });
                             break;
                         case "insert":
-                            target.Inserts.Add(insert = ParseInsert(Tokenize(rest), n));
+                            insert = ParseInsert(db, target, Tokenize(rest));
                             break;
                         case "att":
-                            Required(insert, "an insert before it").Atts.Add(ParseTagValue(rest));
+                            KeyValuePair<string, string> att = ParseTagValue(rest);
+                            insert.attributes.First(a => string.Equals(a.Tag, att.Key, StringComparison.OrdinalIgnoreCase)).TextString = att.Value;
                             break;
                         case "layout":
-                            string name = Required(rest.Trim(), "a layout name");
-                            space = spaces.Find(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
-                            if (space == null)
-                            {
-                                spaces.Add(space = new SpaceSpec { Name = name, Line = n });
-                            }
-                            insert = null;
+                            string name = rest.Trim();
+                            int i = db.Layouts.IndexOf(name);
+                            space = (i >= 0 ? (Layout)db.Layouts.entries[i].Value : db.AddLayout(name)).Block;
                             break;
                         case "xrecord":
-                            xrecords.Add(new KeyValuePair<string, ResultBuffer>(Required(rest.Trim(), "a key"), xrecord = new ResultBuffer()));
-                            insert = null;
+                            db.Blocks.CreateExtensionDictionary();
+                            ((DBDictionary)db.Blocks.ExtensionDictionary.Target).SetAt(rest.Trim(), xrecord = new Xrecord());
                             break;
                         case "text":
+                            xrecord.data.Add(new TypedValue((int)DxfCode.Text, rest));
+                            break;
                         case "int32":
-                        case "int16":
-                        case "real":
-                            Required(xrecord, "an xrecord before it").Add(
-                                keyword == "text" ? new TypedValue((int)DxfCode.Text, rest)
-                                : keyword == "int32" ? new TypedValue((int)DxfCode.Int32, int.Parse(rest.Trim(), Inv))
-                                : keyword == "int16" ? new TypedValue((int)DxfCode.Int16, short.Parse(rest.Trim(), Inv))
-                                : new TypedValue((int)DxfCode.Real, double.Parse(rest.Trim(), Inv)));
+                            xrecord.data.Add(new TypedValue((int)DxfCode.Int32, int.Parse(rest, Inv)));
                             break;
                         default:
                             throw new FormatException("unknown keyword '" + keyword + "'");
                     }
                 }
-                n = 0;
-                if (block != null)
-                {
-                    throw new FormatException("block " + block.Name + " has no end");
-                }
-                Build(db, layers, blocks, spaces, xrecords, ref n);
             }
-            catch (Exception e) when (e is FormatException || e is AcRx.Exception || e is OverflowException)
+            catch (Exception e)
             {
-                throw new AcRx.Exception(AcRx.ErrorStatus.FilerError, (n > 0 ? path + "(" + n + ")" : path) + ": " + e.Message);
+                throw new AcRx.Exception(AcRx.ErrorStatus.FilerError, path + "(" + n + "): " + e.Message);
             }
         }
 
-        private static void Build(Database db, List<string> layers, List<SpaceSpec> blocks, List<SpaceSpec> spaces, List<KeyValuePair<string, ResultBuffer>> xrecords, ref int line)
+        // A block of this drawing can't be inserted into itself or into a block defined before it.
+        private static BlockReference ParseInsert(Database db, BlockTableRecord space, List<string> tokens)
         {
-            List<SpaceSpec> all = blocks.Concat(spaces).ToList();
-            db.ReserveHandles(all.Select(s => s.Handle).Concat(all.SelectMany(s => s.Inserts).Select(i => i.Handle)).Max());
-            layers.ForEach(db.EnsureLayer);
-            foreach (SpaceSpec spec in blocks)
+            BlockTableRecord definition = db.Blocks.Find(tokens[0]) as BlockTableRecord;
+            if (definition == null || definition.IsLayout || definition == space)
             {
-                line = spec.Line;
-                spec.Block = new BlockTableRecord { Name = spec.Name, IsFromExternalReference = spec.Xref || spec.Overlay, IsFromOverlayReference = spec.Overlay };
-                db.Blocks.Add(spec.Block, spec.Handle);
+                throw new FormatException("no block " + tokens[0] + " defined above");
             }
-            foreach (SpaceSpec spec in spaces)
+            double[] xyz = tokens[1].Split(',').Select(c => double.Parse(c, Inv)).Concat(new double[] { 0 }).ToArray();
+            Dictionary<string, string> options = Options(tokens, 2, "layer", "handle");
+            BlockReference reference = new BlockReference(new Point3d(xyz[0], xyz[1], xyz[2]), definition.ObjectId);
+            space.AppendEntity(reference, Handle(options));
+            if (options.TryGetValue("layer", out string layer))
             {
-                Layout layout = db.Layouts.entries.Select(e => e.Value).OfType<Layout>().FirstOrDefault(l => string.Equals(l.LayoutName, spec.Name, StringComparison.OrdinalIgnoreCase));
-                spec.Block = (layout ?? db.AddLayout(spec.Name)).Block;
+                db.EnsureLayer(layer);
+                reference.Layer = layer;
             }
-            foreach (SpaceSpec spec in all)
-            {
-                line = spec.Line;
-                if (spec.Dynamic != null)
-                {
-                    spec.Block.dynamicBlock = db.Blocks.Find(spec.Dynamic) as BlockTableRecord ?? throw new FormatException("no block " + spec.Dynamic);
-                }
-                spec.AttDefs.ForEach(a => spec.Block.AppendEntity(a));
-            }
-            foreach (SpaceSpec spec in all)
-            {
-                foreach (InsertSpec insert in spec.Inserts)
-                {
-                    line = insert.Line;
-                    BuildInsert(db, spec.Block, insert);
-                }
-            }
-            line = 0;
-            if (xrecords.Count > 0)
-            {
-                db.Blocks.CreateExtensionDictionary();
-                xrecords.ForEach(x => ((DBDictionary)db.Blocks.ExtensionDictionary.Target).SetAt(x.Key, new Xrecord { Data = x.Value }));
-            }
-        }
-
-        private static void BuildInsert(Database db, BlockTableRecord space, InsertSpec spec)
-        {
-            BlockTableRecord definition = db.Blocks.Find(spec.Name) as BlockTableRecord;
-            if (definition == null || definition.IsLayout)
-            {
-                throw new FormatException("no block " + spec.Name);
-            }
-            db.EnsureLayer(spec.Layer);
-            BlockReference reference = new BlockReference(spec.Position, definition.ObjectId) { Rotation = spec.Rotation / Degrees, Scale = spec.Scale, Visible = !spec.Invisible };
-            space.AppendEntity(reference, spec.Handle);
-            reference.Layer = spec.Layer;
-            List<KeyValuePair<string, string>> values = spec.Atts.ToList();
             foreach (AttributeDefinition attdef in definition.entities.OfType<AttributeDefinition>().Where(a => !a.Constant))
             {
                 AttributeReference att = new AttributeReference();
                 att.SetAttributeFromBlock(attdef, reference.BlockTransform);
-                int i = values.FindIndex(v => string.Equals(v.Key, attdef.Tag, StringComparison.OrdinalIgnoreCase));
-                if (i >= 0)
-                {
-                    att.TextString = values[i].Value;
-                    values.RemoveAt(i);
-                }
                 reference.AttributeCollection.AppendAttribute(att);
             }
-            values.ForEach(v => reference.AttributeCollection.AppendAttribute(new AttributeReference { Tag = v.Key, TextString = v.Value, Position = spec.Position }));
+            return reference;
         }
 
-        private static SpaceSpec ParseBlock(List<string> tokens, int line)
+        // The KEY=VALUE options from tokens[skip] on; other keys than the given ones are an error.
+        private static Dictionary<string, string> Options(List<string> tokens, int skip, params string[] keys)
         {
-            SpaceSpec spec = new SpaceSpec { Line = line, Name = Required(tokens.FirstOrDefault(), "a block name") };
-            foreach (string option in tokens.Skip(1))
-            {
-                string key = option.Split('=')[0].ToLowerInvariant(), value = option.Substring(key.Length).TrimStart('=');
-                spec.Handle = key == "handle" ? ParseHandle(value) : spec.Handle;
-                spec.Xref |= key == "xref";
-                spec.Overlay |= key == "overlay";
-                spec.Dynamic = key == "dynamic" ? value : spec.Dynamic;
-                if (!new[] { "handle", "xref", "overlay", "dynamic" }.Contains(key))
-                {
-                    throw new FormatException("unknown block option '" + option + "'");
-                }
-            }
-            return spec;
+            Dictionary<string, string> options = tokens.Skip(skip).ToDictionary(t => t.Split('=')[0], t => t.Substring(t.IndexOf('=') + 1));
+            string unknown = options.Keys.FirstOrDefault(k => !keys.Contains(k));
+            return unknown == null ? options : throw new FormatException("unknown option '" + unknown + "'");
         }
 
-        private static InsertSpec ParseInsert(List<string> tokens, int line)
-        {
-            string[] xyz = (tokens.Count < 2 ? "" : tokens[1]).Split(',');
-            if (xyz.Length < 2 || xyz.Length > 3)
-            {
-                throw new FormatException("expected insert NAME x,y[,z]");
-            }
-            InsertSpec spec = new InsertSpec { Line = line, Name = tokens[0] };
-            spec.Position = new Point3d(double.Parse(xyz[0], Inv), double.Parse(xyz[1], Inv), xyz.Length > 2 ? double.Parse(xyz[2], Inv) : 0);
-            foreach (string option in tokens.Skip(2))
-            {
-                string key = option.Split('=')[0].ToLowerInvariant(), value = option.Substring(key.Length).TrimStart('=');
-                spec.Layer = key == "layer" ? Required(value, "a layer name") : spec.Layer;
-                spec.Handle = key == "handle" ? ParseHandle(value) : spec.Handle;
-                spec.Scale = key == "scale" ? double.Parse(value, Inv) : spec.Scale;
-                spec.Rotation = key == "rotation" ? double.Parse(value, Inv) : spec.Rotation;
-                spec.Invisible |= key == "invisible";
-                if (!new[] { "layer", "handle", "scale", "rotation", "invisible" }.Contains(key))
-                {
-                    throw new FormatException("unknown insert option '" + option + "'");
-                }
-            }
-            return spec;
-        }
+        private static long Handle(Dictionary<string, string> options) => options.TryGetValue("handle", out string text) ? ParseHandle(text) : 0;
 
-        private static long ParseHandle(string text)
-        {
-            long handle = long.Parse(text, NumberStyles.HexNumber, Inv);
-            return handle > 0 ? handle : throw new FormatException("a handle is a hex number above 0");
-        }
+        private static long ParseHandle(string text) => long.Parse(text, NumberStyles.HexNumber, Inv);
 
         private static KeyValuePair<string, string> ParseTagValue(string rest)
         {
             int eq = rest.IndexOf('=');
-            string tag = Required(eq < 0 ? "" : rest.Substring(0, eq).Trim(), "TAG=value");
-            return new KeyValuePair<string, string>(tag, rest.Substring(eq + 1));
+            return new KeyValuePair<string, string>(rest.Substring(0, eq).Trim(), rest.Substring(eq + 1));
         }
 
         // Splits at blanks; double quotes group (and are dropped).
         private static List<string> Tokenize(string text)
         {
-            List<string> tokens = new List<string>();
-            StringBuilder token = null;
-            bool quoted = false;
-            foreach (char c in text + " ")
-            {
-                if (c == '"')
-                {
-                    quoted = !quoted;
-                    token = token ?? new StringBuilder();
-                }
-                else if (quoted || !char.IsWhiteSpace(c))
-                {
-                    (token = token ?? new StringBuilder()).Append(c);
-                }
-                else if (token != null)
-                {
-                    tokens.Add(token.ToString());
-                    token = null;
-                }
-            }
-            return quoted ? throw new FormatException("a quote is not closed") : tokens;
-        }
-
-        private static T Required<T>(T value, string what)
-            where T : class
-        {
-            return value == null || value as string == "" ? throw new FormatException("expected " + what) : value;
+            return Regex.Matches(text, "(?:[^\\s\"]+|\"[^\"]*\")+").Cast<Match>().Select(m => m.Value.Replace("\"", "")).ToList();
         }
 
         public static string Write(Database db)
@@ -336,9 +187,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             db.Layers.records.Where(l => l.Name != "0").ToList().ForEach(l => text.Append("layer ").Append(l.Name).Append('\n'));
             foreach (BlockTableRecord block in db.Blocks.records.Cast<BlockTableRecord>().Where(b => !b.IsLayout))
             {
-                text.Append("block ").Append(Quote(block.Name)).Append(" handle=").Append(block.Handle);
-                text.Append(block.IsFromOverlayReference ? " overlay" : block.IsFromExternalReference ? " xref" : "");
-                text.Append(block.dynamicBlock != null ? " dynamic=" + Quote(block.dynamicBlock.Name) : "").Append('\n');
+                text.Append("block ").Append(Quote(block.Name)).Append(" handle=").Append(block.Handle).Append('\n');
                 WriteEntities(text, block, "  ");
                 text.Append("end\n");
             }
@@ -350,9 +199,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (KeyValuePair<string, DBObject> entry in ((db.Blocks.ExtensionDictionary.Target as DBDictionary)?.entries ?? new List<KeyValuePair<string, DBObject>>()).Where(e => e.Value is Xrecord))
             {
                 text.Append("xrecord ").Append(entry.Key).Append('\n');
-                foreach (TypedValue value in ((Xrecord)entry.Value).Data.AsArray())
+                foreach (TypedValue value in ((Xrecord)entry.Value).data)
                 {
-                    text.Append("  ").Append(ValueLine(value.Value)).Append('\n');
+                    text.Append("  ").Append(value.Value is int i ? "int32 " + i.ToString(Inv) : "text " + OneLine(Convert.ToString(value.Value, Inv))).Append('\n');
                 }
             }
             return text.ToString();
@@ -369,25 +218,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 else if (entity is BlockReference br)
                 {
                     text.Append(indent).Append("insert ").Append(Quote(br.Name)).Append(' ').Append(Number(br.Position.X)).Append(',').Append(Number(br.Position.Y)).Append(',').Append(Number(br.Position.Z));
-                    text.Append(" layer=").Append(Quote(br.Layer)).Append(" handle=").Append(br.Handle).Append(br.Scale != 1 ? " scale=" + Number(br.Scale) : "");
-                    text.Append(br.Rotation != 0 ? " rotation=" + Number(br.Rotation * Degrees) : "").Append(br.Visible ? "" : " invisible").Append('\n');
+                    text.Append(" layer=").Append(Quote(br.Layer)).Append(" handle=").Append(br.Handle).Append('\n');
                     br.attributes.ForEach(a => text.Append(indent).Append("  att ").Append(a.Tag).Append('=').Append(OneLine(a.TextString)).Append('\n'));
                 }
             }
         }
 
-        private static string ValueLine(object value) => value switch
-        {
-            int i => "int32 " + i.ToString(Inv),
-            short s => "int16 " + s.ToString(Inv),
-            double d => "real " + Number(d),
-            _ => "text " + OneLine(Convert.ToString(value, Inv)),
-        };
-
-        private static string OneLine(string value) => (value ?? "").Replace("\r", " ").Replace("\n", " ");
+        private static string OneLine(string value) => value.Replace("\r", " ").Replace("\n", " ");
 
         private static string Number(double value) => value.ToString("R", Inv);
 
-        private static string Quote(string name) => name.Any(c => char.IsWhiteSpace(c) || c == '=') ? "\"" + name + "\"" : name;
+        private static string Quote(string name) => name.Any(char.IsWhiteSpace) ? "\"" + name + "\"" : name;
     }
 }

@@ -18,7 +18,7 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>
     /// Marks a method as the command GlobalName; the host finds these by reflection.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName)
@@ -31,36 +31,22 @@ namespace Autodesk.AutoCAD.Runtime
 
     public enum ErrorStatus
     {
-        InvalidInput = 5,
-        KeyNotFound = 64,
-        DuplicateKey = 69,
-        FileNotFound = 83,
-        FilerError = 85,
-        NullObjectId = 99,
-        WasErased = 104,
-        NotInDatabase = 107,
-        DuplicateRecordName = 121,
-        UnknownHandle = 128,
-        NoActiveTransactions = 183,
+        InvalidInput,
+        KeyNotFound,
+        DuplicateKey,
+        FilerError,
+        DuplicateRecordName,
     }
 
     /// <summary>
-    /// The exception the API throws, carrying an ErrorStatus (its Message is e.g. "eKeyNotFound").
+    /// The exception the API throws; its Message is the ErrorStatus, e.g. "eKeyNotFound: VALVE".
     /// </summary>
     public class Exception : System.Exception
     {
-        public Exception(ErrorStatus errorStatus)
-            : this(errorStatus, null)
-        {
-        }
-
         public Exception(ErrorStatus errorStatus, string detail)
-            : base("e" + errorStatus + (detail == null ? "" : ": " + detail))
+            : base("e" + errorStatus + ": " + detail)
         {
-            this.ErrorStatus = errorStatus;
         }
-
-        public ErrorStatus ErrorStatus { get; }
     }
 }
 
@@ -75,85 +61,27 @@ namespace Autodesk.AutoCAD.Geometry
             this.Z = z;
         }
 
-        public static Point3d Origin => new Point3d(0, 0, 0);
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-
-        public Point3d TransformBy(Matrix3d leftSide) => leftSide.Apply(this);
 
         public override string ToString() => FormattableString.Invariant($"({this.X},{this.Y},{this.Z})");
-    }
 
-    public struct Scale3d
-    {
-        public Scale3d(double factor)
-        {
-            this.X = factor;
-            this.Y = factor;
-            this.Z = factor;
-        }
-
-        public double X { get; }
-        public double Y { get; }
-        public double Z { get; }
+        internal Point3d Add(Point3d offset) => new Point3d(this.X + offset.X, this.Y + offset.Y, this.Z + offset.Z);
     }
 
     /// <summary>
-    /// A 4x4 transformation matrix, row-major, acting on column vectors.
+    /// A block reference's transform. Here only a move: the stand-in's block references are
+    /// neither scaled nor rotated (the plug-in inserts at scale 1 and rotation 0).
     /// </summary>
     public struct Matrix3d
     {
-        private readonly double[] m;
-
-        public Matrix3d(double[] data)
+        internal Matrix3d(Point3d displacement)
         {
-            if (data == null || data.Length != 16)
-            {
-                throw new ArgumentException("A Matrix3d takes 16 values.", nameof(data));
-            }
-            this.m = (double[])data.Clone();
+            this.Displacement = displacement;
         }
 
-        public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-        public double this[int row, int column] => this.m == null ? (row == column ? 1 : 0) : this.m[row * 4 + column];
-
-        public static Matrix3d operator *(Matrix3d a, Matrix3d b)
-        {
-            double[] r = new double[16];
-            for (int i = 0; i < 4; i++)
-            {
-                for (int j = 0; j < 4; j++)
-                {
-                    double s = 0;
-                    for (int k = 0; k < 4; k++)
-                    {
-                        s += a[i, k] * b[k, j];
-                    }
-                    r[i * 4 + j] = s;
-                }
-            }
-            return new Matrix3d(r);
-        }
-
-        /// <summary>
-        /// Uniform scale, then rotation about Z, then a move to origin: a block insertion.
-        /// </summary>
-        internal static Matrix3d Insertion(Point3d origin, double scale, double rotation)
-        {
-            double c = Math.Cos(rotation) * scale;
-            double s = Math.Sin(rotation) * scale;
-            return new Matrix3d(new double[] { c, -s, 0, origin.X, s, c, 0, origin.Y, 0, 0, scale, origin.Z, 0, 0, 0, 1 });
-        }
-
-        /// <summary>
-        /// How much the matrix stretches lengths in the XY plane.
-        /// </summary>
-        internal double ScaleFactor => Math.Sqrt(this[0, 0] * this[0, 0] + this[1, 0] * this[1, 0]);
-
-        internal Point3d Apply(Point3d p) => new Point3d(this.Row(0, p), this.Row(1, p), this.Row(2, p));
-
-        private double Row(int i, Point3d p) => this[i, 0] * p.X + this[i, 1] * p.Y + this[i, 2] * p.Z + this[i, 3];
+        internal Point3d Displacement { get; }
     }
 }
 

@@ -34,7 +34,6 @@ namespace FENROTOR_World
     {
         public enum TrialMode
         {
-            None,
             PerSession
         }
 
@@ -44,28 +43,20 @@ namespace FENROTOR_World
         /// </summary>
         private const string Refusal = "NOT LICENSED";
 
-        private readonly LicenseOptions options;
-
-        private License(LicenseOptions options)
-        {
-            this.options = options;
-        }
-
         /// <summary>
-        /// Builds a licence object; the key is not checked because no key is ever valid here.
+        /// Builds a licence object; the options and the key are not checked because no key is
+        /// ever valid here.
         /// </summary>
         public static License NewLicense(LicenseOptions options, string key)
         {
-            return new License(options);
+            return new License();
         }
 
         /// <summary>
-        /// Always refuses: returns the fixed refusal text whatever the arguments, and leaves
-        /// delayTime at 0.
+        /// Always refuses: returns the fixed refusal text whatever the arguments.
         /// </summary>
         public string CheckLicenseOrTrial(bool showDialog, ref int delayTime, bool silent)
         {
-            delayTime = 0;
             return Refusal;
         }
     }

@@ -9,7 +9,7 @@ namespace JTBW_AutoCAD
     {
         public static Editor ThisEditor()
         {
-            return ThisDocument()?.Editor;
+            return ThisDocument().Editor;
         }
 
         public static Document ThisDocument()

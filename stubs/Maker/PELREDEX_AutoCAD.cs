@@ -1,7 +1,6 @@
 // Stand-in for the maker's PELREDEX_AutoCAD library, written from its callers in src/ (the real
 // library is not available here). It does the work over the AutoCAD stand-in (AcMgd) and has only
 // the members the plug-in calls.
-using System;
 using System.Globalization;
 using System.IO;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -15,12 +14,12 @@ namespace PELREDEX_AutoCAD
     {
         public static Editor ThisEditor()
         {
-            return Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
+            return Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
         }
 
         public static Database ThisDatabase()
         {
-            return Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
+            return Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
         }
 
         /// <summary>
@@ -47,20 +46,12 @@ namespace PELREDEX_AutoCAD
     {
         /// <summary>
         /// The object with this handle (hex text) in the drawing, opened for read in the drawing's
-        /// transaction; null when the text is no handle or nothing (or an erased object) has it.
+        /// transaction; null when nothing has it.
         /// </summary>
         public static DBObject Handent(string handleText, AcadDrawing drawing)
         {
-            if (string.IsNullOrWhiteSpace(handleText)
-                || !long.TryParse(handleText.Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long value))
-            {
-                return null;
-            }
-            if (!drawing.Database.TryGetObjectId(new Handle(value), out ObjectId id) || id.IsErased)
-            {
-                return null;
-            }
-            return drawing.Transaction.GetObject(id, OpenMode.ForRead);
+            Handle handle = new Handle(long.Parse(handleText, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+            return drawing.Database.TryGetObjectId(handle, out ObjectId id) ? drawing.Transaction.GetObject(id, OpenMode.ForRead) : null;
         }
     }
 
@@ -114,8 +105,9 @@ namespace PELREDEX_AutoCAD
 
         /// <summary>
         /// Inserts a reference of a block of this drawing, with an attribute for each non-constant
-        /// attribute definition (its default value, or, when askAttributeValues, the value typed at
-        /// the editor). Throws when the drawing has no such block.
+        /// attribute definition, at its default value. Throws when the drawing has no such block.
+        /// The plug-in inserts at scale 1 and rotation 0 and asks for no values, which is all this
+        /// stand-in does.
         /// </summary>
         public BlockReference InsertBlock(string name, Point3d position, double scale, double rotation, OpenMode mode, bool askAttributeValues)
         {
@@ -127,9 +119,6 @@ namespace PELREDEX_AutoCAD
             }
             BlockTableRecord definition = (BlockTableRecord)tr.GetObject(blocks[name], OpenMode.ForRead);
             BlockReference reference = new BlockReference(position, definition.ObjectId);
-            reference.ScaleFactors = new Scale3d(scale);
-            reference.Rotation = rotation;
-            this.space.UpgradeOpen();
             this.space.AppendEntity(reference);
             tr.AddNewlyCreatedDBObject(reference, true);
             foreach (ObjectId id in definition)
@@ -141,18 +130,6 @@ namespace PELREDEX_AutoCAD
                 }
                 AttributeReference att = new AttributeReference();
                 att.SetAttributeFromBlock(attdef, reference.BlockTransform);
-                if (askAttributeValues)
-                {
-                    PromptStringOptions options = new PromptStringOptions("\nEnter " + attdef.Tag + ": ");
-                    options.AllowSpaces = true;
-                    options.DefaultValue = attdef.TextString;
-                    options.UseDefaultValue = true;
-                    PromptResult answer = Commons1.ThisEditor().GetString(options);
-                    if (answer.Status == PromptStatus.OK)
-                    {
-                        att.TextString = answer.StringResult;
-                    }
-                }
                 reference.AttributeCollection.AppendAttribute(att);
                 tr.AddNewlyCreatedDBObject(att, true);
             }

@@ -24,8 +24,9 @@ namespace Toolbox
     }
 
     /// <summary>
-    /// Spreadsheet helpers for a DataGridView: optional filter row, Copy/Paste/Delete context menu,
-    /// and Ctrl+Z undo of the cell changes made after StartUndoList (which also raise Modified).
+    /// Spreadsheet helpers for an unbound DataGridView: optional filter row, Copy/Paste/Delete
+    /// context menu, and Ctrl+Z undo of the cell changes made after StartUndoList (which also raise
+    /// Modified).
     /// </summary>
     public class datagridSpreadsheet
     {
@@ -35,33 +36,26 @@ namespace Toolbox
         private List<KeyValuePair<DataGridViewCell, object>> batch;
         private bool recording;
 
-        // The filter row (first grid row) while SetFilter(true) is on; otherwise null.
+        // The filter row (first grid row) after SetFilter(true); otherwise null.
         public DataGridViewRow filterrow;
 
         public event EventHandler Modified;
 
         public datagridSpreadsheet(DataGridView grid)
         {
-            this.grid = grid ?? throw new ArgumentNullException(nameof(grid));
+            this.grid = grid;
             this.grid.CellValueChanged += this.Grid_CellValueChanged;
             this.grid.KeyDown += this.Grid_KeyDown;
         }
 
-        // On: a filter row at the top whose text hides non-matching rows (unbound grids only).
+        // True: a filter row at the top whose text hides the rows that don't contain it.
         public void SetFilter(bool on)
         {
-            if (!on && this.filterrow != null && this.filterrow.DataGridView == this.grid)
+            if (on)
             {
-                this.grid.Rows.Remove(this.filterrow);
+                this.grid.Rows.Insert(0, 1);
+                this.filterrow = this.grid.Rows[0];
             }
-            if (!on || this.filterrow != null)
-            {
-                this.filterrow = on ? this.filterrow : null;
-                return;
-            }
-            this.grid.Rows.Insert(0, 1);
-            this.filterrow = this.grid.Rows[0];
-            this.filterrow.DefaultCellStyle.BackColor = System.Drawing.Color.LightYellow;
         }
 
         public void AddContextMenu()
@@ -89,15 +83,13 @@ namespace Toolbox
         // Distinct rows holding a selected cell (only in columns, when given), by row index.
         public List<DataGridViewRow> SelectedRows(List<DataGridViewColumn> columns)
         {
-            return this.grid.SelectedCells.Cast<DataGridViewCell>()
-                .Where(c => c.RowIndex >= 0 && (columns == null || columns.Contains(c.OwningColumn)))
-                .Select(c => this.grid.Rows[c.RowIndex]).Distinct().OrderBy(r => r.Index).ToList();
+            return this.SelectedCells().Where(c => columns == null || columns.Contains(c.OwningColumn))
+                .Select(c => c.OwningRow).Distinct().ToList();
         }
 
         private List<DataGridViewCell> SelectedCells()
         {
-            return this.grid.SelectedCells.Cast<DataGridViewCell>().Where(c => c.RowIndex >= 0 && c.OwningRow != this.filterrow)
-                .OrderBy(c => c.RowIndex).ThenBy(c => c.OwningColumn.DisplayIndex).ToList();
+            return this.grid.SelectedCells.Cast<DataGridViewCell>().OrderBy(c => c.RowIndex).ThenBy(c => c.OwningColumn.DisplayIndex).ToList();
         }
 
         private void Copy()
@@ -110,7 +102,7 @@ namespace Toolbox
             }
         }
 
-        // One clipboard value fills every selected cell; a block is pasted from the top-left one.
+        // Pastes the clipboard's rows and tab-separated columns from the first selected cell on.
         private void Paste()
         {
             List<DataGridViewCell> cells = this.SelectedCells();
@@ -119,11 +111,6 @@ namespace Toolbox
                 return;
             }
             string[][] block = Clipboard.GetText().TrimEnd('\r', '\n').Split('\n').Select(l => l.TrimEnd('\r').Split('\t')).ToArray();
-            if (block.Length == 1 && block[0].Length == 1)
-            {
-                this.Apply(this.Values(cells.Select(c => Tuple.Create(c, block[0][0]))));
-                return;
-            }
             List<DataGridViewColumn> columns = this.grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
             int top = cells[0].RowIndex, left = columns.IndexOf(cells[0].OwningColumn);
             List<Tuple<DataGridViewCell, string>> targets = new List<Tuple<DataGridViewCell, string>>();
@@ -137,71 +124,40 @@ namespace Toolbox
             this.Apply(this.Values(targets));
         }
 
-        // Text to cell values; read-only, new-row and filter-row cells and unconvertible text are left out.
-        private IEnumerable<KeyValuePair<DataGridViewCell, object>> Values(IEnumerable<Tuple<DataGridViewCell, string>> targets)
+        // Text to cell values ("" clears); the new row and text a combo box cell lacks are left out.
+        private List<KeyValuePair<DataGridViewCell, object>> Values(IEnumerable<Tuple<DataGridViewCell, string>> targets)
         {
-            foreach (Tuple<DataGridViewCell, string> t in targets)
-            {
-                DataGridViewCell cell = t.Item1;
-                Type type = cell.ValueType == null ? null : Nullable.GetUnderlyingType(cell.ValueType) ?? cell.ValueType;
-                object value = cell.OwningRow.DataBoundItem != null ? DBNull.Value : null;
-                try
-                {
-                    if (t.Item2.Length > 0)
-                    {
-                        value = type == null || type == typeof(object) ? t.Item2 : Convert.ChangeType(t.Item2, type);
-                    }
-                }
-                catch (Exception)
-                {
-                    continue;
-                }
-                bool badItem = cell is DataGridViewComboBoxCell combo && value is string && combo.DataSource == null && !combo.Items.Contains(value);
-                if (!cell.ReadOnly && !cell.OwningRow.IsNewRow && cell.OwningRow != this.filterrow && !badItem)
-                {
-                    yield return new KeyValuePair<DataGridViewCell, object>(cell, value);
-                }
-            }
+            return targets.Where(t => !t.Item1.OwningRow.IsNewRow && !(t.Item1 is DataGridViewComboBoxCell combo && t.Item2 != "" && !combo.Items.Contains(t.Item2)))
+                .Select(t => new KeyValuePair<DataGridViewCell, object>(t.Item1, t.Item2 == "" ? null : t.Item2)).ToList();
         }
 
         // Sets the values as one undo step (unless undoing) and raises Modified once if anything changed.
-        private void Apply(IEnumerable<KeyValuePair<DataGridViewCell, object>> changes, bool undoing = false)
+        private void Apply(List<KeyValuePair<DataGridViewCell, object>> changes, bool undoing = false)
         {
-            this.batch = new List<KeyValuePair<DataGridViewCell, object>>();
-            List<KeyValuePair<DataGridViewCell, object>> done = this.batch;
-            try
+            List<KeyValuePair<DataGridViewCell, object>> done = this.batch = new List<KeyValuePair<DataGridViewCell, object>>();
+            changes.ForEach(p => p.Key.Value = p.Value);
+            this.batch = null;
+            if (done.Count > 0 && !undoing)
             {
-                foreach (KeyValuePair<DataGridViewCell, object> p in changes.ToList())
-                {
-                    p.Key.Value = p.Value;
-                }
+                this.undo.Push(done);
             }
-            finally
+            if (done.Count > 0)
             {
-                this.batch = null;
-                if (done.Count > 0 && !undoing)
-                {
-                    this.undo.Push(done);
-                }
-                if (done.Count > 0)
-                {
-                    this.Modified?.Invoke(this, EventArgs.Empty);
-                }
+                this.Modified?.Invoke(this, EventArgs.Empty);
             }
         }
 
+        // Ctrl+Z undoes the last step that still has cells in the grid.
         private void Grid_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Control && e.KeyCode == Keys.Z && this.recording && !this.grid.IsCurrentCellInEditMode)
+            if (e.Control && e.KeyCode == Keys.Z)
             {
                 e.Handled = true;
                 while (this.undo.Count > 0)
                 {
-                    List<KeyValuePair<DataGridViewCell, object>> step = this.undo.Pop();
-                    step.RemoveAll(p => p.Key.DataGridView != this.grid);
+                    List<KeyValuePair<DataGridViewCell, object>> step = this.undo.Pop().Where(p => p.Key.DataGridView == this.grid).Reverse().ToList();
                     if (step.Count > 0)
                     {
-                        step.Reverse();
                         this.Apply(step, true);
                         return;
                     }
@@ -211,10 +167,6 @@ namespace Toolbox
 
         private void Grid_CellValueChanged(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.RowIndex < 0 || e.ColumnIndex < 0)
-            {
-                return;
-            }
             DataGridViewRow row = this.grid.Rows[e.RowIndex];
             if (row == this.filterrow)
             {

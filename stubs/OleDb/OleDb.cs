@@ -2,8 +2,9 @@
 // Mono does not implement OleDb and the Access engine is not available there, so off Windows the
 // plug-in is compiled with these types (they win over System.Data's) and a data source file
 // (.mdb, .accdb, ...) is an SQLite file. Only the members the plug-in uses exist; they behave as
-// Jet does where the plug-in relies on it (Int32 integers, @@IDENTITY, schema rows, transaction
-// rules, several connections writing to one file, an error for a missing file).
+// Jet does where the plug-in relies on it (Int32 integers, @@IDENTITY, schema rows, a transaction
+// whose Connection is null once it has ended, several connections writing to one file, an error
+// for a missing file).
 //
 // Locking: the file is put in WAL mode, and a transaction only takes SQLite's write lock (BEGIN
 // IMMEDIATE) at its first write. Reads before that run outside any SQLite transaction and see the
@@ -15,154 +16,50 @@
 
 namespace System.Data.OleDb
 {
-    using System.Collections;
     using System.Collections.Generic;
     using System.Data.Common;
-    using System.Globalization;
-    using System.IO;
     using Mono.Data.Sqlite;
-
-    public sealed class OleDbException : DbException
-    {
-        public OleDbException(string message, Exception inner = null)
-            : base(message, inner)
-        {
-            HResult = unchecked((int)0x80004005);
-        }
-    }
 
     public static class OleDbSchemaGuid
     {
         public static readonly Guid Tables = new Guid("c8b52229-5cf3-11ce-ade5-00aa0044773d");
     }
 
-    public sealed class OleDbConnection : DbConnection
+    public sealed class OleDbConnection : IDisposable
     {
         internal const int LockWaitSeconds = 3;
-        private string connectionString = "";
         internal SqliteConnection Inner;
         internal OleDbTransaction Pending;
         internal bool WriteBegun;
-        internal readonly List<OleDbDataReader> Readers = new List<OleDbDataReader>();
 
-        public OleDbConnection()
-        {
-        }
-
-        public OleDbConnection(string connectionString)
-        {
-            ConnectionString = connectionString;
-        }
-
-        public override string ConnectionString
-        {
-            get { return connectionString; }
-            set
-            {
-                if (Inner != null)
-                {
-                    throw new InvalidOperationException("Not allowed to change the 'ConnectionString' property. The connection's current state is open.");
-                }
-                connectionString = value ?? "";
-            }
-        }
-
+        public string ConnectionString { get; set; }
         public string Provider => Part("Provider");
-        public override string DataSource => Part("Data Source");
-        public override string Database => "";
-        public override string ServerVersion => "04.00.0000";
-        public override ConnectionState State => Inner == null ? ConnectionState.Closed : ConnectionState.Open;
+        public string DataSource => Part("Data Source");
+        public string Database => "";
 
         private string Part(string key)
         {
             DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
-            builder.ConnectionString = connectionString;
+            builder.ConnectionString = ConnectionString;
             object value;
             return builder.TryGetValue(key, out value) ? Convert.ToString(value) : "";
         }
 
-        public override void ChangeDatabase(string databaseName)
+        // '\' is a path separator, as on Windows. A missing file fails (FailIfMissing).
+        public void Open()
         {
-            throw new NotSupportedException();
-        }
-
-        public override void Open()
-        {
-            if (Inner != null)
-            {
-                throw new InvalidOperationException("The connection was not closed. The connection's current state is open.");
-            }
-            string path = Resolve(DataSource);
-            if (path == null)
-            {
-                throw new OleDbException("Could not find file '" + DataSource + "'.");
-            }
             // Mono.Data.Sqlite sets the journal mode at each open (DELETE unless told), which
             // would fail while other connections have the file open.
-            SqliteConnection inner = new SqliteConnection("Data Source=" + path + ";Journal Mode=WAL;FailIfMissing=True;Default Timeout=" + LockWaitSeconds);
-            try
-            {
-                inner.Open();
-                Run(inner, "PRAGMA busy_timeout = " + (LockWaitSeconds * 1000));
-            }
-            catch (SqliteException e)
-            {
-                inner.Dispose();
-                throw new OleDbException(e.Message, e);
-            }
-            Inner = inner;
+            Inner = new SqliteConnection("Data Source=" + DataSource.Replace('\\', '/') + ";Journal Mode=WAL;FailIfMissing=True;Default Timeout=" + LockWaitSeconds);
+            Inner.Open();
+            Run("PRAGMA busy_timeout = " + (LockWaitSeconds * 1000));
         }
 
-        // The file as the native side sees it: '\' is a separator and names match without case,
-        // as on Windows. Null when there is no such file.
-        private static string Resolve(string path)
-        {
-            if (string.IsNullOrEmpty(path))
-            {
-                return null;
-            }
-            if (Path.DirectorySeparatorChar == '/')
-            {
-                path = path.Replace('\\', '/');
-            }
-            path = Path.GetFullPath(path);
-            if (File.Exists(path) || Path.DirectorySeparatorChar != '/')
-            {
-                return File.Exists(path) ? path : null;
-            }
-            string current = "/";
-            foreach (string name in path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string next = null;
-                if (Directory.Exists(current))
-                {
-                    foreach (string entry in Directory.GetFileSystemEntries(current))
-                    {
-                        if (string.Equals(Path.GetFileName(entry), name, StringComparison.OrdinalIgnoreCase))
-                        {
-                            next = entry;
-                            break;
-                        }
-                    }
-                }
-                if (next == null)
-                {
-                    return null;
-                }
-                current = next;
-            }
-            return File.Exists(current) ? current : null;
-        }
-
-        public override void Close()
+        public void Close()
         {
             if (Inner == null)
             {
                 return;
-            }
-            foreach (OleDbDataReader reader in Readers.ToArray())
-            {
-                reader.Close();
             }
             if (Pending != null)
             {
@@ -173,120 +70,39 @@ namespace System.Data.OleDb
             Inner = null;
         }
 
-        protected override void Dispose(bool disposing)
+        public void Dispose()
         {
-            if (disposing)
-            {
-                Close();
-            }
-            base.Dispose(disposing);
+            Close();
         }
 
-        public new OleDbTransaction BeginTransaction()
+        public OleDbTransaction BeginTransaction()
         {
             return BeginTransaction(IsolationLevel.ReadCommitted);
         }
 
-        public new OleDbTransaction BeginTransaction(IsolationLevel isolationLevel)
+        public OleDbTransaction BeginTransaction(IsolationLevel isolationLevel)
         {
-            if (Inner == null)
-            {
-                throw new InvalidOperationException("BeginTransaction requires an open and available Connection. The connection's current state is closed.");
-            }
-            if (Pending != null)
-            {
-                throw new InvalidOperationException("OleDbConnection does not support parallel transactions.");
-            }
-            if (isolationLevel == IsolationLevel.Unspecified)
-            {
-                isolationLevel = IsolationLevel.ReadCommitted;
-            }
-            Pending = new OleDbTransaction(this, isolationLevel);
+            Pending = new OleDbTransaction(this);
             WriteBegun = false;
             return Pending;
         }
 
-        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
+        public DataTable GetSchema(string collectionName)
         {
-            return BeginTransaction(isolationLevel);
-        }
-
-        public new OleDbCommand CreateCommand()
-        {
-            return new OleDbCommand(null, this);
-        }
-
-        protected override DbCommand CreateDbCommand()
-        {
-            return CreateCommand();
-        }
-
-        public override DataTable GetSchema(string collectionName)
-        {
-            return GetSchema(collectionName, null);
-        }
-
-        public override DataTable GetSchema(string collectionName, string[] restrictionValues)
-        {
-            if (!string.Equals(collectionName, "Tables", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new ArgumentException("The requested collection (" + collectionName + ") is not defined.");
-            }
-            return Tables(restrictionValues);
+            return Tables();
         }
 
         public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions)
         {
-            if (schema != OleDbSchemaGuid.Tables)
-            {
-                throw new ArgumentException("The schema " + schema + " is not supported.");
-            }
-            return Tables(restrictions);
+            return Tables();
         }
 
-        // Rows as Jet gives them: TABLE_NAME at 2, TABLE_TYPE ("TABLE" or "VIEW") at 3.
-        // Restrictions: catalog, schema, name, type.
-        private DataTable Tables(object[] restrictions)
+        // "Tables", the one collection the plug-in asks for, with its rows as Jet gives them:
+        // TABLE_NAME at 2, TABLE_TYPE at 3. Only tables are listed, the rows the plug-in keeps.
+        private DataTable Tables()
         {
-            if (Inner == null)
-            {
-                throw new InvalidOperationException("GetSchema requires an open and available Connection. The connection's current state is closed.");
-            }
-            DataTable table = new DataTable("Tables");
-            table.Locale = CultureInfo.InvariantCulture;
-            foreach (string column in new[] { "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "TABLE_TYPE" })
-            {
-                table.Columns.Add(column, typeof(string));
-            }
-            table.Columns.Add("TABLE_GUID", typeof(Guid));
-            table.Columns.Add("DESCRIPTION", typeof(string));
-            table.Columns.Add("TABLE_PROPID", typeof(long));
-            table.Columns.Add("DATE_CREATED", typeof(DateTime));
-            table.Columns.Add("DATE_MODIFIED", typeof(DateTime));
-            string sql = "SELECT name, type FROM sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite!_%' ESCAPE '!' ORDER BY name";
-            using (SqliteCommand command = new SqliteCommand(sql, Inner))
-            using (SqliteDataReader reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                {
-                    string name = reader.GetString(0);
-                    string type = reader.GetString(1) == "view" ? "VIEW" : "TABLE";
-                    if (Matches(restrictions, 2, name) && Matches(restrictions, 3, type))
-                    {
-                        table.Rows.Add(DBNull.Value, DBNull.Value, name, type);
-                    }
-                }
-            }
-            return table;
-        }
-
-        private static bool Matches(object[] restrictions, int index, string value)
-        {
-            if (restrictions == null || restrictions.Length <= index || restrictions[index] == null || restrictions[index] is DBNull)
-            {
-                return true;
-            }
-            return string.Equals(Convert.ToString(restrictions[index]), value, StringComparison.OrdinalIgnoreCase);
+            string sql = "SELECT NULL AS TABLE_CATALOG, NULL AS TABLE_SCHEMA, name AS TABLE_NAME, 'TABLE' AS TABLE_TYPE FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite!_%' ESCAPE '!' ORDER BY name";
+            return new OleDbCommand(sql, this).Query(CommandBehavior.Default);
         }
 
         // A statement that writes takes the write lock for the pending transaction first. A change
@@ -295,199 +111,85 @@ namespace System.Data.OleDb
         // transaction ends: Jet locks pages, so its other connections could still write.
         internal void BeforeStatement(string sql)
         {
-            if (Pending != null && !WriteBegun && JetSql.IsWrite(sql) && !JetSql.IsSchemaChange(sql))
+            if (Pending != null && !WriteBegun && JetSql.TakesWriteLock(sql))
             {
-                Run(Inner, "BEGIN IMMEDIATE");
+                Run("BEGIN IMMEDIATE");
                 WriteBegun = true;
             }
         }
 
-        internal static void Run(SqliteConnection connection, string sql)
+        internal void Run(string sql)
         {
-            using (SqliteCommand command = new SqliteCommand(sql, connection))
+            using (SqliteCommand command = new SqliteCommand(sql, Inner))
             {
-                command.CommandTimeout = LockWaitSeconds;
                 command.ExecuteNonQuery();
             }
         }
     }
 
-    public sealed class OleDbTransaction : DbTransaction
+    public sealed class OleDbTransaction : IDisposable
     {
-        private OleDbConnection connection;
-        private readonly IsolationLevel isolationLevel;
-
-        internal OleDbTransaction(OleDbConnection connection, IsolationLevel isolationLevel)
+        internal OleDbTransaction(OleDbConnection connection)
         {
-            this.connection = connection;
-            this.isolationLevel = isolationLevel;
+            Connection = connection;
         }
 
-        // Null once the transaction has been committed, rolled back or disposed.
-        public new OleDbConnection Connection => connection;
-        protected override DbConnection DbConnection => connection;
-        public override IsolationLevel IsolationLevel => isolationLevel;
+        // Null once the transaction has been committed, rolled back or disposed, or its connection
+        // closed.
+        public OleDbConnection Connection { get; private set; }
 
-        public override void Commit()
+        public void Commit()
         {
             End("COMMIT");
         }
 
-        public override void Rollback()
+        public void Rollback()
         {
             End("ROLLBACK");
         }
 
         private void End(string sql)
         {
-            if (connection == null)
+            if (Connection.WriteBegun)
             {
-                throw new InvalidOperationException("This OleDbTransaction has completed; it is no longer usable.");
-            }
-            if (connection.WriteBegun)
-            {
-                try
-                {
-                    OleDbConnection.Run(connection.Inner, sql);
-                }
-                catch (SqliteException e)
-                {
-                    throw new OleDbException(e.Message, e);
-                }
+                Connection.Run(sql);
             }
             Abandon();
         }
 
         internal void Abandon()
         {
-            if (connection != null && connection.Pending == this)
-            {
-                connection.Pending = null;
-                connection.WriteBegun = false;
-            }
-            connection = null;
+            Connection.Pending = null;
+            Connection.WriteBegun = false;
+            Connection = null;
         }
 
-        protected override void Dispose(bool disposing)
+        public void Dispose()
         {
-            if (disposing && connection != null)
+            if (Connection != null)
             {
-                try
-                {
-                    Rollback();
-                }
-                catch (Exception)
-                {
-                    Abandon();
-                }
+                Rollback();
             }
-            base.Dispose(disposing);
         }
     }
 
-    public sealed class OleDbParameter : DbParameter
+    public sealed class OleDbParameterCollection
     {
-        public OleDbParameter()
-        {
-        }
+        internal readonly List<object> Values = new List<object>();
 
-        public OleDbParameter(string name, object value)
+        // Bound by position to the ? markers, as Jet does.
+        public void AddWithValue(string parameterName, object value)
         {
-            ParameterName = name;
-            Value = value;
-        }
-
-        public override DbType DbType { get; set; } = DbType.Object;
-        public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
-        public override bool IsNullable { get; set; }
-        public override string ParameterName { get; set; } = "";
-        public override int Size { get; set; }
-        public override string SourceColumn { get; set; } = "";
-        public override bool SourceColumnNullMapping { get; set; }
-        public override DataRowVersion SourceVersion { get; set; } = DataRowVersion.Current;
-        public override object Value { get; set; }
-
-        public override void ResetDbType()
-        {
-            DbType = DbType.Object;
+            Values.Add(value);
         }
     }
 
-    public sealed class OleDbParameterCollection : DbParameterCollection
+    public sealed class OleDbCommand : IDisposable
     {
-        private readonly List<OleDbParameter> items = new List<OleDbParameter>();
-
-        public OleDbParameter AddWithValue(string parameterName, object value)
-        {
-            return Add(new OleDbParameter(parameterName, value));
-        }
-
-        public OleDbParameter Add(OleDbParameter value)
-        {
-            items.Add(value);
-            return value;
-        }
-
-        public new OleDbParameter this[int index]
-        {
-            get { return items[index]; }
-            set { items[index] = value; }
-        }
-
-        public new OleDbParameter this[string parameterName]
-        {
-            get { return (OleDbParameter)GetParameter(parameterName); }
-            set { SetParameter(parameterName, value); }
-        }
-
-        public override int Count => items.Count;
-        public override object SyncRoot => items;
-        public override bool IsFixedSize => false;
-        public override bool IsReadOnly => false;
-        public override bool IsSynchronized => false;
-        public override int Add(object value) { items.Add((OleDbParameter)value); return items.Count - 1; }
-        public override void AddRange(Array values) { foreach (object value in values) { Add(value); } }
-        public override void Clear() => items.Clear();
-        public override bool Contains(object value) => items.Contains(value as OleDbParameter);
-        public override bool Contains(string value) => IndexOf(value) >= 0;
-        public override void CopyTo(Array array, int index) => ((ICollection)items).CopyTo(array, index);
-        public override IEnumerator GetEnumerator() => items.GetEnumerator();
-        public override int IndexOf(object value) => items.IndexOf(value as OleDbParameter);
-        public override int IndexOf(string parameterName) => items.FindIndex(p => string.Equals(p.ParameterName, parameterName, StringComparison.OrdinalIgnoreCase));
-        public override void Insert(int index, object value) => items.Insert(index, (OleDbParameter)value);
-        public override void Remove(object value) => items.Remove(value as OleDbParameter);
-        public override void RemoveAt(int index) => items.RemoveAt(index);
-        public override void RemoveAt(string parameterName) => items.RemoveAt(Find(parameterName));
-        protected override DbParameter GetParameter(int index) => items[index];
-        protected override DbParameter GetParameter(string parameterName) => items[Find(parameterName)];
-        protected override void SetParameter(int index, DbParameter value) => items[index] = (OleDbParameter)value;
-        protected override void SetParameter(string parameterName, DbParameter value) => items[Find(parameterName)] = (OleDbParameter)value;
-
-        private int Find(string parameterName)
-        {
-            int index = IndexOf(parameterName);
-            if (index < 0)
-            {
-                throw new IndexOutOfRangeException("An OleDbParameter with ParameterName '" + parameterName + "' is not contained by this OleDbParameterCollection.");
-            }
-            return index;
-        }
-    }
-
-    public sealed class OleDbCommand : DbCommand
-    {
-        private string commandText = "";
-        private OleDbConnection connection;
-        private OleDbTransaction transaction;
-        private readonly OleDbParameterCollection parameters = new OleDbParameterCollection();
+        private readonly OleDbConnection connection;
 
         public OleDbCommand()
         {
-        }
-
-        public OleDbCommand(string cmdText)
-        {
-            CommandText = cmdText;
         }
 
         public OleDbCommand(string cmdText, OleDbConnection connection)
@@ -496,466 +198,126 @@ namespace System.Data.OleDb
             this.connection = connection;
         }
 
+        // The statement runs in the connection's pending transaction.
         public OleDbCommand(string cmdText, OleDbConnection connection, OleDbTransaction transaction)
-        {
-            CommandText = cmdText;
-            this.connection = connection;
-            this.transaction = transaction;
-        }
-
-        public override string CommandText
-        {
-            get { return commandText; }
-            set { commandText = value ?? ""; }
-        }
-
-        public override int CommandTimeout { get; set; } = 30;
-        public override CommandType CommandType { get; set; } = CommandType.Text;
-        public override bool DesignTimeVisible { get; set; } = true;
-        public override UpdateRowSource UpdatedRowSource { get; set; } = UpdateRowSource.Both;
-
-        public new OleDbConnection Connection
-        {
-            get { return connection; }
-            set { connection = value; }
-        }
-
-        public new OleDbTransaction Transaction
-        {
-            get { return transaction; }
-            set { transaction = value; }
-        }
-
-        public new OleDbParameterCollection Parameters => parameters;
-
-        protected override DbConnection DbConnection
-        {
-            get { return connection; }
-            set { connection = (OleDbConnection)value; }
-        }
-
-        protected override DbTransaction DbTransaction
-        {
-            get { return transaction; }
-            set { transaction = (OleDbTransaction)value; }
-        }
-
-        protected override DbParameterCollection DbParameterCollection => parameters;
-
-        protected override DbParameter CreateDbParameter()
-        {
-            return new OleDbParameter();
-        }
-
-        public override void Cancel()
-        {
-            // Nothing runs in the background; SQLite's interrupt would stop the connection's other
-            // statements.
-        }
-
-        public override void Prepare()
+            : this(cmdText, connection)
         {
         }
 
-        public override int ExecuteNonQuery()
+        public string CommandText { get; set; }
+        public OleDbParameterCollection Parameters { get; } = new OleDbParameterCollection();
+
+        // Nothing runs in the background.
+        public void Cancel()
         {
-            int count = 0;
-            foreach (SqliteCommand command in Build("ExecuteNonQuery"))
+        }
+
+        public void Dispose()
+        {
+        }
+
+        public int ExecuteNonQuery()
+        {
+            using (SqliteCommand command = Build())
             {
-                using (command)
-                {
-                    count += Run(command, () => command.ExecuteNonQuery());
-                }
-            }
-            return count;
-        }
-
-        public override object ExecuteScalar()
-        {
-            using (OleDbDataReader reader = ExecuteReader())
-            {
-                return reader.Read() && reader.FieldCount > 0 ? reader.GetValue(0) : null;
+                return command.ExecuteNonQuery();
             }
         }
 
-        public new OleDbDataReader ExecuteReader()
+        public object ExecuteScalar()
+        {
+            DataTable result = Query(CommandBehavior.Default);
+            return result.Rows.Count > 0 ? result.Rows[0][0] : null;
+        }
+
+        public OleDbDataReader ExecuteReader()
         {
             return ExecuteReader(CommandBehavior.Default);
         }
 
-        public new OleDbDataReader ExecuteReader(CommandBehavior behavior)
+        public OleDbDataReader ExecuteReader(CommandBehavior behavior)
         {
-            List<SqliteCommand> commands = Build("ExecuteReader");
-            if (commands.Count == 0)
+            return new OleDbDataReader(Query(behavior));
+        }
+
+        // The whole result, with integers as Int32 as Jet gives them (SQLite gives Int64).
+        internal DataTable Query(CommandBehavior behavior)
+        {
+            using (SqliteCommand command = Build())
+            using (SqliteDataReader reader = command.ExecuteReader(behavior))
             {
-                commands.Add(new SqliteCommand("SELECT NULL WHERE 0", connection.Inner));
-            }
-            for (int i = 0; i < commands.Count - 1; i++)
-            {
-                using (commands[i])
+                DataTable result = new DataTable();
+                for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    Run(commands[i], () => commands[i].ExecuteNonQuery());
+                    result.Columns.Add(reader.GetName(i), typeof(object));
                 }
-            }
-            bool schemaOnly = (behavior & CommandBehavior.SchemaOnly) != 0;
-            using (SqliteCommand last = commands[commands.Count - 1])
-            {
-                OleDbDataReader reader = Run(last, () =>
+                while (reader.Read())
                 {
-                    using (SqliteDataReader inner = last.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default))
-                    {
-                        return new OleDbDataReader(connection, inner, schemaOnly, (behavior & CommandBehavior.CloseConnection) != 0);
-                    }
-                });
-                connection.Readers.Add(reader);
-                return reader;
-            }
-        }
-
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
-        {
-            return ExecuteReader(behavior);
-        }
-
-        // Checks the connection and transaction as OleDb does, then makes the SQLite commands.
-        private List<SqliteCommand> Build(string method)
-        {
-            if (connection == null)
-            {
-                throw new InvalidOperationException(method + ": Connection property has not been initialized.");
-            }
-            if (connection.Inner == null)
-            {
-                throw new InvalidOperationException(method + " requires an open and available Connection. The connection's current state is closed.");
-            }
-            OleDbTransaction pending = connection.Pending;
-            if (pending != null && transaction == null)
-            {
-                throw new InvalidOperationException(method + " requires the command to have a transaction when the connection assigned to the command is in a pending local transaction.  The Transaction property of the command has not been initialized.");
-            }
-            if (transaction != null && transaction != pending && (pending != null || transaction.Connection != null))
-            {
-                throw new InvalidOperationException("The transaction is either not associated with the current connection or has been completed.");
-            }
-            int markers;
-            List<string> statements = JetSql.Translate(commandText, out markers);
-            if (markers > parameters.Count)
-            {
-                throw new OleDbException("No value given for one or more required parameters.");
-            }
-            List<SqliteCommand> commands = new List<SqliteCommand>();
-            foreach (string sql in statements)
-            {
-                SqliteCommand command = new SqliteCommand(sql, connection.Inner);
-                command.CommandTimeout = OleDbConnection.LockWaitSeconds;
-                for (int i = 0; i < markers; i++)
-                {
-                    object value = parameters[i].Value;
-                    command.Parameters.Add(new SqliteParameter("@p" + i, value ?? DBNull.Value));
+                    object[] values = new object[reader.FieldCount];
+                    reader.GetValues(values);
+                    result.Rows.Add(Array.ConvertAll(values, value => value is long ? Convert.ToInt32(value) : value));
                 }
-                commands.Add(command);
+                return result;
             }
-            return commands;
         }
 
-        private T Run<T>(SqliteCommand command, Func<T> action)
+        private SqliteCommand Build()
         {
-            try
+            string sql = JetSql.Translate(CommandText);
+            connection.BeforeStatement(sql);
+            SqliteCommand command = new SqliteCommand(sql, connection.Inner);
+            foreach (object value in Parameters.Values)
             {
-                connection.BeforeStatement(command.CommandText);
-                return action();
+                command.Parameters.Add(new SqliteParameter { Value = value });
             }
-            catch (SqliteException e)
-            {
-                throw new OleDbException(e.Message, e);
-            }
+            return command;
         }
     }
 
-    // Reads the whole result when it is made, so that no SQLite statement stays open behind it:
-    // an open statement would keep a read snapshot that stops its connection from writing once
-    // another connection has committed.
+    // Holds the whole result, read when it is made, so that no SQLite statement stays open behind
+    // it: an open statement would keep a read snapshot that stops its connection from writing once
+    // another connection has committed. Names match without case, as in Jet.
     public sealed class OleDbDataReader : DbDataReader
     {
-        private readonly OleDbConnection connection;
-        private readonly bool closeConnection;
-        private readonly string[] names;
-        private readonly string[] declared;
-        private readonly Type[] types;
-        private readonly List<object[]> rows = new List<object[]>();
-        private int position = -1;
-        private bool closed;
+        private readonly DataTableReader rows;
 
-        internal OleDbDataReader(OleDbConnection connection, SqliteDataReader inner, bool schemaOnly, bool closeConnection)
+        internal OleDbDataReader(DataTable result)
         {
-            this.connection = connection;
-            this.closeConnection = closeConnection;
-            int count = inner.FieldCount;
-            names = new string[count];
-            declared = new string[count];
-            types = new Type[count];
-            for (int i = 0; i < count; i++)
-            {
-                names[i] = inner.GetName(i);
-                declared[i] = inner.GetDataTypeName(i) ?? "";
-                types[i] = TypeOf(declared[i]) ?? Normal(inner.GetFieldType(i));
-            }
-            while (!schemaOnly && inner.Read())
-            {
-                object[] row = new object[count];
-                for (int i = 0; i < count; i++)
-                {
-                    object value;
-                    try
-                    {
-                        value = inner.GetValue(i);
-                    }
-                    catch (FormatException)
-                    {
-                        value = inner.GetString(i);
-                    }
-                    row[i] = Cast(value, types[i]);
-                }
-                rows.Add(row);
-            }
+            rows = result.CreateDataReader();
         }
 
-        // The .NET type Jet would give a column declared with this type name (first match wins).
-        private static readonly Tuple<string, Type>[] JetTypes =
-        {
-            Tuple.Create("CHAR TEXT MEMO CLOB STRING NOTE", typeof(string)),
-            Tuple.Create("BLOB BINARY IMAGE OLE", typeof(byte[])),
-            Tuple.Create("BIGINT", typeof(long)),
-            Tuple.Create("INT COUNTER AUTOINCREMENT LONG SHORT BYTE", typeof(int)),
-            Tuple.Create("YESNO BIT BOOL LOGICAL", typeof(bool)),
-            Tuple.Create("DATE TIME", typeof(DateTime)),
-            Tuple.Create("CURRENCY MONEY DECIMAL NUMERIC", typeof(decimal)),
-            Tuple.Create("REAL FLOA DOUB SINGLE", typeof(double)),
-        };
-
-        private static Type TypeOf(string declared)
-        {
-            string type = declared.ToUpperInvariant();
-            foreach (Tuple<string, Type> jet in JetTypes)
-            {
-                foreach (string word in jet.Item1.Split(' '))
-                {
-                    if (type.Contains(word))
-                    {
-                        return jet.Item2;
-                    }
-                }
-            }
-            return null;
-        }
-
-        private static Type Normal(Type type)
-        {
-            return type == typeof(long) || type == null ? typeof(int) : type;
-        }
-
-        // The value in the column's type when it converts, else as stored.
-        private static object Cast(object value, Type type)
-        {
-            if (value == null || value is DBNull)
-            {
-                return DBNull.Value;
-            }
-            if (type == typeof(object))
-            {
-                type = value is long ? typeof(int) : value.GetType();
-            }
-            if (type.IsInstanceOfType(value))
-            {
-                return value;
-            }
-            try
-            {
-                if (type == typeof(DateTime) && value is string)
-                {
-                    return DateTime.Parse((string)value, CultureInfo.InvariantCulture);
-                }
-                return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
-            }
-            catch (Exception)
-            {
-                return value;
-            }
-        }
-
-        private void Check(string method)
-        {
-            if (closed)
-            {
-                throw new InvalidOperationException("Invalid attempt to call " + method + " when reader is closed.");
-            }
-        }
-
-        public override bool HasRows
-        {
-            get
-            {
-                Check("HasRows");
-                return rows.Count > 0;
-            }
-        }
-
-        public override bool IsClosed => closed;
-        public override int Depth => 0;
-        public override int FieldCount => names.Length;
-        public override int RecordsAffected => -1;
-        public override object this[int ordinal] => GetValue(ordinal);
-        public override object this[string name] => GetValue(GetOrdinal(name));
-
-        public override bool Read()
-        {
-            Check("Read");
-            position = Math.Min(position + 1, rows.Count);
-            return position < rows.Count;
-        }
-
-        public override bool NextResult()
-        {
-            Check("NextResult");
-            return false;
-        }
-
-        public override string GetName(int ordinal) => names[ordinal];
-        public override string GetDataTypeName(int ordinal) => declared[ordinal];
-        public override Type GetFieldType(int ordinal) => types[ordinal];
-
-        public override int GetOrdinal(string name)
-        {
-            for (int i = 0; i < names.Length; i++)
-            {
-                if (names[i] == name)
-                {
-                    return i;
-                }
-            }
-            for (int i = 0; i < names.Length; i++)
-            {
-                if (string.Equals(names[i], name, StringComparison.OrdinalIgnoreCase))
-                {
-                    return i;
-                }
-            }
-            throw new IndexOutOfRangeException(name);
-        }
-
-        public override object GetValue(int ordinal)
-        {
-            Check("GetValue");
-            if (position < 0 || position >= rows.Count)
-            {
-                throw new InvalidOperationException("No data exists for the row/column.");
-            }
-            return rows[position][ordinal];
-        }
-
-        public override int GetValues(object[] values)
-        {
-            int count = Math.Min(values.Length, FieldCount);
-            for (int i = 0; i < count; i++)
-            {
-                values[i] = GetValue(i);
-            }
-            return count;
-        }
-
-        public override bool IsDBNull(int ordinal) => GetValue(ordinal) is DBNull;
-        public override bool GetBoolean(int ordinal) => Convert.ToBoolean(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override byte GetByte(int ordinal) => Convert.ToByte(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override char GetChar(int ordinal) => Convert.ToChar(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override DateTime GetDateTime(int ordinal) => Convert.ToDateTime(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override decimal GetDecimal(int ordinal) => Convert.ToDecimal(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override double GetDouble(int ordinal) => Convert.ToDouble(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override float GetFloat(int ordinal) => Convert.ToSingle(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override Guid GetGuid(int ordinal) => new Guid(Convert.ToString(GetValue(ordinal), CultureInfo.InvariantCulture));
-        public override short GetInt16(int ordinal) => Convert.ToInt16(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override int GetInt32(int ordinal) => Convert.ToInt32(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override long GetInt64(int ordinal) => Convert.ToInt64(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override string GetString(int ordinal) => Convert.ToString(GetValue(ordinal), CultureInfo.InvariantCulture);
-        public override IEnumerator GetEnumerator() => new DbEnumerator(this, closeConnection);
-
-        public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length)
-        {
-            byte[] data = GetValue(ordinal) as byte[] ?? new byte[0];
-            return Copy(data, dataOffset, buffer, bufferOffset, length);
-        }
-
-        public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length)
-        {
-            return Copy(GetString(ordinal).ToCharArray(), dataOffset, buffer, bufferOffset, length);
-        }
-
-        private static long Copy<T>(T[] data, long dataOffset, T[] buffer, int bufferOffset, int length)
-        {
-            if (buffer == null)
-            {
-                return data.Length;
-            }
-            int count = (int)Math.Max(0, Math.Min(length, data.Length - dataOffset));
-            Array.Copy(data, dataOffset, buffer, bufferOffset, count);
-            return count;
-        }
-
-        // ColumnName is column 0, as the plug-in reads it.
-        public override DataTable GetSchemaTable()
-        {
-            Check("GetSchemaTable");
-            DataTable table = new DataTable("SchemaTable");
-            table.Locale = CultureInfo.InvariantCulture;
-            table.Columns.Add("ColumnName", typeof(string));
-            table.Columns.Add("ColumnOrdinal", typeof(int));
-            table.Columns.Add("ColumnSize", typeof(int));
-            table.Columns.Add("NumericPrecision", typeof(short));
-            table.Columns.Add("NumericScale", typeof(short));
-            table.Columns.Add("DataType", typeof(Type));
-            table.Columns.Add("ProviderType", typeof(int));
-            table.Columns.Add("IsLong", typeof(bool));
-            table.Columns.Add("AllowDBNull", typeof(bool));
-            table.Columns.Add("IsReadOnly", typeof(bool));
-            table.Columns.Add("IsRowVersion", typeof(bool));
-            table.Columns.Add("IsUnique", typeof(bool));
-            table.Columns.Add("IsKey", typeof(bool));
-            table.Columns.Add("IsAutoIncrement", typeof(bool));
-            table.Columns.Add("BaseSchemaName", typeof(string));
-            table.Columns.Add("BaseCatalogName", typeof(string));
-            table.Columns.Add("BaseTableName", typeof(string));
-            table.Columns.Add("BaseColumnName", typeof(string));
-            for (int i = 0; i < names.Length; i++)
-            {
-                string type = declared[i].ToUpperInvariant();
-                bool isLong = type.Contains("MEMO") || type.Contains("LONGTEXT") || type.Contains("NOTE") || type.Contains("BLOB") || type.Contains("OLE");
-                System.Text.RegularExpressions.Match size = System.Text.RegularExpressions.Regex.Match(type, @"\(\s*(\d+)");
-                int columnSize = size.Success ? int.Parse(size.Groups[1].Value, CultureInfo.InvariantCulture) : types[i] == typeof(string) && !isLong ? 255 : isLong ? 536870910 : 8;
-                table.Rows.Add(names[i], i, columnSize, DBNull.Value, DBNull.Value, types[i], DBNull.Value, isLong, true, false, false, false, false, false, DBNull.Value, DBNull.Value, DBNull.Value, names[i]);
-            }
-            return table;
-        }
-
-        public override void Close()
-        {
-            if (closed)
-            {
-                return;
-            }
-            closed = true;
-            connection.Readers.Remove(this);
-            if (closeConnection)
-            {
-                connection.Close();
-            }
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                Close();
-            }
-            base.Dispose(disposing);
-        }
+        public override int Depth => rows.Depth;
+        public override int FieldCount => rows.FieldCount;
+        public override bool HasRows => rows.HasRows;
+        public override bool IsClosed => rows.IsClosed;
+        public override int RecordsAffected => rows.RecordsAffected;
+        public override object this[int ordinal] => rows[ordinal];
+        public override object this[string name] => rows[name];
+        public override void Close() => rows.Close();
+        public override DataTable GetSchemaTable() => rows.GetSchemaTable();
+        public override bool NextResult() => rows.NextResult();
+        public override bool Read() => rows.Read();
+        public override bool GetBoolean(int ordinal) => rows.GetBoolean(ordinal);
+        public override byte GetByte(int ordinal) => rows.GetByte(ordinal);
+        public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) => rows.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
+        public override char GetChar(int ordinal) => rows.GetChar(ordinal);
+        public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) => rows.GetChars(ordinal, dataOffset, buffer, bufferOffset, length);
+        public override string GetDataTypeName(int ordinal) => rows.GetDataTypeName(ordinal);
+        public override DateTime GetDateTime(int ordinal) => rows.GetDateTime(ordinal);
+        public override decimal GetDecimal(int ordinal) => rows.GetDecimal(ordinal);
+        public override double GetDouble(int ordinal) => rows.GetDouble(ordinal);
+        public override Collections.IEnumerator GetEnumerator() => rows.GetEnumerator();
+        public override Type GetFieldType(int ordinal) => rows.GetFieldType(ordinal);
+        public override float GetFloat(int ordinal) => rows.GetFloat(ordinal);
+        public override Guid GetGuid(int ordinal) => rows.GetGuid(ordinal);
+        public override short GetInt16(int ordinal) => rows.GetInt16(ordinal);
+        public override int GetInt32(int ordinal) => rows.GetInt32(ordinal);
+        public override long GetInt64(int ordinal) => rows.GetInt64(ordinal);
+        public override string GetName(int ordinal) => rows.GetName(ordinal);
+        public override int GetOrdinal(string name) => rows.GetOrdinal(name);
+        public override string GetString(int ordinal) => rows.GetString(ordinal);
+        public override object GetValue(int ordinal) => rows.GetValue(ordinal);
+        public override int GetValues(object[] values) => rows.GetValues(values);
+        public override bool IsDBNull(int ordinal) => rows.IsDBNull(ordinal);
     }
 }
