@@ -46,11 +46,12 @@ namespace FENROTOR.AcDbMgd.Tests
 
         /// <summary>
         /// Types the lines at the host's command line (commands and prompt answers) with the licence
-        /// taken as valid, as a test begins behind the licence check; returns what was written.
+        /// taken as valid, as a test begins behind the licence check; returns what was written. A
+        /// dialog that shows is closed.
         /// </summary>
         public static string Run(params string[] lines)
         {
-            return RunAs(true, lines);
+            return RunWithDialogs(form => form.Close(), null, lines);
         }
 
         public static string RunAs(bool registered, params string[] lines)
@@ -75,7 +76,7 @@ namespace FENROTOR.AcDbMgd.Tests
         public static string RunWithDialogs(Action<Form> drive, List<string> shown, params string[] lines)
         {
             string output = null;
-            WithDialogs(drive, shown, () => output = Run(lines));
+            WithDialogs(drive, shown, () => output = RunAs(true, lines));
             return output;
         }
 

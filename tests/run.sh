@@ -5,4 +5,4 @@ cd "$(dirname "$0")/.."
 dotnet build tests/FENROTOR.AcDbMgd.Tests.csproj -nologo -v q
 mkdir -p /tmp/acdb
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472)/xunit.console.exe
-xvfb-run -a env MONO_IOMAP=all TMPDIR='/tmp/acdb\' mono "$runner" tests/bin/Debug/FENROTOR.AcDbMgd.Tests.dll -parallel none "$@"
+timeout 1200 xvfb-run -a env MONO_IOMAP=all TMPDIR='/tmp/acdb\' mono "$runner" tests/bin/Debug/FENROTOR.AcDbMgd.Tests.dll -parallel none "$@"
