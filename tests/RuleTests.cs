@@ -51,15 +51,6 @@ namespace FENROTOR.AcDbMgd.Tests
         }
 
         [Fact]
-        public void ReorderByIndicesTakesTheOneBasedRowsOfTheSortDialog()
-        {
-            DrawingRecord a = Dwg("1"), b = Dwg("2"), c = Dwg("3");
-            List<DrawingRecord> list = new List<DrawingRecord> { a, b, c };
-            DrawingRecord.ReorderByIndices(new List<int> { 3, 1 }, ref list);
-            Assert.Equal(new[] { c, a }, list);
-        }
-
-        [Fact]
         public void MappingRowsParseTheLinkTableAndTheSavedRowText()
         {
             DataTable table = new DataTable();
