@@ -111,6 +111,37 @@ namespace FENROTOR.AcDbMgd.Tests
         }
 
         [Fact]
+        public void SettingsBrowsePutsTheChosenDataSourceNameInTheBoxAndConnectFindsIt()
+        {
+            using (Plant plant = new Plant("browse"))
+            {
+                plant.Open();
+                string chosen = null;
+                bool connected = false;
+                Session.RunWithDialogs(form =>
+                {
+                    if (form is acDbSettings)
+                    {
+                        Session.Find<System.Windows.Forms.TextBox>(form, "sourceTextBox").Text = "";
+                        Session.Find<System.Windows.Forms.Button>(form, "browseButton").PerformClick();
+                        chosen = Session.Find<System.Windows.Forms.TextBox>(form, "sourceTextBox").Text;
+                        Session.Find<System.Windows.Forms.Button>(form, "connectButton").PerformClick();
+                        connected = Session.Find<System.Windows.Forms.Button>(form, "okButton").Enabled;
+                        form.Close();
+                    }
+                    else
+                    {
+                        // The file dialog: type the chosen file's whole path and open it.
+                        form.Controls.OfType<System.Windows.Forms.ComboBox>().First(b => b.DropDownStyle == System.Windows.Forms.ComboBoxStyle.DropDown).Text = plant.DataSource;
+                        form.Controls.OfType<System.Windows.Forms.Button>().First(b => b.Text == "Open").PerformClick();
+                    }
+                }, null, "AcDbSettings", "CLOSE");
+                Assert.Equal("browse", chosen);
+                Assert.True(connected);
+            }
+        }
+
+        [Fact]
         public void AcDbInsertPlacesTheListedBlocksThatTheDrawingLacks()
         {
             using (Plant plant = new Plant("insert", direction: "DB to DWG"))

@@ -141,7 +141,7 @@ namespace Localization
         public static string aH() => "|";
 
         // ---- Data source files ----
-        public static string ah() => "\\";
+        public static string ah() => System.IO.Path.DirectorySeparatorChar.ToString();
         public static string aI() => ".accdb";
         public static string al() => ".";
         public static string ai() => "Provider=" + SyncTool.ThisClass.prov07a + ".12.0;Data Source=";
