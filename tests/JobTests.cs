@@ -31,6 +31,24 @@ namespace FENROTOR.AcDbMgd.Tests
                 string output = Session.Run("AcDbMake");
                 Assert.Contains("registered in the data source", output);
                 Assert.Equal(new[] { plant.Drawing }, Plant.Query(plant.DataSource, "SELECT DrawingName FROM Drawings"));
+
+                // A settings record with only the data source name: the session can't be built,
+                // and the commands end without an error escaping them.
+                string bare = Path.Combine(Session.Profile, "bare.dwg");
+                File.WriteAllText(bare, "xrecord ACDB_SETTINGS\n  text make\n");
+                Session.Run("OPEN " + bare);
+                System.IO.TextWriter console = System.Console.Out;
+                StringWriter escaped = new StringWriter();
+                System.Console.SetOut(escaped);
+                try
+                {
+                    Session.Run("AcDbMake", "AcDbOut");
+                }
+                finally
+                {
+                    System.Console.SetOut(console);
+                }
+                Assert.Equal("", escaped.ToString());
             }
         }
 
@@ -46,6 +64,13 @@ namespace FENROTOR.AcDbMgd.Tests
                 Assert.Equal(new[] { "VALVE|100|" },
                     Plant.Query(plant.DataSource, "SELECT BlockName, Handle, ParentBlock FROM DrawingBlocks"));
                 Assert.Contains("Edited block references: ", output);
+
+                string quoted = Path.Combine(Session.Profile, "o'neil.dwg");
+                File.Copy(plant.Drawing, quoted);
+                Plant.Exec(plant.DataSource, "INSERT INTO Drawings (DrawingName) VALUES (?)", quoted);
+                Session.Run("OPEN " + quoted, "AcDbOut");
+                Assert.Equal(new[] { plant.Drawing, quoted },
+                    Plant.Query(plant.DataSource, "SELECT Drawing FROM DrawingBlocks ORDER BY Drawing DESC"));
             }
         }
 
@@ -89,6 +114,7 @@ namespace FENROTOR.AcDbMgd.Tests
                     {
                         Session.Find<System.Windows.Forms.TextBox>(form, "sourceTextBox").Text = "dialog";
                         Session.Find<System.Windows.Forms.CheckBox>(form, "syncOnOpenCheckBox").Checked = false;
+                        Session.Find<System.Windows.Forms.CheckBox>(form, "enableSyncCheckBox").Checked = false;
                         Session.Find<System.Windows.Forms.Button>(form, "editSyncButton").PerformClick();
                     }
                     else if (form.Name == "smartBlockEditor")
@@ -97,16 +123,27 @@ namespace FENROTOR.AcDbMgd.Tests
                         int row = grid.Rows.Add(null, "NOPE", "TAG", "dialog_parts", "Valves", "MAKER", "DWG to DB");
                         unknownRed = grid.Rows[row].Cells[1].Style.ForeColor == System.Drawing.Color.Red;
                         grid.Rows[row].Cells[1].Value = "PUMP";
+                        grid.Rows.Add(null, "O'RING", "TAG", "dialog_parts", "Valves", "TAG", "Sync");
                         Session.Find<System.Windows.Forms.CheckBox>(form, "checkBoxClear").Checked = true;
                         Session.Find<System.Windows.Forms.Button>(form, "btnOK").PerformClick();
                     }
                 }, shown, "AcDbSettings", "SAVE", "CLOSE");
                 Assert.Equal(new[] { "acDbSettings: AcDb Settings", "SyncForm: Smart Block Editor MAIN" }, shown);
-                Assert.Equal(new[] { "VALVE|TAG|dialog_parts!VALVES!TAG|Sync", "VALVE|SIZE|dialog_parts!VALVES!SIZE|Sync", "PUMP|TAG|dialog_parts!Valves!MAKER|DWG to DB" },
+                Assert.Equal(new[] { "VALVE|TAG|dialog_parts!VALVES!TAG|Sync", "VALVE|SIZE|dialog_parts!VALVES!SIZE|Sync", "PUMP|TAG|dialog_parts!Valves!MAKER|DWG to DB", "O'RING|TAG|dialog_parts!Valves!TAG|Sync" },
                     Plant.Query(plant.DataSource, "SELECT BlockName, AttributeTag, DBConnection, Direction FROM DBLinks ORDER BY ID"));
                 Assert.True(unknownRed);
                 Assert.Contains("MAKER", Plant.Query(plant.Parts, "SELECT name FROM pragma_table_info('Valves')"));
                 Assert.Contains("Sync on open is off.", plant.Open());
+
+                bool syncEnabled = true;
+                Session.RunWithDialogs(form =>
+                {
+                    System.Windows.Forms.CheckBox enableSync = Session.Find<System.Windows.Forms.CheckBox>(form, "enableSyncCheckBox");
+                    syncEnabled = enableSync.Checked;
+                    enableSync.Checked = true;
+                    Session.Find<System.Windows.Forms.Button>(form, "okButton").PerformClick();
+                }, null, "AcDbSettings");
+                Assert.False(syncEnabled);
             }
         }
 
@@ -118,7 +155,7 @@ namespace FENROTOR.AcDbMgd.Tests
                 plant.Open();
                 string chosen = null;
                 bool connected = false;
-                Session.RunWithDialogs(form =>
+                string output = Session.RunWithDialogs(form =>
                 {
                     if (form is acDbSettings)
                     {
@@ -135,9 +172,11 @@ namespace FENROTOR.AcDbMgd.Tests
                         form.Controls.OfType<System.Windows.Forms.ComboBox>().First(b => b.DropDownStyle == System.Windows.Forms.ComboBoxStyle.DropDown).Text = plant.DataSource;
                         form.Controls.OfType<System.Windows.Forms.Button>().First(b => b.Text == "Open").PerformClick();
                     }
-                }, null, "AcDbSettings", "CLOSE");
+                }, null, "-AcDbSettings", "missing", "0", "AcDbSettings", "CLOSE");
                 Assert.Equal("browse", chosen);
                 Assert.True(connected);
+                // The session first loaded the missing data source; the connected one is found.
+                Assert.StartsWith("Data source: browse.\nThe drawing is registered.", output.Substring(output.LastIndexOf("Data source: ")));
             }
         }
 

@@ -208,7 +208,7 @@ namespace Localization
         public static string BR() => "'";
         public static string BS() => "DBLinks";
         public static string Br() => "SELECT * FROM [" + BS() + "]";
-        public static string Bs() => "INSERT INTO [" + BS() + "] ([" + aB() + "], [" + aC() + "], [" + aa() + "], [" + ac() + "]) VALUES ('";
+        public static string Bs() => "INSERT INTO [" + BS() + "] ([" + aB() + "], [" + aC() + "], [" + aa() + "], [" + ac() + "]) VALUES (?, ?, ?, ?)";
         public static string BT() => "', '";
         public static string Bt() => "')";
         public static string BU() => "TEXT(255)";
@@ -306,8 +306,8 @@ namespace Localization
         public static string DE() => "DrawingBlocks";
         public static string De() => "UpdateDrawingTable";
         public static string DF() => "Update the drawing table for ";
-        public static string Df() => BI() + DE() + cu();
-        public static string DG() => "'";
+        public static string Df() => BI() + DE() + "] WHERE [" + Bx() + "] = ";
+        public static string DG() => "?";
         public static string Dg() => ce() + DE() + cF();
         public static string DH() => "\nThe data source has no drawing table.";
         public static string Dh() => "UpdateDrawingTable";

@@ -725,6 +725,7 @@ namespace SyncTool
         {
 
             System.Data.OleDb.OleDbCommand oComm = null;
+            System.Data.OleDb.OleDbDataReader oReader_exist = null;
 
             string oStrP2 = Localization.Messages.b();
             if (db.Connection.Provider == Localization.Messages.BG()
@@ -788,7 +789,7 @@ namespace SyncTool
 
                     if (my_count > 0)
                     {
-                        System.Data.OleDb.OleDbDataReader oReader_exist = oComm.ExecuteReader();
+                        oReader_exist = oComm.ExecuteReader();
 
                         while (oReader_exist.Read())
                         {
@@ -853,6 +854,7 @@ namespace SyncTool
             }
             finally
             {
+                oReader_exist?.Close();
                 if (oComm != null)
                 {
                     oComm.Cancel();
@@ -1034,7 +1036,7 @@ namespace SyncTool
             bool result = false;
             AcDbCommands.GetThisAcDb_Drawing();
             oDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            if (AcDbCommands.currentSession.RecordExists)
+            if (AcDbCommands.currentSession != null && AcDbCommands.currentSession.RecordExists)
             {
                 result = true;
                 try
@@ -1219,10 +1221,12 @@ namespace SyncTool
                             oComm = new OleDbCommand(Localization.Messages.b(), oConn, otran);
 
                             oStrP1 = oStrP1_ + Localization.Messages.Df()
-                                + layout_name + Localization.Messages.DG();
+                                + Localization.Messages.DG();
 
                             oComm.CommandText = oStrP1;
+                            oComm.Parameters.AddWithValue(Localization.Messages.Bx(), layout_name);
                             oEx.ExecuteCommand(oComm);
+                            oComm.Parameters.Clear();
 
                             if (oConn.Provider == Localization.Messages.BF()
                                 || oConn.Provider.Contains(Localization.Messages.Bf())
@@ -1561,9 +1565,9 @@ namespace SyncTool
             }
             catch
             {// could be external block..                                                      
+                Autodesk.AutoCAD.DatabaseServices.Database insertForeignDB = null;
                 try
                 {
-                    Autodesk.AutoCAD.DatabaseServices.Database insertForeignDB;
                     Autodesk.AutoCAD.ApplicationServices.Document doc = null;
 
                     insertForeignDB
@@ -1577,6 +1581,7 @@ namespace SyncTool
                 }
                 catch (Exception ex)
                 {
+                    insertForeignDB?.Dispose();
                     oEx.LogException(ex, Localization.Messages.DS(), Localization.Messages.Ds());
                     return null;
                 }

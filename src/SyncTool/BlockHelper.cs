@@ -404,6 +404,12 @@ namespace SyncTool
                 {
                     complexBlock = false;
                 }
+
+                // The exploded objects are not added to any database, so they are disposed here.
+                foreach (DBObject obj in objs)
+                {
+                    obj.Dispose();
+                }
             }
 
             catch (System.Exception err1)

@@ -105,9 +105,12 @@ namespace SyncTool
                 err = new ErrorLogger();
             }
 
-            // A fresh scope each time, so LoadFailed and LoadError reflect only the flags set on
-            // this or earlier loads; they are never reset to false.
+            // A fresh scope and fresh flags each time, so LoadFailed, LoadError and RecordExists
+            // reflect only this load.
             this.Connection = new ConnectionScope();
+            this.LoadFailed = false;
+            this.LoadError = false;
+            this.RecordExists = false;
 
             try
             {

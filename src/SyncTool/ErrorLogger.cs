@@ -40,6 +40,7 @@ namespace SyncTool
                     {
 
                     }
+                    rk.Close();
 
                 }
             }
@@ -108,8 +109,8 @@ namespace SyncTool
         }
 
         /// <summary>
-        /// Write failures are swallowed so logging never throws into the caller; the writer is not
-        /// closed if WriteLine fails.
+        /// Write failures are swallowed so logging never throws into the caller; the writer is
+        /// closed even if WriteLine fails.
         /// </summary>
         public void AppendToFile(string msg, string filePath)
         {
@@ -129,11 +130,14 @@ namespace SyncTool
                     writer = System.IO.File.CreateText(filePath);
                 }
 
-                writer.WriteLine(msg);
+                using (writer)
+                {
+                    writer.WriteLine(msg);
 
-                writer.Flush();
+                    writer.Flush();
 
-                writer.Close();
+                    writer.Close();
+                }
 
             }
 

@@ -399,6 +399,7 @@ namespace SyncTool
                     this.MarkCell(item.DirectionCell, valid);
                     return;
                 }
+                this.MarkCell(item.DirectionCell, valid);
             }
             else
             {

@@ -237,6 +237,7 @@ namespace FENROTOR.AcDbMgd
             {
                 key.SetValue(Localization.Messages.F(), 0, Microsoft.Win32.RegistryValueKind.DWord);
             }
+            key.Close();
 
             if (syncOnOpenCheckBox.Checked == true)
             {
@@ -282,18 +283,22 @@ namespace FENROTOR.AcDbMgd
 
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Localization.Messages.e());
             int value = 0;
+            int enabled = 1;
             if (key != null)
             {
                 try
                 {
                     value = (int)key.GetValue(Localization.Messages.aJ(), 0);
+                    enabled = (int)key.GetValue(Localization.Messages.F(), 1);
                 }
                 catch
                 {
                     //Non important  
                 }
+                key.Close();
             }
             registryOptionCheckBox.Checked = value != 0;
+            enableSyncCheckBox.Checked = enabled != 0;
         }
 
         /// <summary>
@@ -354,6 +359,10 @@ namespace FENROTOR.AcDbMgd
             {
                 int slashIndex = dialog.FileName.LastIndexOf(Localization.Messages.ah());
                 int dotIndex = dialog.FileName.LastIndexOf(Localization.Messages.al());
+                if (dotIndex < slashIndex)
+                {
+                    dotIndex = dialog.FileName.Length;
+                }
                 int start = slashIndex + 1;
                 int length = dotIndex - slashIndex;
                 sourceTextBox.Text = dialog.FileName.Substring(start, length - 1);
@@ -363,6 +372,7 @@ namespace FENROTOR.AcDbMgd
                 editSyncButton.Enabled = okButton.Enabled;
                 errorProvider.SetError(sourceTextBox, Localization.Messages.b());
             }
+            dialog.Dispose();
         }
 
         /// <summary>
@@ -373,6 +383,7 @@ namespace FENROTOR.AcDbMgd
         private void SourceTextBox_TextChanged(object sender, EventArgs e)
         {
             okButton.Enabled = false;
+            editSyncButton.Enabled = okButton.Enabled;
         }
 
         /// <summary>
@@ -961,7 +972,7 @@ namespace SyncTool
         /// </summary>
         public void SaveMappings()
         {
-            /*Architecture Continue on Error
+            /*A failed insert stops the save: nothing is committed and the error goes to the caller
              */
 
             ConnectionScope scope = FENROTOR.AcDbMgd.AcDbCommands.currentSession.Connection;
@@ -985,18 +996,25 @@ namespace SyncTool
                 {
                     string keys = item.Block + Localization.Messages.ag() + item.Attribute + Localization.Messages.ag() + item.Tag;
                     string direction = SyncItem.DirectionToText(item.Direction);
-                    string query = prefix + Localization.Messages.Bs() + item.Drawing + Localization.Messages.BT() + item.Source + Localization.Messages.BT() + keys + Localization.Messages.BT() + direction + Localization.Messages.Bt();
+                    string query = prefix + Localization.Messages.Bs();
 
                     command.CommandText = query;
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue(Localization.Messages.aB(), item.Drawing ?? Localization.Messages.b());
+                    command.Parameters.AddWithValue(Localization.Messages.aC(), item.Source ?? Localization.Messages.b());
+                    command.Parameters.AddWithValue(Localization.Messages.aa(), keys);
+                    command.Parameters.AddWithValue(Localization.Messages.ac(), direction);
                     try
                     {
                         command.ExecuteNonQuery();
                     }
                     catch (Exception)
                     {
-                        //silently absorbed
+                        //Not committed: disposing the transaction rolls the save back
+                        throw;
                     }
                 }
+                command.Dispose();
 
                 //Operation successful
                 scope.Transaction.Commit();

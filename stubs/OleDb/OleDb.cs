@@ -182,6 +182,11 @@ namespace System.Data.OleDb
         {
             Values.Add(value);
         }
+
+        public void Clear()
+        {
+            Values.Clear();
+        }
     }
 
     public sealed class OleDbCommand : IDisposable

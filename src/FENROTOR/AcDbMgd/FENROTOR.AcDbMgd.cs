@@ -32,10 +32,12 @@ namespace FENROTOR.AcDbMgd
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(Localization.Messages.RegistryKeyPath());
-                if (rk != null)
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(Localization.Messages.RegistryKeyPath()))
                 {
-                    return ((int)rk.GetValue(Localization.Messages.EndUpdateValueName(), 1) != 0);
+                    if (rk != null)
+                    {
+                        return ((int)rk.GetValue(Localization.Messages.EndUpdateValueName(), 1) != 0);
+                    }
                 }
             }
             catch { }
@@ -88,7 +90,8 @@ namespace FENROTOR.AcDbMgd
         //-----------------------------------------
         public static void Initialize()
         {
-            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            // No drawing may be open at load; the messages are then skipped.
+            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
 
             try
             {
@@ -117,7 +120,7 @@ namespace FENROTOR.AcDbMgd
             }
             else
             {
-                ed.WriteMessage(Localization.Messages.NotRegistered());
+                ed?.WriteMessage(Localization.Messages.NotRegistered());
             }
 
         }
@@ -210,11 +213,11 @@ namespace FENROTOR.AcDbMgd
             if (regOK)
             {
                 // Replaces currentSession with a session for the active document. It is released
-                // again further down.
+                // again further down. It stays null when the session could not be built.
                 GetThisAcDb_Drawing();
                 // A new record is saved only for a writable, named drawing that has no record yet
                 // and that loaded without errors.
-                if (!currentSession.DocumentReadOnly && !currentSession.DrawingUnnamed && !currentSession.RecordExists && !currentSession.LoadError && !currentSession.LoadFailed)
+                if (currentSession != null && !currentSession.DocumentReadOnly && !currentSession.DrawingUnnamed && !currentSession.RecordExists && !currentSession.LoadError && !currentSession.LoadFailed)
                 {
                     currentSession.Save(_errorLogger);
 
@@ -596,11 +599,8 @@ namespace FENROTOR.AcDbMgd
                             {
                                 doc.Editor.WriteMessage(Localization.Messages.DoneMessage());
 
-                                // This records the name without attaching a BeginSave handler,
-                                // unlike addCallback. After this, a later addCallback for the same
-                                // name will not attach the handler.
-                                if (!modifingDocList.Contains(doc.Name))
-                                    modifingDocList.Add(doc.Name);
+                                // Records the name and attaches the BeginSave handler.
+                                addCallback(doc);
                                 doc.Editor.WriteMessage(Localization.Messages.LogRecordDoneMessage());
                             }
                             else
@@ -691,28 +691,30 @@ namespace FENROTOR.AcDbMgd
         
         static void CloseThisOpenedBlockRef(Document doc)
         {
-            Transaction tr = doc.TransactionManager.StartTransaction();
-            BlockTable bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-
-            ArrayList deleteList = new ArrayList();
-
-            // Matches are collected first, because an ArrayList cannot be changed while it is
-            // being enumerated.
-            foreach (ObjectId oid in editedBrefIds)
+            using (Transaction tr = doc.TransactionManager.StartTransaction())
             {
-                if (doc.Database.Equals(oid.Database))
+                BlockTable bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
+
+                ArrayList deleteList = new ArrayList();
+
+                // Matches are collected first, because an ArrayList cannot be changed while it is
+                // being enumerated.
+                foreach (ObjectId oid in editedBrefIds)
                 {
-                    deleteList.Add(oid);
+                    if (doc.Database.Equals(oid.Database))
+                    {
+                        deleteList.Add(oid);
+                    }
                 }
-            }
 
-            foreach (ObjectId oid in deleteList)
-            {
-                editedBrefIds.Remove(oid);
-            }
+                foreach (ObjectId oid in deleteList)
+                {
+                    editedBrefIds.Remove(oid);
+                }
 
-            // Aborting is enough, because the transaction is used only for reading.
-            tr.Abort();   // since nothin is modified in this routine
+                // Aborting is enough, because the transaction is used only for reading.
+                tr.Abort();   // since nothin is modified in this routine
+            }
         }
 
         public void AcDbSetupDatabase()
