@@ -37,7 +37,7 @@ namespace FENROTOR.AcDbMgd.Tests
                 string bare = Path.Combine(Session.Profile, "bare.dwg");
                 File.WriteAllText(bare, "xrecord ACDB_SETTINGS\n  text make\n");
                 Session.Run("OPEN " + bare);
-                System.IO.TextWriter console = System.Console.Out;
+                TextWriter console = System.Console.Out;
                 StringWriter escaped = new StringWriter();
                 System.Console.SetOut(escaped);
                 try
