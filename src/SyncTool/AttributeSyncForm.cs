@@ -22,60 +22,60 @@ namespace SyncTool
             this.columnList.Items.Insert(0, Messages.bt());
         }
 
-        public void LoadSyncRow(Dictionary<string, AccessDatabaseFile> g, Dictionary<string, List<string>> h, SyncItem i)
+        public void LoadSyncRow(Dictionary<string, AccessDatabaseFile> databases, Dictionary<string, List<string>> attributesByBlock, SyncItem item)
         {
-            this.databases = g;
-            this.attributesByDrawing = h;
-            this.syncItem = i;
-            this.FillList(this.drawingList, this.attributesByDrawing.Keys);
+            this.databases = databases;
+            this.attributesByBlock = attributesByBlock;
+            this.syncItem = item;
+            this.FillList(this.blockList, this.attributesByBlock.Keys);
             this.FillList(this.databaseList, this.databases.Keys);
             // A row with neither Attribute nor Block set counts as new and is prefilled from the
             // last saved row, which okButton_Click writes.
-            if (i.Attribute == null && i.Block == null)
+            if (item.Attribute == null && item.Block == null)
             {
                 string text = FENROTOR.AcDbMgd.Properties.Settings.Default.SaveAttSyncRow;
-                i.ParseLine(text);
+                item.ParseLine(text);
             }
-            // The order matters. Selecting a drawing, database or table fires its
+            // The order matters. Selecting a block, database or table fires its
             // SelectedIndexChanged, which refills the next list before that list's item is
             // selected.
-            this.drawingList.SelectedItem = i.Drawing;
-            this.AttributeList.SelectedItem = i.Source;
-            this.databaseList.SelectedItem = i.Block;
-            this.tableList.SelectedItem = i.Attribute;
-            this.columnList.SelectedItem = i.Tag;
-            this.directionCombo.Text = SyncItem.DirectionToText(i.Direction);
+            this.blockList.SelectedItem = item.Drawing;
+            this.AttributeList.SelectedItem = item.Source;
+            this.databaseList.SelectedItem = item.Block;
+            this.tableList.SelectedItem = item.Attribute;
+            this.columnList.SelectedItem = item.Tag;
+            this.directionCombo.Text = SyncItem.DirectionToText(item.Direction);
         }
 
-        private void FillList(ListBox g, ICollection<string> h)
+        private void FillList(ListBox list, ICollection<string> items)
         {
             string text;
             // With no selection, SelectedItem is null and ToString throws. The catch falls back to
             // Messages.b() as the text to reselect.
             try
             {
-                text = g.SelectedItem.ToString();
+                text = list.SelectedItem.ToString();
             }
             catch
             {
                 text = Messages.b();
             }
-            g.Items.Clear();
-            foreach (string text2 in h)
+            list.Items.Clear();
+            foreach (string text2 in items)
             {
-                g.Items.Add(text2);
+                list.Items.Add(text2);
             }
             // This reselects the previous item only if its text is among the new items.
-            g.SelectedItem = text;
+            list.SelectedItem = text;
         }
 
-        private void drawingList_SelectedIndexChanged(object g, EventArgs h)
+        private void blockList_SelectedIndexChanged(object sender, EventArgs e)
         {
             // Lookup or null failures, for example while nothing is selected, are ignored and
             // leave the dependent list as it was.
             try
             {
-                List<string> collection = this.attributesByDrawing[this.drawingList.SelectedItem.ToString()];
+                List<string> collection = this.attributesByBlock[this.blockList.SelectedItem.ToString()];
                 this.FillList(this.AttributeList, collection);
             }
             catch
@@ -83,7 +83,7 @@ namespace SyncTool
             }
         }
 
-        private void databaseList_SelectedIndexChanged(object g, EventArgs h)
+        private void databaseList_SelectedIndexChanged(object sender, EventArgs e)
         {
             try
             {
@@ -95,7 +95,7 @@ namespace SyncTool
             }
         }
 
-        private void tableList_SelectedIndexChanged(object g, EventArgs h)
+        private void tableList_SelectedIndexChanged(object sender, EventArgs e)
         {
             try
             {
@@ -123,7 +123,7 @@ namespace SyncTool
             }
         }
 
-        private void attributeList_SelectedIndexChanged(object g, EventArgs h)
+        private void attributeList_SelectedIndexChanged(object sender, EventArgs e)
         {
             // Several attributes with no column chosen defaults the column to the extra first
             // entry at index 0.
@@ -133,7 +133,7 @@ namespace SyncTool
             }
         }
 
-        private void okButton_Click(object g, EventArgs h)
+        private void okButton_Click(object sender, EventArgs e)
         {
             // The dialog is hidden first, and the caller reads DialogResult once it returns.
             base.DialogResult = DialogResult.OK;
@@ -141,9 +141,9 @@ namespace SyncTool
             // Only lists with a selection overwrite the row, so unselected lists keep the row's
             // earlier values. With several attributes selected, only the first selected one is
             // stored.
-            if (this.drawingList.SelectedIndex >= 0)
+            if (this.blockList.SelectedIndex >= 0)
             {
-                this.syncItem.Drawing = this.drawingList.SelectedItem.ToString();
+                this.syncItem.Drawing = this.blockList.SelectedItem.ToString();
             }
             if (this.AttributeList.SelectedIndex >= 0)
             {
@@ -168,7 +168,7 @@ namespace SyncTool
             FENROTOR.AcDbMgd.Properties.Settings.Default.Save();
         }
 
-        private void cancelButton_Click(object g, EventArgs h)
+        private void cancelButton_Click(object sender, EventArgs e)
         {
             // Closing without saving returns DialogResult.Cancel, which is set on the button.
             base.Close();
@@ -188,12 +188,12 @@ namespace SyncTool
             this.components = new Container();
             this.okButton = new Button();
             this.cancelButton = new Button();
-            this.drawingList = new ListBox();
+            this.blockList = new ListBox();
             this.AttributeList = new ListBox();
             this.databaseList = new ListBox();
             this.tableList = new ListBox();
             this.columnList = new ListBox();
-            this.drawingLabel = new Label();
+            this.blockLabel = new Label();
             this.attributeLabel = new Label();
             this.databaseLabel = new Label();
             this.tableLabel = new Label();
@@ -219,14 +219,14 @@ namespace SyncTool
             this.cancelButton.Text = Messages.ax();
             this.cancelButton.UseVisualStyleBackColor = true;
             this.cancelButton.Click += this.cancelButton_Click;
-            this.drawingList.Anchor = (AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
-            this.drawingList.FormattingEnabled = true;
-            this.drawingList.Location = new Point(11, 33);
-            this.drawingList.Name = Messages.bu();
-            this.drawingList.Size = new Size(186, 251);
-            this.drawingList.Sorted = true;
-            this.drawingList.TabIndex = 5;
-            this.drawingList.SelectedIndexChanged += this.drawingList_SelectedIndexChanged;
+            this.blockList.Anchor = (AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
+            this.blockList.FormattingEnabled = true;
+            this.blockList.Location = new Point(11, 33);
+            this.blockList.Name = Messages.bu();
+            this.blockList.Size = new Size(186, 251);
+            this.blockList.Sorted = true;
+            this.blockList.TabIndex = 5;
+            this.blockList.SelectedIndexChanged += this.blockList_SelectedIndexChanged;
             this.AttributeList.Anchor = (AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right);
             this.AttributeList.FormattingEnabled = true;
             this.AttributeList.Location = new Point(203, 33);
@@ -260,12 +260,12 @@ namespace SyncTool
             this.columnList.Size = new Size(168, 251);
             this.columnList.Sorted = true;
             this.columnList.TabIndex = 9;
-            this.drawingLabel.AutoSize = true;
-            this.drawingLabel.Location = new Point(8, 9);
-            this.drawingLabel.Name = Messages.bx();
-            this.drawingLabel.Size = new Size(67, 13);
-            this.drawingLabel.TabIndex = 10;
-            this.drawingLabel.Text = Messages.bY();
+            this.blockLabel.AutoSize = true;
+            this.blockLabel.Location = new Point(8, 9);
+            this.blockLabel.Name = Messages.bx();
+            this.blockLabel.Size = new Size(67, 13);
+            this.blockLabel.TabIndex = 10;
+            this.blockLabel.Text = Messages.bY();
             this.attributeLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right);
             this.attributeLabel.AutoSize = true;
             this.attributeLabel.Location = new Point(200, 9);
@@ -318,12 +318,12 @@ namespace SyncTool
             base.Controls.Add(this.tableLabel);
             base.Controls.Add(this.databaseLabel);
             base.Controls.Add(this.attributeLabel);
-            base.Controls.Add(this.drawingLabel);
+            base.Controls.Add(this.blockLabel);
             base.Controls.Add(this.columnList);
             base.Controls.Add(this.tableList);
             base.Controls.Add(this.databaseList);
             base.Controls.Add(this.AttributeList);
-            base.Controls.Add(this.drawingList);
+            base.Controls.Add(this.blockList);
             base.Controls.Add(this.okButton);
             base.Controls.Add(this.cancelButton);
             base.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -342,7 +342,7 @@ namespace SyncTool
 
         private Dictionary<string, AccessDatabaseFile> databases;
 
-        private Dictionary<string, List<string>> attributesByDrawing;
+        private Dictionary<string, List<string>> attributesByBlock;
 
         private SyncItem syncItem;
 
@@ -352,7 +352,7 @@ namespace SyncTool
 
         private Button cancelButton;
 
-        private ListBox drawingList;
+        private ListBox blockList;
 
         private ListBox databaseList;
 
@@ -360,7 +360,7 @@ namespace SyncTool
 
         private ListBox columnList;
 
-        private Label drawingLabel;
+        private Label blockLabel;
 
         private Label attributeLabel;
 
