@@ -60,7 +60,7 @@ namespace FENROTOR.AcDbMgd.Tests
             }
             SyncItem item = new SyncItem();
             item.Load(table.Rows.Add("7", "Valve", "Size", "parts!Valves!SIZE", "db to dwg"));
-            Assert.Equal(new[] { "VALVE", "Size", "parts", "VALVES", "SIZE", "7" }, new[] { item.Drawing, item.Source, item.Block, item.Attribute, item.Tag, item.Table });
+            Assert.Equal(new[] { "VALVE", "Size", "parts", "VALVES", "SIZE", "7" }, new[] { item.BlockName, item.AttributeTag, item.Database, item.Table, item.Column, item.Id });
             Assert.Equal(SyncDirection.DBtoDWG, item.Direction);
             Assert.Equal("VALVE|Size|parts|VALVES|SIZE|DB to DWG", item.ToString());
 

@@ -4,15 +4,15 @@ namespace SyncTool
 {
     class SyncItem
     {
+        public string Id;
+
+        public string BlockName;
+
+        public string AttributeTag;
+        public string Database;
+
         public string Table;
-
-        public string Drawing;
-
-        public string Source;
-        public string Block;
-
-        public string Attribute;
-        public string Tag;
+        public string Column;
 
         // Update Direction
         public FENROTOR.AcDbMgd.SyncDirection Direction;     // DB -> DWG , DWG -> DB, BIDIRECT , NONE
@@ -20,30 +20,30 @@ namespace SyncTool
         public bool IsNew;
         public bool IsDuplicate;
 
-        public System.Windows.Forms.DataGridViewCell DrawingCell;
-        public System.Windows.Forms.DataGridViewCell BlockCell;
-        public System.Windows.Forms.DataGridViewCell AttributeCell;
-        public System.Windows.Forms.DataGridViewCell TagCell;
-        public System.Windows.Forms.DataGridViewCell DirectionCell;
-        public System.Windows.Forms.DataGridViewCell SourceCell;
+        public System.Windows.Forms.DataGridViewCell BlockNameCell;
+        public System.Windows.Forms.DataGridViewCell AttributeTagCell;
+        public System.Windows.Forms.DataGridViewCell DatabaseCell;
+        public System.Windows.Forms.DataGridViewCell TableCell;
+        public System.Windows.Forms.DataGridViewCell ColumnCell;
+        public System.Windows.Forms.DataGridViewCell IdCell;
         public System.Windows.Forms.DataGridViewComboBoxCell DirectionComboCell;
 
         public void Load(System.Data.DataRow row, bool keepCase = false)
         {
             // keys
             string[] keys = row[Localization.Messages.aa()].ToString().Split(new char[] { '!' });
-            Block = keys[0];
-            Attribute = keys[1];
-            Tag = keys[2];
+            Database = keys[0];
+            Table = keys[1];
+            Column = keys[2];
 
-            Drawing = row[Localization.Messages.aB()].ToString();
-            Table = row[Localization.Messages.ab()].ToString();
+            BlockName = row[Localization.Messages.aB()].ToString();
+            Id = row[Localization.Messages.ab()].ToString();
             if (!keepCase)
             {
-                Attribute = Attribute.ToUpper();
-                Drawing = Drawing.ToUpper();
+                Table = Table.ToUpper();
+                BlockName = BlockName.ToUpper();
             }
-            Source = row[Localization.Messages.aC()].ToString();
+            AttributeTag = row[Localization.Messages.aC()].ToString();
 
             // Synchronize Direction
             Direction = ParseDirection(row[Localization.Messages.ac()].ToString());
@@ -75,12 +75,12 @@ namespace SyncTool
 
         public string MatchKey()
         {
-            return (Drawing + Localization.Messages.ag() + Source + Localization.Messages.ag() + Block + Localization.Messages.ag() + Attribute + Localization.Messages.ag() + Tag).ToUpper();
+            return (BlockName + Localization.Messages.ag() + AttributeTag + Localization.Messages.ag() + Database + Localization.Messages.ag() + Table + Localization.Messages.ag() + Column).ToUpper();
         }
 
         public override string ToString()
         {
-            return Drawing + Localization.Messages.aH() + Source + Localization.Messages.aH() + Block + Localization.Messages.aH() + Attribute + Localization.Messages.aH() + Tag + Localization.Messages.aH() + DirectionToText(Direction);
+            return BlockName + Localization.Messages.aH() + AttributeTag + Localization.Messages.aH() + Database + Localization.Messages.aH() + Table + Localization.Messages.aH() + Column + Localization.Messages.aH() + DirectionToText(Direction);
         }
 
         public void ParseLine(string line)
@@ -88,11 +88,11 @@ namespace SyncTool
             try
             {
                 string[] parts = line.Split(new char[] { '|' });
-                Drawing = parts[0];
-                Source = parts[1];
-                Block = parts[2];
-                Attribute = parts[3];
-                Tag = parts[4];
+                BlockName = parts[0];
+                AttributeTag = parts[1];
+                Database = parts[2];
+                Table = parts[3];
+                Column = parts[4];
                 Direction = ParseDirection(parts[5]);
             }
             catch
@@ -994,14 +994,14 @@ namespace SyncTool
 
                 foreach (SyncItem item in Mappings)
                 {
-                    string keys = item.Block + Localization.Messages.ag() + item.Attribute + Localization.Messages.ag() + item.Tag;
+                    string keys = item.Database + Localization.Messages.ag() + item.Table + Localization.Messages.ag() + item.Column;
                     string direction = SyncItem.DirectionToText(item.Direction);
                     string query = prefix + Localization.Messages.Bs();
 
                     command.CommandText = query;
                     command.Parameters.Clear();
-                    command.Parameters.AddWithValue(Localization.Messages.aB(), item.Drawing ?? Localization.Messages.b());
-                    command.Parameters.AddWithValue(Localization.Messages.aC(), item.Source ?? Localization.Messages.b());
+                    command.Parameters.AddWithValue(Localization.Messages.aB(), item.BlockName ?? Localization.Messages.b());
+                    command.Parameters.AddWithValue(Localization.Messages.aC(), item.AttributeTag ?? Localization.Messages.b());
                     command.Parameters.AddWithValue(Localization.Messages.aa(), keys);
                     command.Parameters.AddWithValue(Localization.Messages.ac(), direction);
                     try

@@ -29,9 +29,9 @@ namespace SyncTool
             this.syncItem = item;
             this.FillList(this.blockList, this.attributesByBlock.Keys);
             this.FillList(this.databaseList, this.databases.Keys);
-            // A row with neither Attribute nor Block set counts as new and is prefilled from the
+            // A row with neither Table nor Database set counts as new and is prefilled from the
             // last saved row, which okButton_Click writes.
-            if (item.Attribute == null && item.Block == null)
+            if (item.Table == null && item.Database == null)
             {
                 string text = FENROTOR.AcDbMgd.Properties.Settings.Default.SaveAttSyncRow;
                 item.ParseLine(text);
@@ -39,11 +39,11 @@ namespace SyncTool
             // The order matters. Selecting a block, database or table fires its
             // SelectedIndexChanged, which refills the next list before that list's item is
             // selected.
-            this.blockList.SelectedItem = item.Drawing;
-            this.AttributeList.SelectedItem = item.Source;
-            this.databaseList.SelectedItem = item.Block;
-            this.tableList.SelectedItem = item.Attribute;
-            this.columnList.SelectedItem = item.Tag;
+            this.blockList.SelectedItem = item.BlockName;
+            this.AttributeList.SelectedItem = item.AttributeTag;
+            this.databaseList.SelectedItem = item.Database;
+            this.tableList.SelectedItem = item.Table;
+            this.columnList.SelectedItem = item.Column;
             this.directionCombo.Text = SyncItem.DirectionToText(item.Direction);
         }
 
@@ -143,23 +143,23 @@ namespace SyncTool
             // stored.
             if (this.blockList.SelectedIndex >= 0)
             {
-                this.syncItem.Drawing = this.blockList.SelectedItem.ToString();
+                this.syncItem.BlockName = this.blockList.SelectedItem.ToString();
             }
             if (this.AttributeList.SelectedIndex >= 0)
             {
-                this.syncItem.Source = this.AttributeList.SelectedItem.ToString();
+                this.syncItem.AttributeTag = this.AttributeList.SelectedItem.ToString();
             }
             if (this.databaseList.SelectedIndex >= 0)
             {
-                this.syncItem.Block = this.databaseList.SelectedItem.ToString();
+                this.syncItem.Database = this.databaseList.SelectedItem.ToString();
             }
             if (this.tableList.SelectedIndex >= 0)
             {
-                this.syncItem.Attribute = this.tableList.SelectedItem.ToString();
+                this.syncItem.Table = this.tableList.SelectedItem.ToString();
             }
             if (this.columnList.SelectedIndex >= 0)
             {
-                this.syncItem.Tag = this.columnList.SelectedItem.ToString();
+                this.syncItem.Column = this.columnList.SelectedItem.ToString();
             }
             this.syncItem.Direction = SyncItem.ParseDirection(this.directionCombo.Text);
             string text = this.syncItem.ToString();

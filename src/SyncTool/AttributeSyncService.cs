@@ -695,7 +695,7 @@ namespace SyncTool
                         catch (Exception ex)
                         {
                             string msg = Localization.Messages.cP() + ex.Message + Localization.Messages.c();
-                            msg += Localization.Messages.cp() + dbitem.Drawing + Localization.Messages.cQ() + dbitem.Source + Localization.Messages.cq() + dRow[Localization.Messages.aa()]?.ToString() + ex.Message + Localization.Messages.c();
+                            msg += Localization.Messages.cp() + dbitem.BlockName + Localization.Messages.cQ() + dbitem.AttributeTag + Localization.Messages.cq() + dRow[Localization.Messages.aa()]?.ToString() + ex.Message + Localization.Messages.c();
                             oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cR());
                         }
                     }
@@ -734,7 +734,7 @@ namespace SyncTool
                 oStrP2 = Localization.Messages.BH();
             }
 
-            string blk_name = dbitem.Attribute;
+            string blk_name = dbitem.Table;
             // Ensure the table has the extra columns first..
             if (this.FixTableErrorIfNeed(blk_name, db) == false)
             {
@@ -751,14 +751,14 @@ namespace SyncTool
             }
 
             int indx1 = (int)dbitem.Direction;
-            string where_str = indx1.ToString() + dbitem.Source + Localization.Messages.ag() + dbitem.Tag;
+            string where_str = indx1.ToString() + dbitem.AttributeTag + Localization.Messages.ag() + dbitem.Column;
             try
             {
                 // if this is the first instance for a TB, add it into dwgSyncedList
                 DrawingRecord existing_bv = null;
                 foreach (DrawingRecord bv in dwgSyncedList)
                 {
-                    if (bv.fileName == db.FilePath && bv.blockName.ToUpper() == blk_name.ToUpper() && bv.displayName.ToUpper() == dbitem.Drawing.ToUpper())
+                    if (bv.fileName == db.FilePath && bv.blockName.ToUpper() == blk_name.ToUpper() && bv.displayName.ToUpper() == dbitem.BlockName.ToUpper())
                     {
                         existing_bv = bv;
                         break;
@@ -770,7 +770,7 @@ namespace SyncTool
                     existing_bv.fileName = db.FilePath;     //DB tab.
                     existing_bv.parentName = Localization.Messages.y();
                     existing_bv.blockName = blk_name;
-                    existing_bv.displayName = dbitem.Drawing;
+                    existing_bv.displayName = dbitem.BlockName;
 
                     dwgSyncedList.Add(existing_bv);
                 }
@@ -793,7 +793,7 @@ namespace SyncTool
 
                         while (oReader_exist.Read())
                         {
-                            if (oReader_exist[Localization.Messages.aB()].ToString().ToUpper() == dbitem.Drawing)//partName
+                            if (oReader_exist[Localization.Messages.aB()].ToString().ToUpper() == dbitem.BlockName)//partName
                             {
 
                                 DrawingRecord r1 = new DrawingRecord();
@@ -828,13 +828,13 @@ namespace SyncTool
 
                                 try
                                 {
-                                    string Status = oReader_exist[dbitem.Tag].ToString();
+                                    string Status = oReader_exist[dbitem.Column].ToString();
                                     r1.attributes.Add(new KeyValuePair<string, string>(where_str, Status));
                                 }
                                 catch
                                 {
-                                    string msg = Localization.Messages.cW() + dbitem.Tag + Localization.Messages.cw() + dbitem.Attribute 
-                                        + Localization.Messages.cX() + dbitem.Block + Localization.Messages.c();
+                                    string msg = Localization.Messages.cW() + dbitem.Column + Localization.Messages.cw() + dbitem.Table 
+                                        + Localization.Messages.cX() + dbitem.Database + Localization.Messages.c();
                                     oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cU() + DocumentName);
                                 }
 
@@ -1131,9 +1131,9 @@ namespace SyncTool
 
             foreach (SyncItem synced_rf in dic_SYNCDB.Values)
             {
-                if (!exist_refs_list.Contains(synced_rf.Drawing))
+                if (!exist_refs_list.Contains(synced_rf.BlockName))
                 {
-                    exist_refs_list.Add(synced_rf.Drawing);
+                    exist_refs_list.Add(synced_rf.BlockName);
                 }
             }
 

@@ -16,9 +16,9 @@ namespace SyncTool
     {
         private Toolbox.datagridSpreadsheet spreadsheet;
 
-        public Dictionary<string, AccessDatabaseFile> tableMappings;
+        public Dictionary<string, AccessDatabaseFile> databases;
 
-        public Dictionary<string, List<string>> tableColumns;
+        public Dictionary<string, List<string>> attributesByBlock;
 
         public SyncMappingStore document;
 
@@ -53,15 +53,15 @@ namespace SyncTool
 
         private DataGridViewTextBoxColumn indexColumn;
 
-        private DataGridViewTextBoxColumn drawingColumn;
+        private DataGridViewTextBoxColumn blockNameColumn;
 
-        private DataGridViewTextBoxColumn blockColumn;
+        private DataGridViewTextBoxColumn attributeTagColumn;
 
-        private DataGridViewTextBoxColumn attributeColumn;
+        private DataGridViewTextBoxColumn databaseColumn;
 
-        private DataGridViewTextBoxColumn tagColumn;
+        private DataGridViewTextBoxColumn tableColumn;
 
-        private DataGridViewTextBoxColumn versionColumn;
+        private DataGridViewTextBoxColumn columnNameColumn;
 
         private DataGridViewComboBoxColumn directionColumn;
 
@@ -110,14 +110,14 @@ namespace SyncTool
 
         private void LoadData()
         {
-            // tableMappings is filled whether or not a drawing is open; tableColumns and document
+            // databases is filled whether or not a drawing is open; attributesByBlock and document
             // are set only for a drawing.
-            DatabaseHelper.LoadDatabases(ref this.tableMappings);
+            DatabaseHelper.LoadDatabases(ref this.databases);
             AcDbCommands.GetThisAcDb_Drawing();
             if (AcDbCommands.currentSession.isDwg)
             {
                 this.document = new SyncMappingStore();
-                BlockHelper.CollectAttributeTags(ref this.tableColumns);
+                BlockHelper.CollectAttributeTags(ref this.attributesByBlock);
             }
         }
 
@@ -131,7 +131,7 @@ namespace SyncTool
             // otherwise they stay pending on the database objects.
             if (this.clearCheckBox.Checked)
             {
-                foreach (AccessDatabaseFile current in this.tableMappings.Values)
+                foreach (AccessDatabaseFile current in this.databases.Values)
                 {
                     current.ApplyColumnChanges();
                 }
@@ -158,7 +158,7 @@ namespace SyncTool
 
         /// <summary>
         /// Writes one item's fields into its row and rebinds the item's cell references to that
-        /// row. Each cell takes the field whose name is one step along; ReadItem reads them back
+        /// row. Each cell takes the field of its own name; ReadItem reads them back
         /// the same way, so the two must stay matched.
         /// </summary>
         private void ShowItem(DataGridViewRow row, SyncItem item)
@@ -168,12 +168,12 @@ namespace SyncTool
             // bulk fill leaves that fill's suppression in place.
             bool wasUpdating = this.updating;
             this.updating = true;
-            item.SourceCell.Value = item.Table;
-            item.DrawingCell.Value = item.Drawing;
-            item.BlockCell.Value = item.Source;
-            item.AttributeCell.Value = item.Block;
-            item.TagCell.Value = item.Attribute;
-            item.DirectionCell.Value = item.Tag;
+            item.IdCell.Value = item.Id;
+            item.BlockNameCell.Value = item.BlockName;
+            item.AttributeTagCell.Value = item.AttributeTag;
+            item.DatabaseCell.Value = item.Database;
+            item.TableCell.Value = item.Table;
+            item.ColumnCell.Value = item.Column;
             item.DirectionComboCell.Value = SyncItem.DirectionToText(item.Direction);
             this.updating = wasUpdating;
             if (!wasUpdating)
@@ -200,7 +200,7 @@ namespace SyncTool
                     {
                         // Every saved row whose database name matches a loaded database records a
                         // column there, whether or not its cells passed validation.
-                        database.AddColumnToTable(current.Tag, current.Attribute);
+                        database.AddColumnToTable(current.Column, current.Table);
                     }
                 }
             }
@@ -247,18 +247,18 @@ namespace SyncTool
         }
 
         /// <summary>
-        /// Looks up the database named in item.Block, ignoring case. Returns null when the name is
+        /// Looks up the database named in item.Database, ignoring case. Returns null when the name is
         /// missing or unknown, and the first match when several names differ only by case.
         /// </summary>
         private AccessDatabaseFile FindDatabase(SyncItem item)
         {
-            if (item.Block == null)
+            if (item.Database == null)
             {
                 return null;
             }
-            foreach (AccessDatabaseFile current in this.tableMappings.Values)
+            foreach (AccessDatabaseFile current in this.databases.Values)
             {
-                if (current.Name.ToUpper() == item.Block.ToUpper())
+                if (current.Name.ToUpper() == item.Database.ToUpper())
                 {
                     return current;
                 }
@@ -294,15 +294,15 @@ namespace SyncTool
             string key = null;
             AccessDatabaseFile database;
             // An empty name passes, so a blank cell is never flagged.
-            if (item.Drawing == null)
+            if (item.BlockName == null)
             {
                 valid = true;
             }
             else
             {
-                foreach (string current in this.tableColumns.Keys)
+                foreach (string current in this.attributesByBlock.Keys)
                 {
-                    if (current.ToUpper() == item.Drawing.ToUpper())
+                    if (current.ToUpper() == item.BlockName.ToUpper())
                     {
                         valid = true;
                         key = current;
@@ -310,14 +310,14 @@ namespace SyncTool
                     }
                 }
             }
-            this.MarkCell(item.DrawingCell, valid);
+            this.MarkCell(item.BlockNameCell, valid);
             // key is still null when the name was empty, so the next cell is then marked with the
-            // result just given to the drawing cell.
+            // result just given to the block name cell.
             if (valid && key != null)
             {
                 valid = false;
-                List<string> list = this.tableColumns[key];
-                if (item.Source == null)
+                List<string> list = this.attributesByBlock[key];
+                if (item.AttributeTag == null)
                 {
                     valid = true;
                 }
@@ -325,7 +325,7 @@ namespace SyncTool
                 {
                     foreach (string current in list)
                     {
-                        if (current.ToUpper() == item.Source.ToUpper())
+                        if (current.ToUpper() == item.AttributeTag.ToUpper())
                         {
                             valid = true;
                             key = current;
@@ -334,11 +334,11 @@ namespace SyncTool
                     }
                 }
             }
-            this.MarkCell(item.BlockCell, valid);
+            this.MarkCell(item.AttributeTagCell, valid);
             // The database check starts over and does not depend on the two cells to its left.
             valid = false;
             database = null;
-            if (item.Block == null)
+            if (item.Database == null)
             {
                 valid = true;
             }
@@ -351,14 +351,14 @@ namespace SyncTool
                     valid = true;
                 }
             }
-            this.MarkCell(item.AttributeCell, valid);
+            this.MarkCell(item.DatabaseCell, valid);
             if (valid && database != null)
             {
                 valid = false;
                 key = null;
-                // TagCell is always bound by ReadItem, so this is never true; an empty attribute
+                // TableCell is always bound by ReadItem, so this is never true; an empty attribute
                 // fails the loop below, though MarkCell still shows an empty cell as valid.
-                if (item.TagCell == null)
+                if (item.TableCell == null)
                 {
                     valid = true;
                 }
@@ -366,7 +366,7 @@ namespace SyncTool
                 {
                     foreach (string current in database.TableColumns.Keys)
                     {
-                        if (item.Attribute != null && current.ToUpper() == item.Attribute.ToUpper())
+                        if (item.Table != null && current.ToUpper() == item.Table.ToUpper())
                         {
                             valid = true;
                             key = current;
@@ -374,12 +374,12 @@ namespace SyncTool
                         }
                     }
                 }
-                this.MarkCell(item.TagCell, valid);
+                this.MarkCell(item.TableCell, valid);
                 if (valid && key != null)
                 {
                     List<string> columns = database.TableColumns[key];
                     valid = false;
-                    if (item.Tag == null)
+                    if (item.Column == null)
                     {
                         valid = true;
                     }
@@ -387,7 +387,7 @@ namespace SyncTool
                     {
                         foreach (string current in columns)
                         {
-                            if (current.ToUpper() == item.Tag.ToUpper())
+                            if (current.ToUpper() == item.Column.ToUpper())
                             {
                                 valid = true;
                                 break;
@@ -396,15 +396,15 @@ namespace SyncTool
                     }
                     // This returns early. The else branch below runs only when no database was
                     // found, or its name was empty.
-                    this.MarkCell(item.DirectionCell, valid);
+                    this.MarkCell(item.ColumnCell, valid);
                     return;
                 }
-                this.MarkCell(item.DirectionCell, valid);
+                this.MarkCell(item.ColumnCell, valid);
             }
             else
             {
-                this.MarkCell(item.TagCell, valid);
-                this.MarkCell(item.DirectionCell, valid);
+                this.MarkCell(item.TableCell, valid);
+                this.MarkCell(item.ColumnCell, valid);
             }
         }
 
@@ -438,12 +438,12 @@ namespace SyncTool
         /// </summary>
         private void BindCells(SyncItem item, DataGridViewRow row)
         {
-            item.SourceCell = row.Cells[this.indexColumn.Index];
-            item.DrawingCell = row.Cells[this.drawingColumn.Index];
-            item.BlockCell = row.Cells[this.blockColumn.Index];
-            item.AttributeCell = row.Cells[this.attributeColumn.Index];
-            item.TagCell = row.Cells[this.tagColumn.Index];
-            item.DirectionCell = row.Cells[this.versionColumn.Index];
+            item.IdCell = row.Cells[this.indexColumn.Index];
+            item.BlockNameCell = row.Cells[this.blockNameColumn.Index];
+            item.AttributeTagCell = row.Cells[this.attributeTagColumn.Index];
+            item.DatabaseCell = row.Cells[this.databaseColumn.Index];
+            item.TableCell = row.Cells[this.tableColumn.Index];
+            item.ColumnCell = row.Cells[this.columnNameColumn.Index];
             item.DirectionComboCell = row.Cells[this.directionColumn.Index] as DataGridViewComboBoxCell;
         }
 
@@ -455,29 +455,29 @@ namespace SyncTool
         {
             SyncItem item = new SyncItem();
             this.BindCells(item, row);
-            if (item.SourceCell.Value != null)
+            if (item.IdCell.Value != null)
             {
-                item.Table = item.SourceCell.Value.ToString();
+                item.Id = item.IdCell.Value.ToString();
             }
-            if (item.DrawingCell.Value != null)
+            if (item.BlockNameCell.Value != null)
             {
-                item.Drawing = item.DrawingCell.Value.ToString();
+                item.BlockName = item.BlockNameCell.Value.ToString();
             }
-            if (item.BlockCell.Value != null)
+            if (item.AttributeTagCell.Value != null)
             {
-                item.Source = item.BlockCell.Value.ToString();
+                item.AttributeTag = item.AttributeTagCell.Value.ToString();
             }
-            if (item.AttributeCell.Value != null)
+            if (item.DatabaseCell.Value != null)
             {
-                item.Block = item.AttributeCell.Value.ToString();
+                item.Database = item.DatabaseCell.Value.ToString();
             }
-            if (item.TagCell.Value != null)
+            if (item.TableCell.Value != null)
             {
-                item.Attribute = item.TagCell.Value.ToString();
+                item.Table = item.TableCell.Value.ToString();
             }
-            if (item.DirectionCell.Value != null)
+            if (item.ColumnCell.Value != null)
             {
-                item.Tag = item.DirectionCell.Value.ToString();
+                item.Column = item.ColumnCell.Value.ToString();
             }
             if (item.DirectionComboCell.Value != null)
             {
@@ -501,26 +501,26 @@ namespace SyncTool
                 {
                     SyncItem item = this.ReadItem(dataGridViewRow);
                     AttributeSyncForm attributeForm = new AttributeSyncForm();
-                    attributeForm.LoadSyncRow(this.tableMappings, this.tableColumns, item);
+                    attributeForm.LoadSyncRow(this.databases, this.attributesByBlock, item);
 
                     if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(attributeForm) == DialogResult.OK)
                     {
-                        // A tag shown as the localized null text is replaced by the source name,
+                        // A column shown as the localized null text is replaced by the attribute tag,
                         // and the same rule is repeated for each extra row below.
-                        bool useSource = item.Tag == Localization.Messages.NullValue();
-                        if (useSource)
+                        bool useAttributeTag = item.Column == Localization.Messages.NullValue();
+                        if (useAttributeTag)
                         {
-                            item.Tag = item.Source;
+                            item.Column = item.AttributeTag;
                         }
                         // The new-row placeholder can't hold values, so a real row is added and
-                        // the item is rebound to it. Table is cleared because it no longer belongs
+                        // the item is rebound to it. Id is cleared because it no longer belongs
                         // to a saved row.
                         if (dataGridViewRow.IsNewRow)
                         {
                             int index = this.grid.Rows.Add();
                             dataGridViewRow = this.grid.Rows[index];
                             this.BindCells(item, dataGridViewRow);
-                            item.Table = null;
+                            item.Id = null;
                         }
                         this.grid.ClearSelection();
                         dataGridViewRow.Selected = true;
@@ -538,11 +538,11 @@ namespace SyncTool
                                     int nextIndex = dataGridViewRow.Index + 1;
                                     dataGridViewRow = this.grid.Rows[nextIndex];
                                     this.BindCells(item, dataGridViewRow);
-                                    item.Source = selected;
-                                    item.Table = null;
-                                    if (useSource)
+                                    item.AttributeTag = selected;
+                                    item.Id = null;
+                                    if (useAttributeTag)
                                     {
-                                        item.Tag = item.Source;
+                                        item.Column = item.AttributeTag;
                                     }
                                     dataGridViewRow.Selected = true;
                                     this.ShowItem(dataGridViewRow, item);
@@ -592,11 +592,11 @@ namespace SyncTool
             this.messageLabel = new Label();
             this.clearCheckBox = new CheckBox();
             this.indexColumn = new DataGridViewTextBoxColumn();
-            this.drawingColumn = new DataGridViewTextBoxColumn();
-            this.blockColumn = new DataGridViewTextBoxColumn();
-            this.attributeColumn = new DataGridViewTextBoxColumn();
-            this.tagColumn = new DataGridViewTextBoxColumn();
-            this.versionColumn = new DataGridViewTextBoxColumn();
+            this.blockNameColumn = new DataGridViewTextBoxColumn();
+            this.attributeTagColumn = new DataGridViewTextBoxColumn();
+            this.databaseColumn = new DataGridViewTextBoxColumn();
+            this.tableColumn = new DataGridViewTextBoxColumn();
+            this.columnNameColumn = new DataGridViewTextBoxColumn();
             this.directionColumn = new DataGridViewComboBoxColumn();
             ((System.ComponentModel.ISupportInitialize)this.grid).BeginInit();
             base.SuspendLayout();
@@ -605,11 +605,11 @@ namespace SyncTool
             this.grid.Columns.AddRange(new DataGridViewColumn[]
             {
                 this.indexColumn,
-                this.drawingColumn,
-                this.blockColumn,
-                this.attributeColumn,
-                this.tagColumn,
-                this.versionColumn,
+                this.blockNameColumn,
+                this.attributeTagColumn,
+                this.databaseColumn,
+                this.tableColumn,
+                this.columnNameColumn,
                 this.directionColumn
             });
             this.grid.Location = new Point(12, 12);
@@ -674,24 +674,24 @@ namespace SyncTool
             this.indexColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
             this.indexColumn.Visible = false;
             this.indexColumn.Width = 30;
-            this.drawingColumn.HeaderText = "Symbol Name";
-            this.drawingColumn.Name = "cnblockName";
-            this.drawingColumn.Resizable = DataGridViewTriState.True;
-            this.drawingColumn.Width = 200;
-            this.blockColumn.HeaderText = "Layer";
-            this.blockColumn.Name = "cnLayer";
-            this.blockColumn.Resizable = DataGridViewTriState.True;
-            this.blockColumn.Width = 200;
-            this.attributeColumn.HeaderText = "Graphic Name";
-            this.attributeColumn.Name = "cngraphicname";
-            this.attributeColumn.Resizable = DataGridViewTriState.True;
-            this.attributeColumn.Width = 200;
-            this.tagColumn.HeaderText = "Source Name";
-            this.tagColumn.Name = "cnsourceName";
-            this.tagColumn.Resizable = DataGridViewTriState.True;
-            this.versionColumn.HeaderText = "Version";
-            this.versionColumn.Name = "cnversion";
-            this.versionColumn.Resizable = DataGridViewTriState.True;
+            this.blockNameColumn.HeaderText = "Symbol Name";
+            this.blockNameColumn.Name = "cnblockName";
+            this.blockNameColumn.Resizable = DataGridViewTriState.True;
+            this.blockNameColumn.Width = 200;
+            this.attributeTagColumn.HeaderText = "Layer";
+            this.attributeTagColumn.Name = "cnLayer";
+            this.attributeTagColumn.Resizable = DataGridViewTriState.True;
+            this.attributeTagColumn.Width = 200;
+            this.databaseColumn.HeaderText = "Graphic Name";
+            this.databaseColumn.Name = "cngraphicname";
+            this.databaseColumn.Resizable = DataGridViewTriState.True;
+            this.databaseColumn.Width = 200;
+            this.tableColumn.HeaderText = "Source Name";
+            this.tableColumn.Name = "cnsourceName";
+            this.tableColumn.Resizable = DataGridViewTriState.True;
+            this.columnNameColumn.HeaderText = "Version";
+            this.columnNameColumn.Name = "cnversion";
+            this.columnNameColumn.Resizable = DataGridViewTriState.True;
             this.directionColumn.HeaderText = "Sync direction";
             this.directionColumn.Items.AddRange(new object[]
             {
