@@ -15,12 +15,12 @@ namespace FENROTOR.AcDbMgd.Tests
     {
         private static DrawingRecord Db(string id, string handle, string block = "VALVE")
         {
-            return new DrawingRecord { fileName = "parts", blockName = "Valves", parentName = id, databaseName = "a.dwg", kind = handle, displayName = block };
+            return new DrawingRecord { database = "parts", table = "Valves", id = id, drawingName = "a.dwg", handle = handle, blockName = block };
         }
 
         private static DrawingRecord Dwg(string handle, string block = "VALVE")
         {
-            return new DrawingRecord { databaseName = "A.DWG", kind = handle, displayName = block };
+            return new DrawingRecord { drawingName = "A.DWG", handle = handle, blockName = block };
         }
 
         [Fact]

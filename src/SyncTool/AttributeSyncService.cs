@@ -184,13 +184,13 @@ namespace SyncTool
                 oDoc.Editor.WriteMessage(Localization.Messages.cB() + ListMain.Count.ToString() + Localization.Messages.cb());
                 foreach (DrawingRecord bv in ListMain)
                 {
-                    if (bv.kind != Localization.Messages.b())
+                    if (bv.handle != Localization.Messages.b())
                     {
-                        ConnectionScope db = dic_DBTABLE[bv.fileName.ToUpper()];
-                        string tMod_ProjectName = bv.blockName.Replace(Localization.Messages.bf(), Localization.Messages.bG());
+                        ConnectionScope db = dic_DBTABLE[bv.database.ToUpper()];
+                        string tMod_ProjectName = bv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
 
                         OleDbCommand oComm = new OleDbCommand(Localization.Messages.b(), db.Connection, db.Transaction);
-                        string oStr = Localization.Messages.BI() + tMod_ProjectName + Localization.Messages.cC() + bv.parentName + Localization.Messages.cc();
+                        string oStr = Localization.Messages.BI() + tMod_ProjectName + Localization.Messages.cC() + bv.id + Localization.Messages.cc();
                         oComm.CommandText = oStr;
                         oEx.ExecuteCommand(oComm);
                     }
@@ -218,7 +218,7 @@ namespace SyncTool
             Autodesk.AutoCAD.DatabaseServices.Transaction oTran = dLib.Transaction;
             Autodesk.AutoCAD.DatabaseServices.Database db = this.oDoc.Database;
             Autodesk.AutoCAD.DatabaseServices.BlockReference oBref =
-                             PELREDEX_AutoCAD.Commons2.Handent(realBv.kind, dLib) as Autodesk.AutoCAD.DatabaseServices.BlockReference;
+                             PELREDEX_AutoCAD.Commons2.Handent(realBv.handle, dLib) as Autodesk.AutoCAD.DatabaseServices.BlockReference;
             // Check if object is not null (could be deleted)
             if (oBref == null)
             {
@@ -337,7 +337,7 @@ namespace SyncTool
             {
                 foreach (DrawingRecord ooDbBV in dwgSyncedList)
                 {
-                    if (ooDbBV.displayName.ToUpper() == ooBV.displayName.ToUpper()) // block name
+                    if (ooDbBV.blockName.ToUpper() == ooBV.blockName.ToUpper()) // block name
                     {// Match block name
 
                         // Skip to update local data if it has been already updated already on stage 1.   
@@ -347,7 +347,7 @@ namespace SyncTool
                         {
                             foreach (KeyValuePair<DrawingRecord, DrawingRecord> pair in real_to_db)
                             {
-                                if ((ooBV == pair.Key) && (pair.Value.blockName.ToUpper() == ooDbBV.blockName.ToUpper()))
+                                if ((ooBV == pair.Key) && (pair.Value.table.ToUpper() == ooDbBV.table.ToUpper()))
                                 {
                                     do_not_update_local = true;
                                     break;
@@ -387,8 +387,8 @@ namespace SyncTool
         private void InsertDbRecord(DrawingRecord dbBV, DrawingRecord dwgBv, AcadDrawing dLib)
         {
 
-            ConnectionScope db = dic_DBTABLE[dbBV.fileName.ToUpper()];
-            string tMod_ProjectName = dbBV.blockName.Replace(Localization.Messages.bf(), Localization.Messages.bG());
+            ConnectionScope db = dic_DBTABLE[dbBV.database.ToUpper()];
+            string tMod_ProjectName = dbBV.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
             OleDbCommand ooComm = new OleDbCommand(Localization.Messages.b(), db.Connection, db.Transaction);
 
             string oStrP1 = Localization.Messages.b();
@@ -398,7 +398,7 @@ namespace SyncTool
                 oStrP2 = Localization.Messages.BH();
             }
 
-            oStrP1 = oStrP2 + Localization.Messages.ce() + tMod_ProjectName + Localization.Messages.cF() + SqlText(dwgBv.databaseName) + Localization.Messages.BT() + SqlText(dwgBv.kind) + Localization.Messages.BT() + SqlText(dwgBv.displayName) + Localization.Messages.BT() + SqlText(dwgBv.DrawingSession) + Localization.Messages.BT() + SqlText(dwgBv.AppInfoHelper) + Localization.Messages.Bt();
+            oStrP1 = oStrP2 + Localization.Messages.ce() + tMod_ProjectName + Localization.Messages.cF() + SqlText(dwgBv.drawingName) + Localization.Messages.BT() + SqlText(dwgBv.handle) + Localization.Messages.BT() + SqlText(dwgBv.blockName) + Localization.Messages.BT() + SqlText(dwgBv.parentBlock) + Localization.Messages.BT() + SqlText(dwgBv.parentHandle) + Localization.Messages.Bt();
 
             ooComm.CommandText = oStrP1;
             oEx.ExecuteCommand(ooComm);
@@ -416,7 +416,7 @@ namespace SyncTool
             // For non synced data 
             foreach (DrawingRecord bv in dbBVsOldSyncInfoLost)
             {
-                if (bv.kind != Localization.Messages.b())
+                if (bv.handle != Localization.Messages.b())
                 {
                     this.UpdateSyncColumn(bv, Localization.Messages.cG(), Localization.Messages.y());
                 }
@@ -434,8 +434,8 @@ namespace SyncTool
         // -------------------------------------------------------
         private void UpdateSyncColumn(DrawingRecord oBv, string dwg_blk, string table_id = "-1")
         {
-            ConnectionScope oDB = dic_DBTABLE[oBv.fileName.ToUpper()];
-            string tMod_ProjectName = oBv.blockName.Replace(Localization.Messages.bf(), Localization.Messages.bG());
+            ConnectionScope oDB = dic_DBTABLE[oBv.database.ToUpper()];
+            string tMod_ProjectName = oBv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
 
             OleDbCommand oComm = new OleDbCommand(Localization.Messages.b(), oDB.Connection, oDB.Transaction);
 
@@ -447,7 +447,7 @@ namespace SyncTool
                 oStrP2 = Localization.Messages.BH();
             }
 
-            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cH() + dwg_blk + Localization.Messages.ch() + table_id + Localization.Messages.cI() + oBv.parentName;
+            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cH() + dwg_blk + Localization.Messages.ch() + table_id + Localization.Messages.cI() + oBv.id;
 
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
@@ -476,8 +476,8 @@ namespace SyncTool
         /// <returns></returns>
         private bool update_refrence_db(DrawingRecord realBv, DrawingRecord dbBv, AcadDrawing dLib, int table_id = -1)
         {
-            ConnectionScope db = dic_DBTABLE[dbBv.fileName.ToUpper()];
-            string tMod_ProjectName = dbBv.blockName.Replace(Localization.Messages.bf(), Localization.Messages.bG());
+            ConnectionScope db = dic_DBTABLE[dbBv.database.ToUpper()];
+            string tMod_ProjectName = dbBv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
 
             OleDbCommand oComm = new OleDbCommand(Localization.Messages.b(), db.Connection, db.Transaction);
 
@@ -493,24 +493,24 @@ namespace SyncTool
             string tAutoNumberVal = Localization.Messages.b();
             if (table_id < 0)
             {
-                tAutoNumberVal = Localization.Messages.ci() + dbBv.parentName;
+                tAutoNumberVal = Localization.Messages.ci() + dbBv.id;
             }
             else
             {
                 tAutoNumberVal = Localization.Messages.ci() + table_id.ToString();
             }
 
-            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cJ() + SqlText(realBv.displayName) + Localization.Messages.bf() + tAutoNumberVal;
+            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cJ() + SqlText(realBv.blockName) + Localization.Messages.bf() + tAutoNumberVal;
 
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
 
-            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cj() + SqlText(realBv.DrawingSession) + Localization.Messages.bf() + tAutoNumberVal;//blkname
+            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cj() + SqlText(realBv.parentBlock) + Localization.Messages.bf() + tAutoNumberVal;//blkname
 
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
 
-            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cK() + SqlText(realBv.AppInfoHelper) + Localization.Messages.bf() + tAutoNumberVal;// blkhandle
+            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cK() + SqlText(realBv.parentHandle) + Localization.Messages.bf() + tAutoNumberVal;// blkhandle
 
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
@@ -519,7 +519,7 @@ namespace SyncTool
             Autodesk.AutoCAD.DatabaseServices.Database db_d = oDoc.Database;
 
             Autodesk.AutoCAD.DatabaseServices.BlockReference oBref =
-                                       PELREDEX_AutoCAD.Commons2.Handent(realBv.kind, dLib)
+                                       PELREDEX_AutoCAD.Commons2.Handent(realBv.handle, dLib)
                                        as Autodesk.AutoCAD.DatabaseServices.BlockReference;
 
             foreach (KeyValuePair<string, string> kvp in dbBv.attributes)
@@ -734,11 +734,11 @@ namespace SyncTool
                 oStrP2 = Localization.Messages.BH();
             }
 
-            string blk_name = dbitem.Table;
+            string table_name = dbitem.Table;
             // Ensure the table has the extra columns first..
-            if (this.FixTableErrorIfNeed(blk_name, db) == false)
+            if (this.FixTableErrorIfNeed(table_name, db) == false)
             {
-                string msg = Localization.Messages.cT() + blk_name + Localization.Messages.ct();
+                string msg = Localization.Messages.cT() + table_name + Localization.Messages.ct();
                 oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cU() + DocumentName);
 
                 if (asked_for_updating_table)
@@ -758,7 +758,7 @@ namespace SyncTool
                 DrawingRecord existing_bv = null;
                 foreach (DrawingRecord bv in dwgSyncedList)
                 {
-                    if (bv.fileName == db.FilePath && bv.blockName.ToUpper() == blk_name.ToUpper() && bv.displayName.ToUpper() == dbitem.BlockName.ToUpper())
+                    if (bv.database == db.FilePath && bv.table.ToUpper() == table_name.ToUpper() && bv.blockName.ToUpper() == dbitem.BlockName.ToUpper())
                     {
                         existing_bv = bv;
                         break;
@@ -767,10 +767,10 @@ namespace SyncTool
                 if (existing_bv == null)
                 {
                     existing_bv = new DrawingRecord();
-                    existing_bv.fileName = db.FilePath;     //DB tab.
-                    existing_bv.parentName = Localization.Messages.y();
-                    existing_bv.blockName = blk_name;
-                    existing_bv.displayName = dbitem.BlockName;
+                    existing_bv.database = db.FilePath;     //DB tab.
+                    existing_bv.id = Localization.Messages.y();
+                    existing_bv.table = table_name;
+                    existing_bv.blockName = dbitem.BlockName;
 
                     dwgSyncedList.Add(existing_bv);
                 }
@@ -779,7 +779,7 @@ namespace SyncTool
                 existing_bv.attributes.Add(new KeyValuePair<string, string>(where_str, Localization.Messages.b()));
 
                 oComm = new System.Data.OleDb.OleDbCommand(oStrP2
-                    + Localization.Messages.BE() + blk_name.Replace(Localization.Messages.bf(), Localization.Messages.bG()) 
+                    + Localization.Messages.BE() + table_name.Replace(Localization.Messages.bf(), Localization.Messages.bG()) 
                     + Localization.Messages.cu() + SqlText(this.oDoc.Name) + Localization.Messages.bf(), db.Connection, db.Transaction);
 
                 if (oComm.ExecuteScalar() != null)
@@ -797,22 +797,22 @@ namespace SyncTool
                             {
 
                                 DrawingRecord r1 = new DrawingRecord();
-                                r1.fileName = db.FilePath;
-                                r1.blockName = blk_name;                // table name 
-                                r1.parentName = oReader_exist[Localization.Messages.Bw()].ToString();
-                                r1.databaseName = this.oDoc.Name;
+                                r1.database = db.FilePath;
+                                r1.table = table_name;                // table name 
+                                r1.id = oReader_exist[Localization.Messages.Bw()].ToString();
+                                r1.drawingName = this.oDoc.Name;
 
-                                r1.kind = oReader_exist[Localization.Messages.cG()].ToString();
-                                r1.displayName = oReader_exist[Localization.Messages.aB()].ToString();
+                                r1.handle = oReader_exist[Localization.Messages.cG()].ToString();
+                                r1.blockName = oReader_exist[Localization.Messages.aB()].ToString();
 
 
-                                r1.DrawingSession = oReader_exist[Localization.Messages.cV()].ToString();
-                                r1.AppInfoHelper = oReader_exist[Localization.Messages.cv()].ToString();
+                                r1.parentBlock = oReader_exist[Localization.Messages.cV()].ToString();
+                                r1.parentHandle = oReader_exist[Localization.Messages.cv()].ToString();
 
                                 bool bvInList = false;
                                 foreach (DrawingRecord bv in dbSyncedList)
                                 {
-                                    if (bv.fileName == r1.fileName && bv.blockName.ToUpper() == r1.blockName.ToUpper() && bv.parentName == r1.parentName)
+                                    if (bv.database == r1.database && bv.table.ToUpper() == r1.table.ToUpper() && bv.id == r1.id)
                                     {
                                         bvInList = true;
                                         r1 = bv;
@@ -981,20 +981,20 @@ namespace SyncTool
         {
             DrawingRecord bv = new DrawingRecord(); // Database reference item.
             bv.blockId = oBref.ObjectId;
-            bv.databaseName = this.oDoc.Name;                   // Drawing Name
-            bv.kind = oBref.Handle.ToString();     // Reference Handle
-            bv.displayName = BlockHelper.GetBlockName(oBref, oTrans);          // iPart_No
+            bv.drawingName = this.oDoc.Name;                   // Drawing Name
+            bv.handle = oBref.Handle.ToString();     // Reference Handle
+            bv.blockName = BlockHelper.GetBlockName(oBref, oTrans);          // iPart_No
 
             // get some extra info
             if (oBtr == null)
             {
-                bv.DrawingSession = Localization.Messages.Da();
-                bv.AppInfoHelper = Localization.Messages.Da();
+                bv.parentBlock = Localization.Messages.Da();
+                bv.parentHandle = Localization.Messages.Da();
             }
             else
             {
-                bv.DrawingSession = oBtr.Name;
-                bv.AppInfoHelper = oBtr.Handle.ToString();
+                bv.parentBlock = oBtr.Name;
+                bv.parentHandle = oBtr.Handle.ToString();
             }
 
             foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId oId in BlockHelper.GetAttributeIds(oBref, oTrans))
@@ -1141,7 +1141,7 @@ namespace SyncTool
             List<DrawingRecord> to_be_removed = new List<DrawingRecord>();
             foreach (DrawingRecord ref_  in refList)
             {
-                string s = ref_.displayName.ToUpper();
+                string s = ref_.blockName.ToUpper();
                 if (!exist_refs_list.Contains(s))
                 {
                     to_be_removed.Add(ref_);
@@ -1235,7 +1235,7 @@ namespace SyncTool
                             {
                                 foreach (DrawingRecord bv in refList)
                                 {
-                                    oStrP1 = oStrP1_ + Localization.Messages.Dg() + SqlText(layout_name) + Localization.Messages.BT() + SqlText(bv.kind) + Localization.Messages.BT() + SqlText(bv.displayName) + Localization.Messages.BT() + SqlText(bv.DrawingSession) + Localization.Messages.BT() + SqlText(bv.AppInfoHelper) + Localization.Messages.Bt();
+                                    oStrP1 = oStrP1_ + Localization.Messages.Dg() + SqlText(layout_name) + Localization.Messages.BT() + SqlText(bv.handle) + Localization.Messages.BT() + SqlText(bv.blockName) + Localization.Messages.BT() + SqlText(bv.parentBlock) + Localization.Messages.BT() + SqlText(bv.parentHandle) + Localization.Messages.Bt();
 
                                     oComm.CommandText = oStrP1;
                                     oEx.ExecuteCommand(oComm);
@@ -1406,14 +1406,14 @@ namespace SyncTool
                 foreach (DrawingRecord bv in dbSyncedList)
                 {
 
-                    if (bv.kind == Localization.Messages.b())// Only go for non-existing brefs.
+                    if (bv.handle == Localization.Messages.b())// Only go for non-existing brefs.
                     {
                         foreach (AttributeRow db in partList.Values)
                         {
-                            if (bv.displayName.ToUpper() == db.BlockName.ToUpper())
+                            if (bv.blockName.ToUpper() == db.BlockName.ToUpper())
                             {
-                                bv.ErrorLogger = db.FilePath; //  DB side name
-                                bv.revision = db.Layer; // DB side layer
+                                bv.drawingFile = db.FilePath; //  DB side drawing file
+                                bv.layer = db.Layer; // DB side layer
 
                                 // Let's insert
                                 dbBlocks_to_add_in_DWG.Add(bv);
@@ -1469,7 +1469,7 @@ namespace SyncTool
             }
             else
             {
-                oDBbItmList.Sort((g, h) => g.displayName.ToUpper().CompareTo(h.displayName.ToUpper()));
+                oDBbItmList.Sort((g, h) => g.blockName.ToUpper().CompareTo(h.blockName.ToUpper()));
             }
 
             // * setup the mouse pointer
@@ -1499,14 +1499,14 @@ namespace SyncTool
                     {
                         if (last_part_no == null)
                         {
-                            last_part_no = dbRef.displayName.ToUpper();
+                            last_part_no = dbRef.blockName.ToUpper();
                         }
-                        else if (last_part_no != dbRef.displayName.ToUpper())
+                        else if (last_part_no != dbRef.blockName.ToUpper())
                         {
                             pickedPt = new Autodesk.AutoCAD.Geometry.Point3d(pickedPt.X + block_x_distance * 1.5, y_backup, 0);
                             block_y_distance = -1;
                             block_x_distance = -1;
-                            last_part_no = dbRef.displayName.ToUpper();
+                            last_part_no = dbRef.blockName.ToUpper();
                         }
 
                         Autodesk.AutoCAD.DatabaseServices.BlockReference oBref =
@@ -1561,7 +1561,7 @@ namespace SyncTool
             DrawingRecord bv;
             try
             {
-                oRef = oBlb.InsertBlock(dbRef.displayName, point, 1d, 0d, OpenMode.ForRead, false);
+                oRef = oBlb.InsertBlock(dbRef.blockName, point, 1d, 0d, OpenMode.ForRead, false);
             }
             catch
             {// could be external block..                                                      
@@ -1571,10 +1571,10 @@ namespace SyncTool
                     Autodesk.AutoCAD.ApplicationServices.Document doc = null;
 
                     insertForeignDB
-                        = PELREDEX_AutoCAD.Commons1.OpenDwgAsHiddenDatabase(dbRef.ErrorLogger, ref doc);
+                        = PELREDEX_AutoCAD.Commons1.OpenDwgAsHiddenDatabase(dbRef.drawingFile, ref doc);
                     // temporarily insert DWG to memory
                     oRef = drawingLib.Transaction.GetObject(
-                    oBlb.InsertBlock(dbRef.displayName, insertForeignDB, point, 1d, 0d), OpenMode.ForRead)
+                    oBlb.InsertBlock(dbRef.blockName, insertForeignDB, point, 1d, 0d), OpenMode.ForRead)
                                     as Autodesk.AutoCAD.DatabaseServices.BlockReference;
                     insertForeignDB.Dispose(); // closes it..
 
@@ -1589,7 +1589,7 @@ namespace SyncTool
 
             try
             {
-                oRef.Layer = dbRef.revision;
+                oRef.Layer = dbRef.layer;
             }
             catch
             {
@@ -1599,15 +1599,15 @@ namespace SyncTool
 
                     Autodesk.AutoCAD.DatabaseServices.LayerTable oLayTb = drawingLib.Layers(OpenMode.ForWrite);
                     Autodesk.AutoCAD.DatabaseServices.LayerTableRecord oLayView = new Autodesk.AutoCAD.DatabaseServices.LayerTableRecord();
-                    oLayView.Name = dbRef.revision;
+                    oLayView.Name = dbRef.layer;
                     oLayTb.Add(oLayView);
                     drawingLib.Transaction.AddNewlyCreatedDBObject(oLayView, true);
-                    oRef.Layer = dbRef.revision;        // newly added.
+                    oRef.Layer = dbRef.layer;        // newly added.
 
                 }
                 catch (Exception ex)
                 {
-                    oEx.LogException(ex, Localization.Messages.DS(), Localization.Messages.DT() + dbRef.revision);
+                    oEx.LogException(ex, Localization.Messages.DS(), Localization.Messages.DT() + dbRef.layer);
                 }
             } // try layer
 
@@ -1615,7 +1615,7 @@ namespace SyncTool
 
             this.update_bref_dwg(bv, dbRef, drawingLib);
 
-            this.UpdateSyncColumn(dbRef, Localization.Messages.cG(), bv.kind);
+            this.UpdateSyncColumn(dbRef, Localization.Messages.cG(), bv.handle);
 
             return oRef;
         }

@@ -11,44 +11,44 @@ namespace SyncTool
     class DrawingRecord
     {
         public ObjectId blockId;
-        public string fileName;
+        public string database;
+        public string table;
+        public string id;
+        public string drawingName;
+        public string handle;
         public string blockName;
-        public string parentName;
-        public string databaseName;
-        public string kind;
-        public string displayName;
-        public string DrawingSession;
-        public string AppInfoHelper;
-        public string ErrorLogger;
-        public string revision;
+        public string parentBlock;
+        public string parentHandle;
+        public string drawingFile;
+        public string layer;
         public List<KeyValuePair<string, string>> attributes = new List<KeyValuePair<string, string>>();
 
         public DrawingRecord() { }
-        public DrawingRecord(string database, string recordKind, string display, string session, string appInfo)
+        public DrawingRecord(string drawing, string handle, string blockName, string parentBlock, string parentHandle)
         {
-            this.databaseName = database;
-            this.kind = recordKind;
-            this.displayName = display;
-            this.DrawingSession = session;
-            this.AppInfoHelper = appInfo;
+            this.drawingName = drawing;
+            this.handle = handle;
+            this.blockName = blockName;
+            this.parentBlock = parentBlock;
+            this.parentHandle = parentHandle;
         }
 
         /// <summary>
-        /// A record with no parent name counts as empty. Empty records are compared by display name
+        /// A record with no id counts as empty. Empty records are compared by block name
         /// instead.
         /// </summary>
         public bool IsEmpty()
         {
-            if (this.parentName == null)
+            if (this.id == null)
                 return true;
             else
                 return false;
         }
 
         /// <summary>
-        /// Comparisons ignore case. When both records are non-empty, equal means the same kind,
-        /// database, block and file. When either is empty, equal means the same kind, database and
-        /// display name. Two NoKind records are never equal. A null field makes the comparison
+        /// Comparisons ignore case. When both records are non-empty, equal means the same handle,
+        /// drawing, table and database. When either is empty, equal means the same handle, drawing and
+        /// block name. Two records whose handles are both NoKind are never equal. A null field makes the comparison
         /// throw, which is caught and gives false.
         /// </summary>
         public static bool operator ==(DrawingRecord x, DrawingRecord y)
@@ -61,16 +61,16 @@ namespace SyncTool
             {
                 if (x.IsEmpty() == false && y.IsEmpty() == false)
                 {
-                    if (x.kind == Localization.Messages.NoKind() && y.kind == Localization.Messages.NoKind())
+                    if (x.handle == Localization.Messages.NoKind() && y.handle == Localization.Messages.NoKind())
                         return false;
 
                     // Equals is not overridden, so List.Contains and Remove still use reference
                     // equality, not this operator.
-                    return (x.kind == y.kind && x.databaseName.ToUpper() == y.databaseName.ToUpper() && x.blockName.ToUpper() == y.blockName.ToUpper() && x.fileName.ToUpper() == y.fileName.ToUpper());
+                    return (x.handle == y.handle && x.drawingName.ToUpper() == y.drawingName.ToUpper() && x.table.ToUpper() == y.table.ToUpper() && x.database.ToUpper() == y.database.ToUpper());
                 }
                 else
                 {
-                    return (x.kind == y.kind && x.databaseName.ToUpper() == y.databaseName.ToUpper() && x.displayName.ToUpper() == y.displayName.ToUpper());
+                    return (x.handle == y.handle && x.drawingName.ToUpper() == y.drawingName.ToUpper() && x.blockName.ToUpper() == y.blockName.ToUpper());
                 }
             }
             catch
@@ -187,8 +187,8 @@ namespace SyncTool
                 nIndex++;
                 System.Data.DataRow dr = dt.NewRow();
                 dr[Localization.Messages.IndexColumn()] = nIndex;
-                dr[Localization.Messages.NameColumn()] = att.displayName;
-                dr[Localization.Messages.ValueColumn()] = att.revision;
+                dr[Localization.Messages.NameColumn()] = att.blockName;
+                dr[Localization.Messages.ValueColumn()] = att.layer;
                 foreach (KeyValuePair<string, string> kv in att.attributes)
                 {
                     string q = kv.Key.Substring(1).ToUpper();
