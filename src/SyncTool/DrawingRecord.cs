@@ -48,8 +48,8 @@ namespace SyncTool
         /// <summary>
         /// Comparisons ignore case. When both records are non-empty, equal means the same handle,
         /// drawing, table and database. When either is empty, equal means the same handle, drawing and
-        /// block name. Two records whose handles are both NoKind are never equal. A null field makes the comparison
-        /// throw, which is caught and gives false.
+        /// block name. Two records whose handles are both NoKind are never equal. A null field makes
+        /// the comparison throw, which is caught and gives false.
         /// </summary>
         public static bool operator ==(DrawingRecord x, DrawingRecord y)
         {
