@@ -174,7 +174,7 @@ namespace FENROTOR.AcDbMgd
         private System.Windows.Forms.CheckBox enableSyncCheckBox;
         private System.Windows.Forms.Button okButton;
         private System.Windows.Forms.ErrorProvider errorProvider;
-        private string workPath = Localization.Messages.Y();
+        private string caption = Localization.Messages.Y();
         //Error logger
         private global::SyncTool.ErrorLogger _dbman = new global::SyncTool.ErrorLogger();
 
@@ -316,13 +316,13 @@ namespace FENROTOR.AcDbMgd
             {
                 sourceName = sourceTextBox.Text;
                 errorProvider.SetError(sourceTextBox, Localization.Messages.b());
-                System.Windows.Forms.MessageBox.Show(Localization.Messages.aj() + sourceTextBox.Text + Localization.Messages.aK() + folder, workPath, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                System.Windows.Forms.MessageBox.Show(Localization.Messages.aj() + sourceTextBox.Text + Localization.Messages.aK() + folder, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
             }
             else
             {
                 string message = Localization.Messages.aj() + sourceTextBox.Text + Localization.Messages.ak() + folder;
                 errorProvider.SetError(sourceTextBox, message);
-                System.Windows.Forms.MessageBox.Show(message, workPath, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
+                System.Windows.Forms.MessageBox.Show(message, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
                 return;
             }
 
@@ -339,7 +339,7 @@ namespace FENROTOR.AcDbMgd
             {
                 string message = Localization.Messages.aL() + ex.Message;
                 errorProvider.SetError(sourceTextBox, message);
-                System.Windows.Forms.MessageBox.Show(message, workPath, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
+                System.Windows.Forms.MessageBox.Show(message, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
             }
         }
 

@@ -1065,7 +1065,7 @@ namespace SyncTool
                             }
                             showMessage = false;
                         }
-                        if (AcDbCommands.currentSession.MaximumLevel == 1)
+                        if (AcDbCommands.currentSession.SaveAllBlock == 1)
                         {
                             this.UpdateDrawingTable();
                         }

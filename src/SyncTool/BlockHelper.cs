@@ -100,10 +100,10 @@ namespace SyncTool
         private static List<ObjectId> blockIds;
 
         /// <summary>
-        /// Returns cached ids when present, so newValue is used only for the error text on the
+        /// Returns cached ids when present, so documentName is used only for the error text on the
         /// first scan. On failure the partial list is still cached and returned.
         /// </summary>
-        public static ObjectId[] GetBlockReferences(string newValue)
+        public static ObjectId[] GetBlockReferences(string documentName)
         {
 
             if (blockIds != null)
@@ -172,7 +172,7 @@ namespace SyncTool
             catch (System.Exception err1)
             {
 
-                err.LogException(err1, ThisClass.sourceFunctionDBcommon, ThisClass.selectBlocks + newValue);
+                err.LogException(err1, ThisClass.sourceFunctionDBcommon, ThisClass.selectBlocks + documentName);
 
             }
 
@@ -185,7 +185,7 @@ namespace SyncTool
         /// Maps each reference, including visible nested ones, to the definition of the block that
         /// contains it; top-level references map to null.
         /// </summary>
-        public static Dictionary<BlockReference, BlockTableRecord> MapBlockReferences(string newValue = "-")
+        public static Dictionary<BlockReference, BlockTableRecord> MapBlockReferences(string documentName = "-")
         {
 
             Transaction acTrans = Autodesk.AutoCAD.ApplicationServices.Core.Application.
@@ -197,7 +197,7 @@ namespace SyncTool
             using (acTrans)
             {
 
-                GetBlockReferences(newValue);
+                GetBlockReferences(documentName);
 
                 // Reads the static cache filled by the call above, not that call's return value.
                 foreach (ObjectId blkID in blockIds)

@@ -28,13 +28,13 @@ namespace SyncTool
         public bool isDwg;
         public ConnectionScope Connection;
         public string TargetName = ThisClass.defaultText;
-        public readonly int MaximumLevel = 1;
-        public readonly int MinimumLevel = 1;
+        public readonly int SaveAllBlock = 1;
+        public readonly int SyncOnOpen = 1;
 
-        public DrawingRecorder(Document docx, ErrorLogger err)
+        public DrawingRecorder(Document document, ErrorLogger err)
         {
 
-            this.ActiveDocument = docx;
+            this.ActiveDocument = document;
             this.DocumentDatabase = this.ActiveDocument.Database;
 
             // A read-only drawing stops here, before the profile folder or block settings are
@@ -60,10 +60,10 @@ namespace SyncTool
                 DrawingRecorder.ConfigFilePath = DatabaseHelper.GetProfileFolder();
             }
 
-            // Overwrites the field initialisers for the levels and target name; the readonly
-            // levels can be set here only because this is the constructor.
-            DatabaseHelper.ReadBlockSettings(out this.MinimumLevel,
-                        out this.MaximumLevel,
+            // Overwrites the field initialisers for the two options and target name; the readonly
+            // options can be set here only because this is the constructor.
+            DatabaseHelper.ReadBlockSettings(out this.SyncOnOpen,
+                        out this.SaveAllBlock,
                         out this.TargetName,
                         null);
 
@@ -75,10 +75,10 @@ namespace SyncTool
         /// Replaces the target name and reopens the connection, so a later Save runs against the
         /// new target.
         /// </summary>
-        public void Reload(string blockDefinitionID, ErrorLogger err = null)
+        public void Reload(string dataSourceName, ErrorLogger err = null)
         {
 
-            this.TargetName = blockDefinitionID;
+            this.TargetName = dataSourceName;
 
             this.Initialize(err);
 

@@ -16,7 +16,7 @@ namespace SyncTool
     class ErrorLogger
     {
 
-        private int errSw = -1;
+        private int debugSwitch = -1;
         private StringBuilder errMsg = new StringBuilder();
         public int ErrorCount;
 
@@ -27,14 +27,14 @@ namespace SyncTool
         private void WriteDebug(string msg)
         {
             //Read our registry switch
-            if (this.errSw < 0)
+            if (this.debugSwitch < 0)
             {
                 RegistryKey rk = Registry.CurrentUser.OpenSubKey(ThisClass.fullSubkey);
                 if (rk != null)
                 {
                     try
                     {
-                        this.errSw = (int)rk.GetValue(ThisClass.swiDeb, 0);
+                        this.debugSwitch = (int)rk.GetValue(ThisClass.swiDeb, 0);
                     }
                     catch
                     {
@@ -46,20 +46,20 @@ namespace SyncTool
             }
 
             //Only display messages if enabled
-            if (this.errSw != 0)
+            if (this.debugSwitch != 0)
             {
                 Commons1.ThisEditor().WriteMessage(msg);
             }
         }
 
-        public void LogException(System.Exception err1, string srcF, string tx1)
+        public void LogException(System.Exception exception, string source, string text)
         {
 
-            this.LogError(err1.Message, srcF, tx1);
+            this.LogError(exception.Message, source, text);
 
         }
 
-        public void LogError(string err1, string srcF, string tx1)
+        public void LogError(string error, string source, string text)
         {
 
             string filePath = System.IO.Path.GetTempPath();
@@ -67,7 +67,7 @@ namespace SyncTool
             //Get the dir off the camp fire
             filePath = filePath.Substring(0, filePath.LastIndexOf('\\'));
 
-            string message = err1 + ThisClass.sourceFunctionSep + srcF + ThisClass.disAddErr + tx1;
+            string message = error + ThisClass.sourceFunctionSep + source + ThisClass.disAddErr + text;
 
             // Messages also build up in memory for the life of this logger, next to the file and
             // the command line.

@@ -388,10 +388,8 @@ namespace FENROTOR.AcDbMgd
                 {
                     GetThisAcDb_Drawing();
 
-                    // The settings are stored as MinimumLevel for sync-on-open and MaximumLevel
-                    // for save-all-block.
-                    int syncOnOpen = currentSession.MinimumLevel;
-                    int saveAllBlock = currentSession.MaximumLevel;
+                    int syncOnOpen = currentSession.SyncOnOpen;
+                    int saveAllBlock = currentSession.SaveAllBlock;
                     string newdataSource = currentSession.TargetName;
                     bool gotoEditAttSync = false;
 
@@ -506,7 +504,7 @@ namespace FENROTOR.AcDbMgd
                         GetThisAcDb_Drawing();
                         // Syncing on open happens only when the drawing already has a record and
                         // sync-on-open is set to 1.
-                        if (currentSession.RecordExists && currentSession.MinimumLevel == 1)
+                        if (currentSession.RecordExists && currentSession.SyncOnOpen == 1)
                         {
                             using (SyncTool.AttributeSyncService du = new SyncTool.AttributeSyncService())
                             {
