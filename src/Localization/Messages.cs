@@ -27,11 +27,11 @@ namespace Localization
         public static string d() => ": ";
 
         // ---- Registry ----
-        public static string RegistryKeyPath() => SyncTool.ThisClass.fullSubkey;
+        public static string RegistryKeyPath() => SyncTool.Constants.registryKeyPath;
         public static string EndUpdateValueName() => "EndUpdate";
         public static string e() => RegistryKeyPath();
         public static string F() => EndUpdateValueName();
-        public static string aJ() => SyncTool.ThisClass.swiDeb;
+        public static string aJ() => SyncTool.Constants.debugMessagesValueName;
 
         // ---- RunSync contexts: only the two insert contexts contain Db() ----
         public static string O() => "AcDbIn";
@@ -144,7 +144,7 @@ namespace Localization
         public static string ah() => System.IO.Path.DirectorySeparatorChar.ToString();
         public static string aI() => ".accdb";
         public static string al() => ".";
-        public static string ai() => "Provider=" + SyncTool.ThisClass.prov07a + ".12.0;Data Source=";
+        public static string ai() => "Provider=" + SyncTool.Constants.aceProvider + ".12.0;Data Source=";
         public static string Bb() => "*" + aI();
         public static string BA() => "AcDb";
         public static string Ba() => "General";
@@ -193,10 +193,10 @@ namespace Localization
         public static string Bh() => "TABLE_NAME";
         public static string BE() => "SELECT * FROM [";
         public static string Be() => "]";
-        public static string BF() => SyncTool.ThisClass.prov2000a;
-        public static string Bf() => SyncTool.ThisClass.prov07a;
-        public static string BG() => SyncTool.ThisClass.prov07b;
-        public static string Bg() => SyncTool.ThisClass.prov10;
+        public static string BF() => SyncTool.Constants.jetProvider;
+        public static string Bf() => SyncTool.Constants.aceProvider;
+        public static string BG() => SyncTool.Constants.sqlServerProvider;
+        public static string Bg() => SyncTool.Constants.sqlNativeClientProvider;
         public static string BH() => "SET NOCOUNT ON; ";
         public static string BI() => "DELETE FROM [";
         public static string Bi() => "]";

@@ -172,7 +172,7 @@ namespace SyncTool
             catch (System.Exception err1)
             {
 
-                err.LogException(err1, ThisClass.sourceFunctionDBcommon, ThisClass.selectBlocks + documentName);
+                err.LogException(err1, Constants.recorderSource, Constants.collectBlocksContext + documentName);
 
             }
 
@@ -230,7 +230,7 @@ namespace SyncTool
             // References whose effective name is the default text or starts with the anonymous
             // prefix are left out, along with everything nested below them. Substring(0, 1) throws
             // on an empty name.
-            if ((btrName == ThisClass.defaultText) || (btrName.Substring(0, 1) == ThisClass.anonymousBlockPrefix))
+            if ((btrName == Constants.defaultText) || (btrName.Substring(0, 1) == Constants.anonymousBlockPrefix))
             {
 
                 return;
@@ -361,7 +361,7 @@ namespace SyncTool
             catch (System.Exception err1)
             {
 
-                err.LogException(err1, ThisClass.blockRef, ThisClass.failDynamicGetDef);
+                err.LogException(err1, Constants.blockHelperSource, Constants.readDynamicDefinitionContext);
 
             }
 
@@ -415,7 +415,7 @@ namespace SyncTool
             catch (System.Exception err1)
             {
 
-                err.LogException(err1, ThisClass.blockRef, ThisClass.failExplode + blockName);
+                err.LogException(err1, Constants.blockHelperSource, Constants.explodeContext + blockName);
 
             }
 

@@ -27,7 +27,7 @@ namespace SyncTool
         public bool RecordExists;
         public bool isDwg;
         public ConnectionScope Connection;
-        public string TargetName = ThisClass.defaultText;
+        public string TargetName = Constants.defaultText;
         public readonly int SaveAllBlock = 1;
         public readonly int SyncOnOpen = 1;
 
@@ -42,14 +42,14 @@ namespace SyncTool
             if (this.ActiveDocument.IsReadOnly)
             {
                 this.DocumentReadOnly = true;
-                this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText1);
+                this.ActiveDocument.Editor.WriteMessage(Constants.readOnlyMessage);
                 return;
             }
 
             if (!this.ActiveDocument.IsNamedDrawing)
             {
                 this.DrawingUnnamed = true;
-                this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText2);
+                this.ActiveDocument.Editor.WriteMessage(Constants.unnamedMessage);
                 return;
             }
 
@@ -138,20 +138,20 @@ namespace SyncTool
             {
             }
 
-            this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText3 + DrawingRecorder.ConfigFilePath + ThisClass.dot);
-            this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText2b + this.TargetName + ThisClass.dot);
+            this.ActiveDocument.Editor.WriteMessage(Constants.profileFolderLabel + DrawingRecorder.ConfigFilePath + Constants.dot);
+            this.ActiveDocument.Editor.WriteMessage(Constants.dataSourceLabel + this.TargetName + Constants.dot);
 
             // On either failure the method returns before querying, leaving RecordExists false.
             this.isDwg = !this.LoadFailed && !this.LoadError;
             if (this.LoadFailed)
             {
-                this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText4);
+                this.ActiveDocument.Editor.WriteMessage(Constants.dataSourceNotFoundMessage);
                 return;
             }
 
             if (this.LoadError)
             {
-                this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText5);
+                this.ActiveDocument.Editor.WriteMessage(Constants.dataSourceNotOpenedMessage);
                 return;
             }
 
@@ -159,11 +159,11 @@ namespace SyncTool
 
             if (this.RecordExists)
             {
-                this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText6);
+                this.ActiveDocument.Editor.WriteMessage(Constants.registeredMessage);
             }
             else
             {
-                this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText7);
+                this.ActiveDocument.Editor.WriteMessage(Constants.notRegisteredMessage);
             }
 
         }
@@ -182,16 +182,16 @@ namespace SyncTool
             string sqlCommand = null;
 
             //Accept old and slightly new versions
-            if (this.Connection.Connection.Provider == ThisClass.prov2000a || this.Connection.Connection.Provider.Contains(ThisClass.prov07a))
+            if (this.Connection.Connection.Provider == Constants.jetProvider || this.Connection.Connection.Provider.Contains(Constants.aceProvider))
             {
                 // The drawing name is spliced into the SQL with the escape symbol replaced, so a
                 // name containing that symbol does not end the literal early. Only the listed
                 // providers set a command; any other leaves sqlCommand null.
-                sqlCommand = ThisClass.selectSQLcom1 + this.ActiveDocument.Name.Replace(ThisClass.sqlEscSymb, ThisClass.sqlEscSymbRep) + ThisClass.sqlEscSymb;
+                sqlCommand = Constants.selectDrawingSql + this.ActiveDocument.Name.Replace(Constants.sqlQuote, Constants.sqlQuoteEscaped) + Constants.sqlQuote;
             }
-            else if (this.Connection.Connection.Provider == ThisClass.prov07b || this.Connection.Connection.Provider == ThisClass.prov10)
+            else if (this.Connection.Connection.Provider == Constants.sqlServerProvider || this.Connection.Connection.Provider == Constants.sqlNativeClientProvider)
             {
-                sqlCommand = ThisClass.selectSQLcom2 + this.ActiveDocument.Name.Replace(ThisClass.sqlEscSymb, ThisClass.sqlEscSymbRep) + ThisClass.sqlEscSymb;
+                sqlCommand = Constants.selectDrawingSqlServer + this.ActiveDocument.Name.Replace(Constants.sqlQuote, Constants.sqlQuoteEscaped) + Constants.sqlQuote;
             }
 
             OleDbCommand odbc2 = new OleDbCommand(sqlCommand, this.Connection.Connection, dbt);
@@ -207,7 +207,7 @@ namespace SyncTool
                 }
                 else
                 {
-                    this.ActiveDocument.Editor.WriteMessage(ThisClass.dictTextNotInDB);
+                    this.ActiveDocument.Editor.WriteMessage(Constants.notInDataSourceMessage);
                 }
 
                 dbrecords.Close();
@@ -218,9 +218,9 @@ namespace SyncTool
             catch (System.Exception dbError)
             {
 
-                err.LogException(dbError, ThisClass.sourceFunctionDBcommon, ThisClass.SQLselectionReadConDB);
+                err.LogException(dbError, Constants.recorderSource, Constants.readRegisterContext);
 
-                MessageBox.Show(ThisClass.fileForThisDrawing + dbError.Message + ThisClass.fileAndDbMessage + this.TargetName + ThisClass.fileExistsAndDb + this.ActiveDocument.Name, ThisClass.outerTransactionError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.dataSourceErrorMessage + dbError.Message + Constants.errorDataSourceLabel + this.TargetName + Constants.errorDrawingLabel + this.ActiveDocument.Name, Constants.readErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
             }
             finally
@@ -250,24 +250,24 @@ namespace SyncTool
                 return;
             }
 
-            this.ActiveDocument.Editor.WriteMessage(ThisClass.dictText3 + DrawingRecorder.ConfigFilePath + ThisClass.dot);
+            this.ActiveDocument.Editor.WriteMessage(Constants.profileFolderLabel + DrawingRecorder.ConfigFilePath + Constants.dot);
 
             OleDbTransaction dbt = this.Connection.Connection.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
 
             string sqlCommand = null;
 
             //Accept old and slightly new versions
-            if (this.Connection.Connection.Provider == ThisClass.prov2000a || this.Connection.Connection.Provider.Contains(ThisClass.prov07a))
+            if (this.Connection.Connection.Provider == Constants.jetProvider || this.Connection.Connection.Provider.Contains(Constants.aceProvider))
             {
-                sqlCommand = ThisClass.selectSQLcom1 + this.ActiveDocument.Name.Replace(ThisClass.sqlEscSymb, ThisClass.sqlEscSymbRep) + ThisClass.sqlEscSymb;
+                sqlCommand = Constants.selectDrawingSql + this.ActiveDocument.Name.Replace(Constants.sqlQuote, Constants.sqlQuoteEscaped) + Constants.sqlQuote;
             }
-            else if (this.Connection.Connection.Provider == ThisClass.prov07b || this.Connection.Connection.Provider == ThisClass.prov10)
+            else if (this.Connection.Connection.Provider == Constants.sqlServerProvider || this.Connection.Connection.Provider == Constants.sqlNativeClientProvider)
             {
-                sqlCommand = ThisClass.selectSQLcom2 + this.ActiveDocument.Name.Replace(ThisClass.sqlEscSymb, ThisClass.sqlEscSymbRep) + ThisClass.sqlEscSymb;
+                sqlCommand = Constants.selectDrawingSqlServer + this.ActiveDocument.Name.Replace(Constants.sqlQuote, Constants.sqlQuoteEscaped) + Constants.sqlQuote;
             }
 
-            ActiveDocument.Editor.WriteMessage(ThisClass.selectionInfo + this.TargetName + ThisClass.dot);
-            ActiveDocument.Editor.WriteMessage(ThisClass.selectionInfo2 + this.Connection.Connection.DataSource + ThisClass.selectionInfo3 + this.Connection.Connection.Database + ThisClass.dot);
+            ActiveDocument.Editor.WriteMessage(Constants.registeringLabel + this.TargetName + Constants.dot);
+            ActiveDocument.Editor.WriteMessage(Constants.fileLabel + this.Connection.Connection.DataSource + Constants.databaseLabel + this.Connection.Connection.Database + Constants.dot);
 
             OleDbCommand odbc2 = new OleDbCommand(sqlCommand, this.Connection.Connection, dbt);
 
@@ -287,7 +287,7 @@ namespace SyncTool
                     //Rollback the transaction as this is a read only extraction
                     dbt.Rollback();
 
-                    ActiveDocument.Editor.WriteMessage(ThisClass.setDrawingInDBErrorMsg);
+                    ActiveDocument.Editor.WriteMessage(Constants.alreadyRegisteredMessage);
 
                 }
 
@@ -299,12 +299,12 @@ namespace SyncTool
 
                     dbrecords.Dispose();
 
-                    sqlCommand = ThisClass.insertSQL;
+                    sqlCommand = Constants.insertDrawingSql;
 
                     odbc2.CommandText = sqlCommand;
 
                     // The insert passes the name as a parameter rather than in the SQL text.
-                    odbc2.Parameters.AddWithValue(ThisClass.SQLselectionPrm1, this.ActiveDocument.Name);
+                    odbc2.Parameters.AddWithValue(Constants.drawingNameParameter, this.ActiveDocument.Name);
 
                     // ExecuteCommand rethrows on failure, so Commit is skipped and the catch below
                     // reports the error.
@@ -312,7 +312,7 @@ namespace SyncTool
 
                     dbt.Commit();
 
-                    ActiveDocument.Editor.WriteMessage(ThisClass.dictText3i);
+                    ActiveDocument.Editor.WriteMessage(Constants.registeredNowMessage);
 
                 }
 
@@ -323,9 +323,9 @@ namespace SyncTool
             catch (System.Exception updateError)
             {
 
-                err.LogException(updateError, ThisClass.sourceFunctionDBcommon, ThisClass.SQLselectionInsDB);
+                err.LogException(updateError, Constants.recorderSource, Constants.registerContext);
 
-                MessageBox.Show(ThisClass.fileForThisDrawing + updateError.Message + ThisClass.fileAndDbMessage + this.TargetName + ThisClass.fileExistsAndDb + this.ActiveDocument.Name, ThisClass.setDbInDrgErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.dataSourceErrorMessage + updateError.Message + Constants.errorDataSourceLabel + this.TargetName + Constants.errorDrawingLabel + this.ActiveDocument.Name, Constants.registerErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 return;
 

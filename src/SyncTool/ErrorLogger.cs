@@ -29,12 +29,12 @@ namespace SyncTool
             //Read our registry switch
             if (this.debugSwitch < 0)
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(ThisClass.fullSubkey);
+                RegistryKey rk = Registry.CurrentUser.OpenSubKey(Constants.registryKeyPath);
                 if (rk != null)
                 {
                     try
                     {
-                        this.debugSwitch = (int)rk.GetValue(ThisClass.swiDeb, 0);
+                        this.debugSwitch = (int)rk.GetValue(Constants.debugMessagesValueName, 0);
                     }
                     catch
                     {
@@ -67,18 +67,18 @@ namespace SyncTool
             //Get the dir off the camp fire
             filePath = filePath.Substring(0, filePath.LastIndexOf('\\'));
 
-            string message = error + ThisClass.sourceFunctionSep + source + ThisClass.disAddErr + text;
+            string message = error + Constants.sourceSeparator + source + Constants.contextSeparator + text;
 
             // Messages also build up in memory for the life of this logger, next to the file and
             // the command line.
             this.errMsg.Append(message + System.Environment.NewLine);
 
-            this.AppendToFile(message, filePath + ThisClass.fenrotorFile);
+            this.AppendToFile(message, filePath + Constants.fenrotorFile);
 
             this.ErrorCount++;
 
             //But notify the user
-            Commons1.ThisEditor().WriteMessage(ThisClass.catchError + message + ThisClass.dot);
+            Commons1.ThisEditor().WriteMessage(Constants.errorLabel + message + Constants.dot);
 
         }
 
@@ -97,8 +97,8 @@ namespace SyncTool
 
                 // Includes the failing command text in the debug message before the original
                 // exception is rethrown to the caller.
-                string curSqlQerr = ThisClass.badSql + dbc.CommandText + ThisClass.readSql +
-                 dbError.Message + ThisClass.sqlErrorEnd;
+                string curSqlQerr = Constants.failedSqlLabel + dbc.CommandText + Constants.sqlErrorSeparator +
+                 dbError.Message + Constants.sqlErrorEnd;
 
                 this.WriteDebug(curSqlQerr);
 
