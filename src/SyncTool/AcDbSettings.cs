@@ -176,7 +176,7 @@ namespace FENROTOR.AcDbMgd
         private System.Windows.Forms.ErrorProvider errorProvider;
         private string caption = Localization.Messages.Y();
         //Error logger
-        private global::SyncTool.ErrorLogger _dbman = new global::SyncTool.ErrorLogger();
+        private global::SyncTool.ErrorLogger _errorLogger = new global::SyncTool.ErrorLogger();
 
         public static string newdataSource;
         public string sourceName;
@@ -663,7 +663,7 @@ namespace SyncTool
             {
                 profile = Autodesk.AutoCAD.ApplicationServices.Core.Application.UserConfigurationManager.OpenCurrentProfile();
                 section = profile.OpenSubsection(Localization.Messages.Ba());
-                string configured = ((object)section.ReadProperty(Localization.Messages.BB(), folder)).ToString();
+                string configured = section.ReadProperty(Localization.Messages.BB(), folder).ToString();
                 if (System.IO.Directory.Exists(configured))
                 {
                     folder = configured;

@@ -33,8 +33,7 @@ namespace SyncTool
             // last saved row, which okButton_Click writes.
             if (item.Table == null && item.Database == null)
             {
-                string text = FENROTOR.AcDbMgd.Properties.Settings.Default.SaveAttSyncRow;
-                item.ParseLine(text);
+                item.ParseLine(FENROTOR.AcDbMgd.Properties.Settings.Default.SaveAttSyncRow);
             }
             // The order matters. Selecting a block, database or table fires its
             // SelectedIndexChanged, which refills the next list before that list's item is
@@ -162,9 +161,8 @@ namespace SyncTool
                 this.syncItem.Column = this.columnList.SelectedItem.ToString();
             }
             this.syncItem.Direction = SyncItem.ParseDirection(this.directionCombo.Text);
-            string text = this.syncItem.ToString();
             // The row is saved as text so the next new row can be prefilled from it.
-            FENROTOR.AcDbMgd.Properties.Settings.Default.SaveAttSyncRow = text;
+            FENROTOR.AcDbMgd.Properties.Settings.Default.SaveAttSyncRow = this.syncItem.ToString();
             FENROTOR.AcDbMgd.Properties.Settings.Default.Save();
         }
 

@@ -1288,8 +1288,7 @@ namespace SyncTool
             {
                 oEd.WriteMessage(Localization.Messages.Di());
 
-                oFirstPt = new Autodesk.AutoCAD.Geometry.Point3d(Convert.ToDouble(150)
-                            , Convert.ToDouble(-100), Convert.ToDouble(0));
+                oFirstPt = new Autodesk.AutoCAD.Geometry.Point3d(150, -100, 0);
             }
 
             Autodesk.AutoCAD.EditorInput.PromptCornerOptions pKeyOpts

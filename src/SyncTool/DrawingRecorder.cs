@@ -175,7 +175,7 @@ namespace SyncTool
         private bool QueryRecord(ErrorLogger err)
         {
 
-            bool blockAvailable = false;
+            bool recordFound = false;
 
             OleDbTransaction dbt = this.Connection.Connection.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
 
@@ -202,7 +202,7 @@ namespace SyncTool
 
                 if (dbrecords.HasRows)
                 {
-                    blockAvailable = true;
+                    recordFound = true;
 
                 }
                 else
@@ -233,7 +233,7 @@ namespace SyncTool
                 odbc2.Dispose();
             }
 
-            return blockAvailable;
+            return recordFound;
 
         }
 

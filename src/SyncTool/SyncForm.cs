@@ -150,8 +150,7 @@ namespace SyncTool
             // Row order in the grid follows the order of document.Mappings.
             foreach (SyncItem current in this.document.Mappings)
             {
-                int index = this.grid.Rows.Add();
-                DataGridViewRow row = this.grid.Rows[index];
+                DataGridViewRow row = this.grid.Rows[this.grid.Rows.Add()];
                 this.ShowItem(row, current);
             }
         }
@@ -517,8 +516,7 @@ namespace SyncTool
                         // to a saved row.
                         if (dataGridViewRow.IsNewRow)
                         {
-                            int index = this.grid.Rows.Add();
-                            dataGridViewRow = this.grid.Rows[index];
+                            dataGridViewRow = this.grid.Rows[this.grid.Rows.Add()];
                             this.BindCells(item, dataGridViewRow);
                             item.Id = null;
                         }
@@ -535,8 +533,7 @@ namespace SyncTool
                                 if (selected != attributeForm.AttributeList.SelectedItem.ToString())
                                 {
                                     this.grid.Rows.Insert(dataGridViewRow.Index + 1);
-                                    int nextIndex = dataGridViewRow.Index + 1;
-                                    dataGridViewRow = this.grid.Rows[nextIndex];
+                                    dataGridViewRow = this.grid.Rows[dataGridViewRow.Index + 1];
                                     this.BindCells(item, dataGridViewRow);
                                     item.AttributeTag = selected;
                                     item.Id = null;
