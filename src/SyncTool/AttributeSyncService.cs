@@ -187,10 +187,10 @@ namespace SyncTool
                     if (bv.handle != Localization.Messages.b())
                     {
                         ConnectionScope db = dic_DBTABLE[bv.database.ToUpper()];
-                        string tMod_ProjectName = bv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
+                        string table_name = bv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
 
                         OleDbCommand oComm = new OleDbCommand(Localization.Messages.b(), db.Connection, db.Transaction);
-                        string oStr = Localization.Messages.BI() + tMod_ProjectName + Localization.Messages.cC() + bv.id + Localization.Messages.cc();
+                        string oStr = Localization.Messages.BI() + table_name + Localization.Messages.cC() + bv.id + Localization.Messages.cc();
                         oComm.CommandText = oStr;
                         oEx.ExecuteCommand(oComm);
                     }
@@ -388,7 +388,7 @@ namespace SyncTool
         {
 
             ConnectionScope db = dic_DBTABLE[dbBV.database.ToUpper()];
-            string tMod_ProjectName = dbBV.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
+            string table_name = dbBV.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
             OleDbCommand ooComm = new OleDbCommand(Localization.Messages.b(), db.Connection, db.Transaction);
 
             string oStrP1 = Localization.Messages.b();
@@ -398,7 +398,7 @@ namespace SyncTool
                 oStrP2 = Localization.Messages.BH();
             }
 
-            oStrP1 = oStrP2 + Localization.Messages.ce() + tMod_ProjectName + Localization.Messages.cF() + SqlText(dwgBv.drawingName) + Localization.Messages.BT() + SqlText(dwgBv.handle) + Localization.Messages.BT() + SqlText(dwgBv.blockName) + Localization.Messages.BT() + SqlText(dwgBv.parentBlock) + Localization.Messages.BT() + SqlText(dwgBv.parentHandle) + Localization.Messages.Bt();
+            oStrP1 = oStrP2 + Localization.Messages.ce() + table_name + Localization.Messages.cF() + SqlText(dwgBv.drawingName) + Localization.Messages.BT() + SqlText(dwgBv.handle) + Localization.Messages.BT() + SqlText(dwgBv.blockName) + Localization.Messages.BT() + SqlText(dwgBv.parentBlock) + Localization.Messages.BT() + SqlText(dwgBv.parentHandle) + Localization.Messages.Bt();
 
             ooComm.CommandText = oStrP1;
             oEx.ExecuteCommand(ooComm);
@@ -429,13 +429,13 @@ namespace SyncTool
         // Description   : Writes a value into one column of the DB record of a block
         // Return        : None
         // Arguments     : 
-        //      oBv = dbV item,     dwg_blk = column name,     table_id = value to write (-1)
+        //      oBv = dbV item,     column_name = column to write,     value = value to write (-1)
         // Side Effects  : None
         // -------------------------------------------------------
-        private void UpdateSyncColumn(DrawingRecord oBv, string dwg_blk, string table_id = "-1")
+        private void UpdateSyncColumn(DrawingRecord oBv, string column_name, string value = "-1")
         {
             ConnectionScope oDB = dic_DBTABLE[oBv.database.ToUpper()];
-            string tMod_ProjectName = oBv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
+            string table_name = oBv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
 
             OleDbCommand oComm = new OleDbCommand(Localization.Messages.b(), oDB.Connection, oDB.Transaction);
 
@@ -447,7 +447,7 @@ namespace SyncTool
                 oStrP2 = Localization.Messages.BH();
             }
 
-            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cH() + dwg_blk + Localization.Messages.ch() + table_id + Localization.Messages.cI() + oBv.id;
+            oStrP1 = oStrP2 + Localization.Messages.cg() + table_name + Localization.Messages.cH() + column_name + Localization.Messages.ch() + value + Localization.Messages.cI() + oBv.id;
 
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
@@ -477,7 +477,7 @@ namespace SyncTool
         private bool update_refrence_db(DrawingRecord realBv, DrawingRecord dbBv, AcadDrawing dLib, int table_id = -1)
         {
             ConnectionScope db = dic_DBTABLE[dbBv.database.ToUpper()];
-            string tMod_ProjectName = dbBv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
+            string table_name = dbBv.table.Replace(Localization.Messages.bf(), Localization.Messages.bG());
 
             OleDbCommand oComm = new OleDbCommand(Localization.Messages.b(), db.Connection, db.Transaction);
 
@@ -500,17 +500,17 @@ namespace SyncTool
                 tAutoNumberVal = Localization.Messages.ci() + table_id.ToString();
             }
 
-            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cJ() + SqlText(realBv.blockName) + Localization.Messages.bf() + tAutoNumberVal;
+            oStrP1 = oStrP2 + Localization.Messages.cg() + table_name + Localization.Messages.cJ() + SqlText(realBv.blockName) + Localization.Messages.bf() + tAutoNumberVal;
 
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
 
-            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cj() + SqlText(realBv.parentBlock) + Localization.Messages.bf() + tAutoNumberVal;//blkname
+            oStrP1 = oStrP2 + Localization.Messages.cg() + table_name + Localization.Messages.cj() + SqlText(realBv.parentBlock) + Localization.Messages.bf() + tAutoNumberVal;//blkname
 
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
 
-            oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName + Localization.Messages.cK() + SqlText(realBv.parentHandle) + Localization.Messages.bf() + tAutoNumberVal;// blkhandle
+            oStrP1 = oStrP2 + Localization.Messages.cg() + table_name + Localization.Messages.cK() + SqlText(realBv.parentHandle) + Localization.Messages.bf() + tAutoNumberVal;// blkhandle
 
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
@@ -550,14 +550,14 @@ namespace SyncTool
                     // Update attribute value in DB.
                     try
                     {
-                        oStrP1 = oStrP2 + Localization.Messages.cg() + tMod_ProjectName 
+                        oStrP1 = oStrP2 + Localization.Messages.cg() + table_name 
                             + Localization.Messages.cH() + dField + Localization.Messages.ch() + SqlText(dKeyValue) + Localization.Messages.bf() + tAutoNumberVal;
                         oComm.CommandText = oStrP1;
                         oEx.ExecuteCommand(oComm);
                     }
                     catch (Exception ex)
                     {
-                        oEx.LogException(ex, Localization.Messages.Cw(), Localization.Messages.ck() + tMod_ProjectName);
+                        oEx.LogException(ex, Localization.Messages.Cw(), Localization.Messages.ck() + table_name);
                     }
 
                 }// if Sync Required
@@ -798,7 +798,7 @@ namespace SyncTool
 
                                 DrawingRecord r1 = new DrawingRecord();
                                 r1.database = db.FilePath;
-                                r1.table = table_name;                // table name 
+                                r1.table = table_name;
                                 r1.id = oReader_exist[Localization.Messages.Bw()].ToString();
                                 r1.drawingName = this.oDoc.Name;
 
