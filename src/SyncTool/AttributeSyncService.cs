@@ -20,7 +20,7 @@ namespace SyncTool
         private Autodesk.AutoCAD.ApplicationServices.Document oDoc;
 
 
-        private readonly string modNm = Localization.Messages.Y();
+        private readonly string caption = Localization.Messages.Y();
         private OleDbConnection oConn = new OleDbConnection();
         private bool showMessage = true;
         public string DocumentName;
@@ -103,7 +103,7 @@ namespace SyncTool
                     oEx.LogException(ex, Localization.Messages.Cw(), Localization.Messages.CX() + DocumentName);
                     if (showMessage)
                     {
-                        System.Windows.Forms.MessageBox.Show(Localization.Messages.W() + ex.Message + Localization.Messages.c(), modNm, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        System.Windows.Forms.MessageBox.Show(Localization.Messages.W() + ex.Message + Localization.Messages.c(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     showMessage = false;
                 }
@@ -599,7 +599,7 @@ namespace SyncTool
                     oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.cl() + DocumentName);
                     if (showMessage)
                     {
-                        System.Windows.Forms.MessageBox.Show(Localization.Messages.W() + ex.Message + Localization.Messages.c(), modNm, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        System.Windows.Forms.MessageBox.Show(Localization.Messages.W() + ex.Message + Localization.Messages.c(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     showMessage = false;
                 }
@@ -628,33 +628,30 @@ namespace SyncTool
             List<string> checked_before = new List<string>();
 
             // Get all the tables in db first and open all of them to make connection
-            foreach (System.Data.DataRow tempLoopVar_dRow in RecordTable.Rows)
+            foreach (System.Data.DataRow dRow in RecordTable.Rows)
             {
-                System.Data.DataRow dRow = tempLoopVar_dRow;
+                string database_name = dRow[Localization.Messages.aa()].ToString().Split('!')[0];
 
-                string tMod_PrjName = dRow[Localization.Messages.aa()].ToString().Split('!')[0];
-
-                if (!checked_before.Contains(tMod_PrjName))
+                if (!checked_before.Contains(database_name))
                 {
-                    checked_before.Add(tMod_PrjName);
+                    checked_before.Add(database_name);
 
-                    ConnectionScope table;
-                    table = new ConnectionScope();
+                    ConnectionScope database = new ConnectionScope();
                     try
                     {
-                        if (table.Open(tMod_PrjName, DrawingRecorder.ConfigFilePath))
+                        if (database.Open(database_name, DrawingRecorder.ConfigFilePath))
                         {
-                            dic_DBTABLE.Add(table.FilePath.ToUpper(), table);
+                            dic_DBTABLE.Add(database.FilePath.ToUpper(), database);
                         }
                         else
                         {
-                            oDoc.Editor.WriteMessage(Localization.Messages.cn() + tMod_PrjName + Localization.Messages.c());
+                            oDoc.Editor.WriteMessage(Localization.Messages.cn() + database_name + Localization.Messages.c());
                         }
                     }
                     catch (Exception ex)
                     {
                         oEx.LogException(ex, Localization.Messages.Cw(), Localization.Messages.cO());
-                        oDoc.Editor.WriteMessage(Localization.Messages.co() + tMod_PrjName + Localization.Messages.d() + ex.Message + Localization.Messages.c());
+                        oDoc.Editor.WriteMessage(Localization.Messages.co() + database_name + Localization.Messages.d() + ex.Message + Localization.Messages.c());
                     }
                 }
             }
@@ -673,10 +670,10 @@ namespace SyncTool
             {
                 foreach (System.Data.DataRow dRow in RecordTable.Rows)
                 {
-                    string tMod_PrjName = dRow[Localization.Messages.aa()].ToString().Split('!')[0].ToUpper();
-                    if (dic_DBTABLE.ContainsKey(tMod_PrjName))
+                    string database_name = dRow[Localization.Messages.aa()].ToString().Split('!')[0].ToUpper();
+                    if (dic_DBTABLE.ContainsKey(database_name))
                     {
-                        ConnectionScope tbinst = dic_DBTABLE[tMod_PrjName];
+                        ConnectionScope tbinst = dic_DBTABLE[database_name];
                         SyncItem dbitem = new SyncItem();
                         dbitem.Load(dRow, false);
 
@@ -706,7 +703,7 @@ namespace SyncTool
                 oEx.LogException(ex, Localization.Messages.cr(), Localization.Messages.cS() + DocumentName);
                 if (showMessage)
                 {
-                    System.Windows.Forms.MessageBox.Show(Localization.Messages.bi() + ex.Message + Localization.Messages.cs(), modNm, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    System.Windows.Forms.MessageBox.Show(Localization.Messages.bi() + ex.Message + Localization.Messages.cs(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 showMessage = false;
             }
@@ -744,8 +741,7 @@ namespace SyncTool
                 if (asked_for_updating_table)
                 {
                     asked_for_updating_table = false; // ask only once
-                    string Msg = msg;
-                    MessageBox.Show(Msg, modNm);
+                    MessageBox.Show(msg, caption);
                 }
                 return;
             }
@@ -957,7 +953,7 @@ namespace SyncTool
                 oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.cz() + DocumentName);
                 if (showMessage)
                 {
-                    System.Windows.Forms.MessageBox.Show(Localization.Messages.DA() + ex.Message + Localization.Messages.c(), modNm, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    System.Windows.Forms.MessageBox.Show(Localization.Messages.DA() + ex.Message + Localization.Messages.c(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 showMessage = false;
             }
@@ -1061,7 +1057,7 @@ namespace SyncTool
                             oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DC() + syncMode);
                             if (showMessage)
                             {
-                                System.Windows.Forms.MessageBox.Show(Localization.Messages.Dc() + ex.Message + Localization.Messages.c(), modNm, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                System.Windows.Forms.MessageBox.Show(Localization.Messages.Dc() + ex.Message + Localization.Messages.c(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
                             showMessage = false;
                         }
@@ -1394,7 +1390,7 @@ namespace SyncTool
                 {
                     oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DN() + DocumentName);
                     MessageBox.Show(Localization.Messages.bi() + ex.Message
-                        + Localization.Messages.Dn() + AcDbCommands.currentSession.TargetName + Localization.Messages.DO(), modNm
+                        + Localization.Messages.Dn() + AcDbCommands.currentSession.TargetName + Localization.Messages.DO(), caption
                         , MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
@@ -1432,7 +1428,7 @@ namespace SyncTool
             {
 
                 oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DN() + DocumentName);
-                MessageBox.Show(Localization.Messages.Do() + ex.Message, modNm, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Localization.Messages.Do() + ex.Message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             finally
