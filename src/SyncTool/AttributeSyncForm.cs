@@ -60,9 +60,9 @@ namespace SyncTool
                 text = Messages.b();
             }
             list.Items.Clear();
-            foreach (string text2 in items)
+            foreach (string entry in items)
             {
-                list.Items.Add(text2);
+                list.Items.Add(entry);
             }
             // This reselects the previous item only if its text is among the new items.
             list.SelectedItem = text;

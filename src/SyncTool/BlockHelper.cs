@@ -23,9 +23,7 @@ namespace SyncTool
 
         public static AssemblyInfo GetAssemblyInfo()
         {
-            AssemblyInfo ai = new AssemblyInfo(Assembly.GetExecutingAssembly());
-
-            return (ai);
+            return new AssemblyInfo(Assembly.GetExecutingAssembly());
         }
 
         public static void ResetCache()
@@ -40,10 +38,10 @@ namespace SyncTool
         /// tags "Part" and "PART" give one entry "PART". Layout, anonymous and xref blocks are
         /// skipped, as are blocks with no attribute definitions.
         /// </summary>
-        public static void CollectAttributeTags(ref Dictionary<string, List<string>> effectiveNames)
+        public static void CollectAttributeTags(ref Dictionary<string, List<string>> attributesByBlock)
         {
 
-            effectiveNames = new Dictionary<string, List<string>>();
+            attributesByBlock = new Dictionary<string, List<string>>();
 
             Database db = Commons1.ThisDatabase();
 
@@ -78,7 +76,7 @@ namespace SyncTool
                     //Add if found
                     if (attList.Count > 0)
                     {
-                        effectiveNames.Add(block.Name, attList);
+                        attributesByBlock.Add(block.Name, attList);
                     }
 
                 }
