@@ -89,7 +89,7 @@ namespace Localization
         public static string SortedTableName() => "SortedTable";
         public static string SortedTableCaption() => "Order of the blocks to insert";
 
-        // ---- DrawingRecord: a record without a handle has no kind ----
+        // ---- DrawingRecord: the handle of a record not yet placed in a drawing ----
         public static string NoKind() => b();
         public static string IndexColumn() => "row";
         public static string NameColumn() => "Block";
