@@ -23,7 +23,7 @@ namespace SyncTool
         private readonly string caption = Localization.Messages.Y();
         private OleDbConnection oConn = new OleDbConnection();
         private bool showMessage = true;
-        public string DocumentName;
+        public string SyncMode;
 
 
         // All DB Tables are stored here.
@@ -71,14 +71,14 @@ namespace SyncTool
             }
         }
 
-        public bool SyncDrawing(string aDWGFile)
+        public bool SyncDrawing(string syncMode)
         {
-            return this.RunSync(aDWGFile);
+            return this.RunSync(syncMode);
         }
 
-        public bool SyncDrawingQuiet(string fPath)
+        public bool SyncDrawingQuiet(string syncMode)
         {
-            return this.RunSync(fPath);
+            return this.RunSync(syncMode);
         }
 
         // Only for one dwg file
@@ -100,7 +100,7 @@ namespace SyncTool
                 catch (Exception ex)
                 {
 
-                    oEx.LogException(ex, Localization.Messages.Cw(), Localization.Messages.CX() + DocumentName);
+                    oEx.LogException(ex, Localization.Messages.Cw(), Localization.Messages.CX() + SyncMode);
                     if (showMessage)
                     {
                         System.Windows.Forms.MessageBox.Show(Localization.Messages.W() + ex.Message + Localization.Messages.c(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -216,7 +216,6 @@ namespace SyncTool
         {
             // Get transaction from mdi drawing library.
             Autodesk.AutoCAD.DatabaseServices.Transaction oTran = dLib.Transaction;
-            Autodesk.AutoCAD.DatabaseServices.Database db = this.oDoc.Database;
             Autodesk.AutoCAD.DatabaseServices.BlockReference oBref =
                              PELREDEX_AutoCAD.Commons2.Handent(realBv.handle, dLib) as Autodesk.AutoCAD.DatabaseServices.BlockReference;
             // Check if object is not null (could be deleted)
@@ -239,7 +238,6 @@ namespace SyncTool
                     // Check the attribute name is required to sync.
 
                     int indx = dKeyName.IndexOf('!');
-                    string dField = dKeyName.Substring(indx + 1);
                     dKeyName = dKeyName.Substring(0, indx);
                     dKeyValue = kvp.Value;
                     SyncDirection syncFlg = (SyncDirection)(System.Convert.ToInt32(kvp.Key.Substring(0, 1)));
@@ -515,9 +513,6 @@ namespace SyncTool
             oComm.CommandText = oStrP1;
             oEx.ExecuteCommand(oComm);
 
-            Autodesk.AutoCAD.DatabaseServices.Transaction oTran = dLib.Transaction;
-            Autodesk.AutoCAD.DatabaseServices.Database db_d = oDoc.Database;
-
             Autodesk.AutoCAD.DatabaseServices.BlockReference oBref =
                                        PELREDEX_AutoCAD.Commons2.Handent(realBv.handle, dLib)
                                        as Autodesk.AutoCAD.DatabaseServices.BlockReference;
@@ -596,7 +591,7 @@ namespace SyncTool
                 }
                 catch (Exception ex)
                 {
-                    oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.cl() + DocumentName);
+                    oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.cl() + SyncMode);
                     if (showMessage)
                     {
                         System.Windows.Forms.MessageBox.Show(Localization.Messages.W() + ex.Message + Localization.Messages.c(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -682,7 +677,7 @@ namespace SyncTool
                         {
 
                             // If it has content and if it is NOT dupe
-                            if (dbitem.Direction != 0 && (dic_SYNCDB.ContainsKey(dbitem.MatchKey()) == false))
+                            if (dbitem.Direction != SyncDirection.None && (dic_SYNCDB.ContainsKey(dbitem.MatchKey()) == false))
                             {
                                 dic_SYNCDB.Add(dbitem.MatchKey(), dbitem);
 
@@ -700,7 +695,7 @@ namespace SyncTool
             }
             catch (Exception ex)
             {
-                oEx.LogException(ex, Localization.Messages.cr(), Localization.Messages.cS() + DocumentName);
+                oEx.LogException(ex, Localization.Messages.cr(), Localization.Messages.cS() + SyncMode);
                 if (showMessage)
                 {
                     System.Windows.Forms.MessageBox.Show(Localization.Messages.bi() + ex.Message + Localization.Messages.cs(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -736,7 +731,7 @@ namespace SyncTool
             if (this.FixTableErrorIfNeed(table_name, db) == false)
             {
                 string msg = Localization.Messages.cT() + table_name + Localization.Messages.ct();
-                oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cU() + DocumentName);
+                oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cU() + SyncMode);
 
                 if (asked_for_updating_table)
                 {
@@ -831,7 +826,7 @@ namespace SyncTool
                                 {
                                     string msg = Localization.Messages.cW() + dbitem.Column + Localization.Messages.cw() + dbitem.Table 
                                         + Localization.Messages.cX() + dbitem.Database + Localization.Messages.c();
-                                    oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cU() + DocumentName);
+                                    oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cU() + SyncMode);
                                 }
 
                             }
@@ -845,7 +840,7 @@ namespace SyncTool
             }
             catch (Exception ex)
             {
-                oEx.LogException(ex, Localization.Messages.Cw(), Localization.Messages.cS() + DocumentName);
+                oEx.LogException(ex, Localization.Messages.Cw(), Localization.Messages.cS() + SyncMode);
                 return;
             }
             finally
@@ -907,7 +902,7 @@ namespace SyncTool
             catch (Exception ex)
             {
                 string msg = Localization.Messages.cY() + Tbname + Localization.Messages.cy() + ex.Message + Localization.Messages.cZ();
-                oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cU() + DocumentName);
+                oEx.LogError(msg, Localization.Messages.Cw(), Localization.Messages.cU() + SyncMode);
                 return false;
             }
         }
@@ -935,22 +930,19 @@ namespace SyncTool
                 {
 
                     Dictionary<Autodesk.AutoCAD.DatabaseServices.BlockReference, Autodesk.AutoCAD.DatabaseServices.BlockTableRecord> dics_bref_bref =
-                        BlockHelper.MapBlockReferences(DocumentName);
-                    int cnt = 0;
+                        BlockHelper.MapBlockReferences(SyncMode);
                     foreach (Autodesk.AutoCAD.DatabaseServices.BlockReference oBref in dics_bref_bref.Keys)
                     {
                         Autodesk.AutoCAD.DatabaseServices.BlockTableRecord oBtr = dics_bref_bref[oBref];
                         DrawingRecord bv = this.get_BV(oBref, oTrans, oBtr);
 
                         refList.Add(bv);
-
-                        cnt += 1;
                     }
                 }// using oTrans
             }
             catch (Exception ex)
             {
-                oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.cz() + DocumentName);
+                oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.cz() + SyncMode);
                 if (showMessage)
                 {
                     System.Windows.Forms.MessageBox.Show(Localization.Messages.DA() + ex.Message + Localization.Messages.c(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1028,7 +1020,7 @@ namespace SyncTool
         private bool RunSync(string syncMode)
         {
             BlockHelper.ResetCache();
-            DocumentName = syncMode;
+            SyncMode = syncMode;
             bool result = false;
             AcDbCommands.GetThisAcDb_Drawing();
             oDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -1172,7 +1164,7 @@ namespace SyncTool
                     return; // no table.
                 }
 
-                List<string> ol1 = DatabaseHelper.GetColumnNames(Localization.Messages.DE(), oConn, null);
+                List<string> columns = DatabaseHelper.GetColumnNames(Localization.Messages.DE(), oConn, null);
 
                 string oStrP1 = null;
                 string oStrP1_ = Localization.Messages.b();
@@ -1184,23 +1176,23 @@ namespace SyncTool
                 OleDbCommand oComm = null;
                 try
                 {
-                    if (!ol1.Contains(Localization.Messages.cV()) && !ol1.Contains(Localization.Messages.cv()))
+                    if (!columns.Contains(Localization.Messages.cV()) && !columns.Contains(Localization.Messages.cv()))
                     {
                         DatabaseHelper.AddColumn(oConn, Localization.Messages.DE(), Localization.Messages.cV(), Localization.Messages.cx(), null);
                         DatabaseHelper.AddColumn(oConn, Localization.Messages.DE(), Localization.Messages.cv(), Localization.Messages.cx(), null);
                     }
-                    else if (!ol1.Contains(Localization.Messages.cV()))
+                    else if (!columns.Contains(Localization.Messages.cV()))
                     {
                         DatabaseHelper.AddColumn(oConn, Localization.Messages.DE(), Localization.Messages.cV(), Localization.Messages.BU(), null);
                     }
-                    else if (!ol1.Contains(Localization.Messages.cv()))
+                    else if (!columns.Contains(Localization.Messages.cv()))
                     {
                         DatabaseHelper.AddColumn(oConn, Localization.Messages.DE(), Localization.Messages.cv(), Localization.Messages.BU(), null);
                     }
                 }
                 catch (Exception ex)
                 {
-                    oEx.LogException(ex, Localization.Messages.De(), Localization.Messages.DF() + DocumentName);
+                    oEx.LogException(ex, Localization.Messages.De(), Localization.Messages.DF() + SyncMode);
                 }
 
 
@@ -1213,14 +1205,14 @@ namespace SyncTool
                         {
 
                             BlockHelper.GetDocumentName(HostApplicationServices.WorkingDatabase);
-                            string layout_name = oDoc.Name;
+                            string drawingName = oDoc.Name;
                             oComm = new OleDbCommand(Localization.Messages.b(), oConn, otran);
 
                             oStrP1 = oStrP1_ + Localization.Messages.Df()
                                 + Localization.Messages.DG();
 
                             oComm.CommandText = oStrP1;
-                            oComm.Parameters.AddWithValue(Localization.Messages.Bx(), layout_name);
+                            oComm.Parameters.AddWithValue(Localization.Messages.Bx(), drawingName);
                             oEx.ExecuteCommand(oComm);
                             oComm.Parameters.Clear();
 
@@ -1231,7 +1223,7 @@ namespace SyncTool
                             {
                                 foreach (DrawingRecord bv in refList)
                                 {
-                                    oStrP1 = oStrP1_ + Localization.Messages.Dg() + SqlText(layout_name) + Localization.Messages.BT() + SqlText(bv.handle) + Localization.Messages.BT() + SqlText(bv.blockName) + Localization.Messages.BT() + SqlText(bv.parentBlock) + Localization.Messages.BT() + SqlText(bv.parentHandle) + Localization.Messages.Bt();
+                                    oStrP1 = oStrP1_ + Localization.Messages.Dg() + SqlText(drawingName) + Localization.Messages.BT() + SqlText(bv.handle) + Localization.Messages.BT() + SqlText(bv.blockName) + Localization.Messages.BT() + SqlText(bv.parentBlock) + Localization.Messages.BT() + SqlText(bv.parentHandle) + Localization.Messages.Bt();
 
                                     oComm.CommandText = oStrP1;
                                     oEx.ExecuteCommand(oComm);
@@ -1246,7 +1238,7 @@ namespace SyncTool
                     }
                     catch (Exception ex)
                     {
-                        oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DF() + DocumentName);
+                        oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DF() + SyncMode);
                     }
                 }
                 finally
@@ -1259,7 +1251,7 @@ namespace SyncTool
             }
             catch (Exception ex)
             {
-                oEx.LogException(ex, Localization.Messages.Dh(), Localization.Messages.DF() + DocumentName);
+                oEx.LogException(ex, Localization.Messages.Dh(), Localization.Messages.DF() + SyncMode);
             }
         }
 
@@ -1318,11 +1310,11 @@ namespace SyncTool
         /// <summary>
         /// wrapper
         /// </summary>
-        /// <param name="path"></param>
+        /// <param name="syncMode"></param>
         /// <returns></returns>
-        public bool RunSyncCommand(string path)
+        public bool RunSyncCommand(string syncMode)
         {
-            this.RunSync(path);
+            this.RunSync(syncMode);
             return true;
         }
 
@@ -1333,11 +1325,11 @@ namespace SyncTool
         /// <summary>
         /// wrapper
         /// </summary>
-        /// <param name="path"></param>
+        /// <param name="syncMode"></param>
         /// <returns></returns>
-        public bool RunSyncSilently(string path)
+        public bool RunSyncSilently(string syncMode)
         {
-            RunSync(path);
+            RunSync(syncMode);
             return true;
         }
 
@@ -1349,18 +1341,18 @@ namespace SyncTool
         /// 
         public void PlaceChangedBlocks(bool directionLogic)
         {
-            string flName = null;
+            string libraryQuery = null;
             if (oConn.Provider == Localization.Messages.BF() || oConn.Provider.Contains(Localization.Messages.Bf()))
             {
-                flName = Localization.Messages.DL();
+                libraryQuery = Localization.Messages.DL();
             }
             else if (oConn.Provider == Localization.Messages.BG() ||
                             oConn.Provider == Localization.Messages.Bg())
             {
-                flName = Localization.Messages.Dl();
+                libraryQuery = Localization.Messages.Dl();
             }
 
-            OleDbCommand oComm = new System.Data.OleDb.OleDbCommand(flName
+            OleDbCommand oComm = new System.Data.OleDb.OleDbCommand(libraryQuery
                                         , oConn);
             try
             {
@@ -1388,7 +1380,7 @@ namespace SyncTool
                 }
                 catch (Exception ex)
                 {
-                    oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DN() + DocumentName);
+                    oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DN() + SyncMode);
                     MessageBox.Show(Localization.Messages.bi() + ex.Message
                         + Localization.Messages.Dn() + AcDbCommands.currentSession.TargetName + Localization.Messages.DO(), caption
                         , MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1427,7 +1419,7 @@ namespace SyncTool
             catch (Exception ex)
             {
 
-                oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DN() + DocumentName);
+                oEx.LogException(ex, Localization.Messages.bh(), Localization.Messages.DN() + SyncMode);
                 MessageBox.Show(Localization.Messages.Do() + ex.Message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -1464,7 +1456,7 @@ namespace SyncTool
             }
             else
             {
-                oDBbItmList.Sort((g, h) => g.blockName.ToUpper().CompareTo(h.blockName.ToUpper()));
+                oDBbItmList.Sort((first, second) => first.blockName.ToUpper().CompareTo(second.blockName.ToUpper()));
             }
 
             // * setup the mouse pointer
