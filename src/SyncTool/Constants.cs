@@ -7,7 +7,6 @@ namespace SyncTool
     {
         // Drawing register: select and insert, the drawing name as parameter
         public const string selectDrawingSql = "SELECT * FROM [Drawings] WHERE [DrawingName] = '";
-        public const string selectDrawingSqlServer = selectDrawingSql;
         public const string insertDrawingSql = "INSERT INTO [Drawings] ([DrawingName]) VALUES (?)";
         public const string drawingNameParameter = "@DrawingName";
         public const string sqlQuote = "'";
@@ -47,7 +46,6 @@ namespace SyncTool
         public const string readRegisterContext = "Read the drawing register";
         public const string registerContext = "Register the drawing";
         public const string dataSourceErrorMessage = "The data source of this drawing gave an error: ";
-        public const string errorDataSourceLabel = "\nData source: ";
         public const string errorDrawingLabel = "\nDrawing: ";
         public const string readErrorTitle = "Drawing register";
         public const string registerErrorTitle = "Register the drawing";

@@ -191,7 +191,7 @@ namespace SyncTool
             }
             else if (this.Connection.Connection.Provider == Constants.sqlServerProvider || this.Connection.Connection.Provider == Constants.sqlNativeClientProvider)
             {
-                sqlCommand = Constants.selectDrawingSqlServer + this.ActiveDocument.Name.Replace(Constants.sqlQuote, Constants.sqlQuoteEscaped) + Constants.sqlQuote;
+                sqlCommand = Constants.selectDrawingSql + this.ActiveDocument.Name.Replace(Constants.sqlQuote, Constants.sqlQuoteEscaped) + Constants.sqlQuote;
             }
 
             OleDbCommand odbc2 = new OleDbCommand(sqlCommand, this.Connection.Connection, dbt);
@@ -220,7 +220,7 @@ namespace SyncTool
 
                 err.LogException(dbError, Constants.recorderSource, Constants.readRegisterContext);
 
-                MessageBox.Show(Constants.dataSourceErrorMessage + dbError.Message + Constants.errorDataSourceLabel + this.TargetName + Constants.errorDrawingLabel + this.ActiveDocument.Name, Constants.readErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.dataSourceErrorMessage + dbError.Message + Constants.dataSourceLabel + this.TargetName + Constants.errorDrawingLabel + this.ActiveDocument.Name, Constants.readErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
             }
             finally
@@ -263,7 +263,7 @@ namespace SyncTool
             }
             else if (this.Connection.Connection.Provider == Constants.sqlServerProvider || this.Connection.Connection.Provider == Constants.sqlNativeClientProvider)
             {
-                sqlCommand = Constants.selectDrawingSqlServer + this.ActiveDocument.Name.Replace(Constants.sqlQuote, Constants.sqlQuoteEscaped) + Constants.sqlQuote;
+                sqlCommand = Constants.selectDrawingSql + this.ActiveDocument.Name.Replace(Constants.sqlQuote, Constants.sqlQuoteEscaped) + Constants.sqlQuote;
             }
 
             ActiveDocument.Editor.WriteMessage(Constants.registeringLabel + this.TargetName + Constants.dot);
@@ -325,7 +325,7 @@ namespace SyncTool
 
                 err.LogException(updateError, Constants.recorderSource, Constants.registerContext);
 
-                MessageBox.Show(Constants.dataSourceErrorMessage + updateError.Message + Constants.errorDataSourceLabel + this.TargetName + Constants.errorDrawingLabel + this.ActiveDocument.Name, Constants.registerErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.dataSourceErrorMessage + updateError.Message + Constants.dataSourceLabel + this.TargetName + Constants.errorDrawingLabel + this.ActiveDocument.Name, Constants.registerErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 return;
 
