@@ -605,12 +605,12 @@ namespace SyncTool
 {
     class DatabaseHelper
     {
-        public static void ReadBlockSettings(out int syncMode, out int saveAll, out string connectionName, Autodesk.AutoCAD.ApplicationServices.Document document = null)
+        public static void ReadBlockSettings(out int syncOnOpen, out int saveAll, out string dataSourceName, Autodesk.AutoCAD.ApplicationServices.Document document = null)
         {
             //Defaut Value
-            syncMode = 1;
+            syncOnOpen = 1;
             saveAll = 0;
-            connectionName = null;
+            dataSourceName = null;
 
             if (document == null)
             {
@@ -625,8 +625,8 @@ namespace SyncTool
                     Autodesk.AutoCAD.DatabaseServices.ResultBuffer resultBuffer = ((Autodesk.AutoCAD.DatabaseServices.Xrecord)transaction.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).Data;
 
                     Autodesk.AutoCAD.DatabaseServices.TypedValue[] values = resultBuffer.AsArray();
-                    connectionName = values[0].Value.ToString();
-                    syncMode = (int)values[1].Value;
+                    dataSourceName = values[0].Value.ToString();
+                    syncOnOpen = (int)values[1].Value;
 
                     if (values.Length > 2)
                     {
@@ -637,7 +637,7 @@ namespace SyncTool
                         saveAll = 0;
                     }
 
-                    if (syncMode == 1)
+                    if (syncOnOpen == 1)
                         document.Editor.WriteMessage(Localization.Messages.aZ());
                     else
                         document.Editor.WriteMessage(Localization.Messages.az());
@@ -815,22 +815,22 @@ namespace SyncTool
         }
 
         /// <summary>
-        ///  Create a new table in access Database
+        ///  Delete the rows of a table in access Database
         /// </summary>
         /// <param name="connection">Acccess database</param>
         /// <param name="transaction">Transaction</param>
         /// <param name="table">Table name</param>
-        /// <param name="structure">Table structure</param>
-        public static void AddTableColumn(System.Data.OleDb.OleDbConnection connection, System.Data.OleDb.OleDbTransaction transaction, string table, string structure = null)
+        /// <param name="condition">Text after the table name, such as a WHERE clause; none deletes every row</param>
+        public static void DeleteRows(System.Data.OleDb.OleDbConnection connection, System.Data.OleDb.OleDbTransaction transaction, string table, string condition = null)
         {
             string prefix = Localization.Messages.b();
             if (connection.Provider == Localization.Messages.BG() || connection.Provider == Localization.Messages.Bg())
             {
                 prefix = Localization.Messages.BH();
             }
-            if (structure == null) structure = Localization.Messages.b();
+            if (condition == null) condition = Localization.Messages.b();
             System.Data.OleDb.OleDbCommand command = new System.Data.OleDb.OleDbCommand(Localization.Messages.b(), connection, transaction);
-            string query = prefix + Localization.Messages.BI() + table + Localization.Messages.Bi() + structure;
+            string query = prefix + Localization.Messages.BI() + table + Localization.Messages.Bi() + condition;
             command.CommandText = query;
             command.ExecuteNonQuery();
         }
@@ -988,7 +988,7 @@ namespace SyncTool
                     prefix = Localization.Messages.BH();
                 }
 
-                DatabaseHelper.AddTableColumn(scope.Connection, scope.Transaction, Localization.Messages.BS());
+                DatabaseHelper.DeleteRows(scope.Connection, scope.Transaction, Localization.Messages.BS());
 
                 System.Data.OleDb.OleDbCommand command = new System.Data.OleDb.OleDbCommand(Localization.Messages.b(), scope.Connection, scope.Transaction);
 
