@@ -153,10 +153,8 @@ namespace FENROTOR.AcDbMgd
                 return;
             }
 
-            DateTime dtFrom = DateTime.Now;
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
-            DateTime dtTo;
 
             if (regOK)
             {
@@ -174,8 +172,6 @@ namespace FENROTOR.AcDbMgd
             {
                 doc.Editor.WriteMessage(Localization.Messages.NotRegistered());
             }
-            dtTo = DateTime.Now;
-            TimeSpan span = dtTo.Subtract(dtFrom);
         }
 
         static void modifingStatus()
@@ -276,7 +272,6 @@ namespace FENROTOR.AcDbMgd
             // Clears the block cache so the import does not reuse lookups from an earlier drawing.
             SyncTool.BlockHelper.ResetCache();
 
-            DateTime dtFrom = DateTime.Now;
             try
             {
                 Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -293,8 +288,6 @@ namespace FENROTOR.AcDbMgd
                 {
                     doc.Editor.WriteMessage(Localization.Messages.NotRegistered());
                 }
-                DateTime dtTo = DateTime.Now;
-                TimeSpan span = dtTo.Subtract(dtFrom);
             }
             catch (Exception err)
             {
@@ -410,7 +403,7 @@ namespace FENROTOR.AcDbMgd
 
                             // The dictionary is opened for read and upgraded just before it is
                             // written.
-                            DBDictionary ed1 = (DBDictionary)bt.ExtensionDictionary.GetObject(OpenMode.ForRead);
+                            DBDictionary dictionary = (DBDictionary)bt.ExtensionDictionary.GetObject(OpenMode.ForRead);
                             Xrecord xrec = new Xrecord();
                             // The record layout is text (data source), then int32 (sync-on-open),
                             // then int32 (save-all-block). Anything that reads it depends on this
@@ -420,10 +413,10 @@ namespace FENROTOR.AcDbMgd
                                                                new TypedValue((int)DxfCode.Int32, saveAllBlock));
                             xrec.Data = rb;
 
-                            ed1.UpgradeOpen();
+                            dictionary.UpgradeOpen();
                             // SetAt replaces any existing record under the same key, so repeated
                             // runs keep a single settings entry.
-                            ed1.SetAt(Localization.Messages.SettingsRecordKey(), xrec);
+                            dictionary.SetAt(Localization.Messages.SettingsRecordKey(), xrec);
                             tr.AddNewlyCreatedDBObject(xrec, true);
                             xrec.Dispose();
                             rb.Dispose();
