@@ -86,8 +86,8 @@ namespace SyncTool
         {
             try
             {
-                AccessDatabaseFile c = this.databases[this.databaseList.SelectedItem.ToString()];
-                this.FillList(this.tableList, c.TableColumns.Keys);
+                AccessDatabaseFile database = this.databases[this.databaseList.SelectedItem.ToString()];
+                this.FillList(this.tableList, database.TableColumns.Keys);
             }
             catch
             {
@@ -98,7 +98,7 @@ namespace SyncTool
         {
             try
             {
-                AccessDatabaseFile c = this.databases[this.databaseList.SelectedItem.ToString()];
+                AccessDatabaseFile database = this.databases[this.databaseList.SelectedItem.ToString()];
                 string text;
                 // The column text is read before the list is refilled. With no selection,
                 // SelectedItem is null, ToString throws, and the fallback text is used.
@@ -113,7 +113,7 @@ namespace SyncTool
                 // FillList restores the old selection before the extra first entry exists, so a
                 // previously chosen first entry is lost there. It is reinserted and the saved text
                 // is selected again afterwards.
-                this.FillList(this.columnList, c.TableColumns[this.tableList.SelectedItem.ToString()]);
+                this.FillList(this.columnList, database.TableColumns[this.tableList.SelectedItem.ToString()]);
                 this.columnList.Items.Insert(0, Messages.bt());
                 this.columnList.SelectedItem = text;
             }

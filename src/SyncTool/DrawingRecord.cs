@@ -191,16 +191,15 @@ namespace SyncTool
                 dr[Localization.Messages.ValueColumn()] = att.layer;
                 foreach (KeyValuePair<string, string> kv in att.attributes)
                 {
-                    string q = kv.Key.Substring(1).ToUpper();
-                    int m = q.IndexOf('!');
-                    q = q.Substring(0, m).ToUpper();
-                    string r = kv.Value;
+                    string tag = kv.Key.Substring(1).ToUpper();
+                    int separator = tag.IndexOf('!');
+                    tag = tag.Substring(0, separator).ToUpper();
 
-                    if (!dt.Columns.Contains(q))
+                    if (!dt.Columns.Contains(tag))
                     {
-                        dt.Columns.Add(q, typeof(string));
+                        dt.Columns.Add(tag, typeof(string));
                     }
-                    dr[q] = r;
+                    dr[tag] = kv.Value;
                 }
                 dt.Rows.Add(dr);
             }
