@@ -99,10 +99,10 @@ namespace FENROTOR.AcDbMgd
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.DocumentToBeDestroyed += new DocumentCollectionEventHandler(DocumentManager_DocumentToBeDestroyed);
 
             }
-            catch (Exception E3)
+            catch (Exception ex)
             {
-                _errorLogger.LogException(E3, Localization.Messages.LogSource(), Localization.Messages.InitializeContext());
-                MessageBox.Show(Localization.Messages.InitializeErrorMessage() + E3?.ToString(), _Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                _errorLogger.LogException(ex, Localization.Messages.LogSource(), Localization.Messages.InitializeContext());
+                MessageBox.Show(Localization.Messages.InitializeErrorMessage() + ex?.ToString(), _Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             try
@@ -527,9 +527,9 @@ namespace FENROTOR.AcDbMgd
                     }
                 }
             }
-            catch (Exception E2)
+            catch (Exception ex)
             {
-                _errorLogger.LogException(E2, Localization.Messages.LogSource(), Localization.Messages.DocumentCreatedContext());
+                _errorLogger.LogException(ex, Localization.Messages.LogSource(), Localization.Messages.DocumentCreatedContext());
             }
         }
         
@@ -545,9 +545,9 @@ namespace FENROTOR.AcDbMgd
             {
                 currentSession = new SyncTool.DrawingRecorder(JTBW_AutoCAD.Commons1.ThisDocument(), _errorLogger);
             }
-            catch (Exception e10)
+            catch (Exception ex)
             {
-                _errorLogger.LogException(e10, Localization.Messages.LogSource(), Localization.Messages.GetDrawingContext());
+                _errorLogger.LogException(ex, Localization.Messages.LogSource(), Localization.Messages.GetDrawingContext());
             }
         }
 
@@ -604,9 +604,9 @@ namespace FENROTOR.AcDbMgd
                     }
                 }
             }
-            catch (Exception E4)
+            catch (Exception ex)
             {
-                _errorLogger.LogException(E4, Localization.Messages.LogSource(), Localization.Messages.LogRecordContext() + cmd);
+                _errorLogger.LogException(ex, Localization.Messages.LogSource(), Localization.Messages.LogRecordContext() + cmd);
             }
         }
 
@@ -638,10 +638,10 @@ namespace FENROTOR.AcDbMgd
                     doc.Editor.WriteMessage(Localization.Messages.NotRegistered());
                 }
             }
-            catch (Exception E1)
+            catch (Exception ex)
             {
-                _errorLogger.LogException(E1, Localization.Messages.LogSource(), Localization.Messages.BeginSaveContext());
-                MessageBox.Show(Localization.Messages.BeginSaveErrorMessage() + E1?.ToString() + Localization.Messages.ErrorDetailSeparator() + E1?.ToString(), _Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                _errorLogger.LogException(ex, Localization.Messages.LogSource(), Localization.Messages.BeginSaveContext());
+                MessageBox.Show(Localization.Messages.BeginSaveErrorMessage() + ex?.ToString() + Localization.Messages.ErrorDetailSeparator() + ex?.ToString(), _Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
         
@@ -674,9 +674,9 @@ namespace FENROTOR.AcDbMgd
                     }
                 }
             }
-            catch (Exception E4)
+            catch (Exception ex)
             {
-                _errorLogger.LogException(E4, Localization.Messages.LogSource(), Localization.Messages.DocumentDestroyedContext());
+                _errorLogger.LogException(ex, Localization.Messages.LogSource(), Localization.Messages.DocumentDestroyedContext());
             }
         }
         
